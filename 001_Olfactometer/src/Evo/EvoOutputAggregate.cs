@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+
+
+namespace Olfactometer.Evo
+{
+    /// <summary>
+    /// Evolution-device's hardware outputs descriptior.
+    /// </summary>
+    public class EvoOutputAggregate : OutputAggregateBase
+    {
+        /// <summary>
+        /// Implemented abstract base class function
+        /// </summary>
+        /// <param name="which">the output to set</param>
+        /// <param name="newState">the new state</param>
+        public override void SetOutput(int which, bool newState)
+        {
+            var output = HasOutput(which);
+            if (output != null)
+            {
+                // we handle this output highly speciificially...
+                if (output.Name == "PWM")
+                {
+                    Logger.Info($"PWM, set state to {newState}");
+                }
+
+                SetOutputInternal(output, newState);
+            }
+            else
+            {
+                Logger.Warn($"Attempt to access unknown output {which}");
+            }
+        }
+
+        /// <summary>
+        /// Holds the input indices of analog reads that have been sent and are waiting for a reply;
+        /// replies use them in FIFO order.
+        /// </summary>
+        private ConcurrentQueue<int> _queue = new ConcurrentQueue<int>();
+ 
+        /// <summary>
+        /// Implemented abstract base class function
+        /// </summary>
+        /// <param name="which"> the ordinal number of the val in the Inputs list</param>
+        public override void GetAnalogOutput(int which)
+        {
+            var analogInput = HasInput(which);
+            if (analogInput != null)
+            {
+                Logger.Debug($"Reading analog output/input {analogInput}");
+                // Bank 5 is the one the command queue drops on timeout instead of failing, which
+                // leaves this index queued. The next reply is then paired with the wrong input.
+                var command = new TMCLCommand
+                {
+                    CommandID = TMCL_COMMAND.GET_OUTPUT,
+                    Type = (byte)which,
+                    MotorOrBank = 5,
+                    Value = 0
+                };
+
+                // The index is queued before the command is sent, so the reply always finds its
+                // entry.
+                _queue.Enqueue(which);                
+                OnCommandEvent(new CommandEventArgs(command, this, OnActorFeedBack));
+            }
+            else
+            {
+                Logger.Warn($"{which} does not specifiy a valid analog input.");
+            }
+        }
+
+        /// <summary>
+        /// Implements abstract base class function
+        /// </summary>
+        /// <param name="which">the output line to toggle</param>
+        public override void ToggleOutput(int which)
+        {
+            var output = HasOutput(which);
+            if (output != null)
+            {
+                SetOutputInternal(output, !output.State);
+            }
+            else
+            {
+                Logger.Warn($"Attempt to access unknown output {which}");
+            }
+        }
+
+        /// <summary>
+        /// Control PWM device on board. Since we have no evidence yet if this is supposed to be an analog/PWM-defice.
+        /// At least the prototype-bridge had a linear output curve implemented with PWM edges. This has been claimed to
+        /// be an input-data bug (kHz instead of Hz)... - We still dont know!
+        /// </summary>
+        /// <param name="which">the output to control</param>
+        /// <param name="value">the value to set</param>
+        public void SetPWM(int which, int value)
+        {
+            var command = new TMCLCommand
+            {
+                CommandID = TMCL_COMMAND.SET_OUTPUT,
+                Type = (byte)which,
+                MotorOrBank = 3,
+                Value = value
+            };
+
+            OnCommandEvent(new CommandEventArgs(command));
+        }
+ 
+        /// <summary>
+        /// Late binding of feedback from the device...
+        /// </summary>
+        protected void OnActorFeedBack(ActorFeedbackEventArgs e)
+        {
+            if (e.Reply.CommandID == TMCL_COMMAND.GET_OUTPUT )
+            {
+                // we expect something
+                int inputWire;
+                if (_queue.TryDequeue(out inputWire))
+                {
+                    // The first input with this wire number wins; if none is found, the value is
+                    // only logged.
+                    var entry =
+                        Inputs.FirstOrDefault(
+                            inp => inp.Wired == inputWire);
+
+                    // mutable, but immutable structure: there's no value notify mechanism in the base class yet
+                    if (entry != null)
+                    {
+                        entry.Value = e.Reply.Value;
+                    }
+
+                    Logger.Debug($"Read analog input value {e.Reply.Value} for WiredTo {entry?.Wired}");
+                }
+                else
+                {
+                    Logger.Warn("actor feedback for input without enqueued input index");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Function to find if a hardware setting exists
+        /// </summary>
+        /// <param name="num">the hardware setting for which we're searching</param>
+        /// <returns>a context object with the hardware output</returns>
+        private Output HasOutput(int num)
+        {
+            var item = Outputs.FirstOrDefault(x => x.Wired == num);
+            return item;
+        }
+
+        /// <summary>
+        /// Function to find if a hardware input devce exists
+        /// </summary>
+        /// <param name="num">input device ordinal index</param>
+        /// <returns>context object for input device</returns>
+        private AnalogInput HasInput(int num)
+        {
+            var item = Inputs.FirstOrDefault(x => x.Wired == num);
+            return item;
+        }
+
+        /// <summary>
+        /// Helper function to set hardware setting
+        /// </summary>
+        /// <param name="output">better: descriptor of output</param>
+        /// <param name="state">new requested state</param>
+        private void SetOutputInternal(Output output, bool state)
+        {
+            // Bank 2 holds the digital outputs; OtherWired outputs are driven with the same state
+            // right after the main one.
+            var command = new TMCLCommand
+            {
+                CommandID = TMCL_COMMAND.SET_OUTPUT,
+                Type = (byte)output.Wired,
+                MotorOrBank = 2,                        // use as output bank index
+                Value = (state ? 1 : 0)
+            };
+
+            Logger.Info($"Setting output {output} to {state}, OtherWired Size {output.OtherWired.Count}");
+            OnCommandEvent(new CommandEventArgs(command));
+
+            if (output.OtherWired.Count > 0)
+            {
+                foreach (var other in output.OtherWired)
+                {
+                    var cmd = new TMCLCommand
+                    {
+                        CommandID = TMCL_COMMAND.SET_OUTPUT,
+                        Type = (byte)other,
+                        MotorOrBank = 2,                        // use as output bank index
+                        Value = (state ? 1 : 0)
+                    };
+
+                    OnCommandEvent(new CommandEventArgs(cmd));
+                }
+            }
+
+
+
+            // The state is recorded and change is announced once the commands are queued, not
+            // after the device replies.
+            output.State = state;
+            OnOutputsChanged("Outputs");
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Olfactometer
+{
+	/// <summary>
+	/// Rotation direction used by IStepperMotor.MoveNext.
+	/// </summary>
+	public enum MovementDirection
+	{
+		CW,
+		CCW
+	}
+}

@@ -1,0 +1,76 @@
+using System.Linq;
+using EvoControl.Measurement.Standards;
+using Olfactometer.Data;
+
+namespace EvoControl.Measurement;
+
+public class BlankErrorOverview
+{
+    private BlankErrorOverview() {}
+
+    public BlankErrorOverview(string replies, string series)
+    {
+        try
+        {
+            var blanks = series.Split(TupleSplitCharacter,
+                    System.StringSplitOptions.RemoveEmptyEntries)
+                .ToList();
+            var firstNonZeroIndex = blanks.FindIndex(step => step.Trim() != "0");
+
+            var tuples = replies.Trim()
+                .Split(TupleSplitCharacter, System.StringSplitOptions.RemoveEmptyEntries);
+            
+            // Counts blank ("0") steps that received a reply, minus leading blanks. Example:
+            // series "0 0 1 0 2" with four replies gives three zeros minus two leading, so 1.
+            PresentedBlanks = blanks.Take(tuples.Length).Count(p => p=="0") - firstNonZeroIndex;
+
+            var initValue = (0, 0);
+            // Replies line up with series steps by position, so skipping leading blanks counts
+            // hits from the first real sample on.
+            var result = tuples.Skip(firstNonZeroIndex).Select(ConvertReplyTuples)
+                .Aggregate(initValue, (tuple, valueTuple) => (tuple.Item1 + valueTuple.Item1, tuple.Item2 + valueTuple.Item2));
+            var (blankHits, referenceHits) = result;
+            BlankHitCount = blankHits;
+            ReferenceHitCount = referenceHits;
+        }
+        catch (System.Exception e)
+        {
+            // A parse failure leaves unset counts at zero, though PresentedBlanks may already be
+            // set.
+            MeasurementStandard.Logger.Information("failed to check for blank air errors {EMessage}", e.Message);
+        }
+    }
+
+    public override string ToString()
+    {
+        return $"Blank Hits {BlankHitCount}, Reference Hits {ReferenceHitCount}, " +
+               $"Presented Blanks {PresentedBlanks}";
+    }
+    private static readonly char[] TupleSplitCharacter = [' '];
+    private static readonly char[] ReplyTupleSplitCharacter = [','];
+
+    internal static (int blankHit, int blankReferenceHit) ConvertReplyTuples(string replyTupleAsString)
+    {
+        var guiPress = replyTupleAsString.Trim().Split(ReplyTupleSplitCharacter,
+                System.StringSplitOptions.RemoveEmptyEntries).Select(x => System.Convert.ToInt32(x))
+            .ToList();
+        // A first value of 2 is a blank hit and a second value of 1 is a reference hit.
+        return (guiPress[0] == 2 ? 1 : 0, guiPress[1] == 1 ? 1 : 0);
+    }
+
+    public static BlankErrorOverview operator +(BlankErrorOverview blankA, BlankErrorOverview blankB)
+    {
+        return new BlankErrorOverview()
+        {
+            BlankHitCount = blankA.BlankHitCount + blankB.BlankHitCount,
+            ReferenceHitCount = blankA.ReferenceHitCount + blankB.ReferenceHitCount,
+            PresentedBlanks = blankA.PresentedBlanks + blankB.PresentedBlanks,
+            Panelist = blankA.Panelist
+        };
+    }
+
+    public int BlankHitCount { get; private set; }
+    public int PresentedBlanks { get; private set; }
+    public int ReferenceHitCount { get; private set; }
+    public PanelistModel Panelist { get; set; }
+}
