@@ -1,5 +1,6 @@
 using System;
 using log4net;
+using Olfactometer.Base;
 
 namespace Olfactometer
 {

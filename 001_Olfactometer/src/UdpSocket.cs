@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
 using System;
+using Olfactometer.Networking;
 
 namespace Olfactometer
 {

@@ -38,7 +38,7 @@ namespace Olfactometer.Data
 			// the earlier one.
 			foreach(var item in JsonConvert.DeserializeObject<List<SingleCalibration>>(JsonData))
 			{
-				jsonData[item.ID] = item;
+				jsonData[item.Id] = item;
 			}
 
 			return jsonData;

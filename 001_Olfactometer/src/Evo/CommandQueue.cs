@@ -5,14 +5,24 @@ using log4net;
 using System.Net;
 using System.Threading.Tasks;
 using System.Timers;
+using Olfactometer.Base;
+using Olfactometer.Networking;
 
 namespace Olfactometer.Evo
 {
     /// <summary>
     /// Daemon to process tasks for motors, outputs and memory in other classes and take care for retries/timeouts.
     /// </summary>
-    public sealed class CommandQueue : CommandQueueBase, IDisposable
+    public sealed class CommandQueue : IDeviceCommandQueue, IDisposable
     {
+        private static readonly ILog Logger = LogManager.GetLogger(typeof(CommandQueue));
+
+        public event EventHandler<ActorFeedbackEventArgs> ActorFeedback;
+        public event EventHandler<DeviceStateEventArgs> DeviceState;
+
+        private void OnActorFeedback(ActorFeedbackEventArgs e) => ActorFeedback?.Invoke(this, e);
+        private void OnDeviceErrorEvent(DeviceStateEventArgs e) => DeviceState?.Invoke(this, e);
+
         /// <summary>
         ///  port for TCP communications with the device
         /// </summary>
@@ -32,7 +42,7 @@ namespace Olfactometer.Evo
         /// Initialize device communication queue. 
         /// </summary>
         /// <param name="target">IP address of device to send queue to</param>
-        public override async Task Init(IPAddress target)
+        public async Task Init(IPAddress target)
         {
             // Each TMCL frame on this socket is exactly 9 bytes, so replies are split into 9-byte
             // messages before they reach OnReplyEvent.
@@ -147,7 +157,7 @@ namespace Olfactometer.Evo
         /// </summary>
         /// <param name="sender">whose command this is</param>
         /// <param name="cmdEvent">command to enqueue and send to device</param>
-        public override void Enqueue(object sender, CommandEventArgs cmdEvent)
+        public void Enqueue(object sender, CommandEventArgs cmdEvent)
         {
             lock (_lock)
             {
@@ -171,7 +181,7 @@ namespace Olfactometer.Evo
             // Replies are matched against the head only, so the device must answer strictly in
             // send order.
             var reply = new TMCLReply {Packed = e.NetworkMessage};
-            ActorFeedbackHandler handler = null;
+            Action<ActorFeedbackEventArgs> handler = null;
             IActor actor = null;
 
 

@@ -3,14 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 
 using System.Timers;
+using log4net;
+using Olfactometer.Base;
+using Olfactometer.Motors;
 
 namespace Olfactometer.Evo
 {
     /// <summary>
     /// Motor description for the Evolution device
     /// </summary>
-    public class EvoMotorBase : MotorBase
+    public class EvoMotorBase : MotorBase, IStepperMotor
     {
+        protected new static readonly ILog Logger = LogManager.GetLogger(typeof(EvoMotorBase));
+
         /// <summary>
         /// Last distance from target!
         /// </summary>
@@ -243,7 +248,7 @@ namespace Olfactometer.Evo
             }
 
             // Pending is reported before the command is sent, so the UI marks the segment at once.
-            OnMotorStatusChanged(new MotorStatusEventArgs(Type, unitSteps, MotorStatus.Pending));
+            OnMotorStatusChanged(new MotorStatusEventArgs(Type, unitSteps, MotorStatus.Pending, PositionMicroSteps, EncoderPosition));
 
             // update current position
             CurrentTargetMicrosteps = item.TargetMicro;
@@ -339,7 +344,7 @@ namespace Olfactometer.Evo
                 }
 
                 // Success is reported outside the lock, with the segment this move ended on.
-                OnMotorStatusChanged(new MotorStatusEventArgs(Type, StepModulo, MotorStatus.Success));
+                OnMotorStatusChanged(new MotorStatusEventArgs(Type, StepModulo, MotorStatus.Success, PositionMicroSteps, EncoderPosition));
             }
             else
             {
@@ -367,7 +372,7 @@ namespace Olfactometer.Evo
                             angleInSteps += Segments;
                         }
 
-                        OnMotorStatusChanged(new MotorStatusEventArgs(Type, angleInSteps, MotorStatus.Failed));
+                        OnMotorStatusChanged(new MotorStatusEventArgs(Type, angleInSteps, MotorStatus.Failed, newPosition, EncoderPosition));
                     }
                 }
             }
@@ -501,6 +506,12 @@ namespace Olfactometer.Evo
         /// Function to reset positions (syringes) or reset panel position to over-due
         /// </summary>
         protected virtual void ResetZero() {}
+
+        /// <summary>
+        /// Only a panel motor walks through panel mappings; a dilution wheel has none.
+        /// </summary>
+        public virtual PanelMotorMapping MoveNext(MovementDirection dir, IList<PanelMotorMapping> mappings, int panelIndex) =>
+            throw new NotSupportedException($"{Name} does not select panels");
 
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using log4net;
+using Olfactometer.Base;
+using Olfactometer.PowerOutputs;
 
 
 namespace Olfactometer.Evo
@@ -10,6 +13,8 @@ namespace Olfactometer.Evo
     /// </summary>
     public class EvoOutputAggregate : OutputAggregateBase
     {
+        private new static readonly ILog Logger = LogManager.GetLogger(typeof(EvoOutputAggregate));
+
         /// <summary>
         /// Implemented abstract base class function
         /// </summary>
@@ -75,16 +80,18 @@ namespace Olfactometer.Evo
         /// Implements abstract base class function
         /// </summary>
         /// <param name="which">the output line to toggle</param>
-        public override void ToggleOutput(int which)
+        public override bool? ToggleOutput(int which)
         {
             var output = HasOutput(which);
             if (output != null)
             {
                 SetOutputInternal(output, !output.State);
+                return output.State;
             }
             else
             {
                 Logger.Warn($"Attempt to access unknown output {which}");
+                return null;
             }
         }
 

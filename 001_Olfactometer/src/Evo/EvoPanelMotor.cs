@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Olfactometer.Base;
+using Olfactometer.Motors;
 
 namespace Olfactometer.Evo
 {
@@ -72,10 +74,10 @@ namespace Olfactometer.Evo
         /// <param name="mappings">the panel mappings description</param>
         /// <param name="panelIndex">the panel index we're currently in</param>
         /// <returns>motor panel mapping of the panel moved to</returns>
-        public virtual PanelMotorMapping MoveNext(MovementDirection dir, IList<PanelMotorMapping> mappings, int panelIndex)
+        public override PanelMotorMapping MoveNext(MovementDirection dir, IList<PanelMotorMapping> mappings, int panelIndex)
         {
             // this is what we need to do for this class - perform a relative move to the closest, even if negative (endless) seat position
-            var step = dir == MovementDirection.Forward ? 1 : -1;
+            var step = dir == MovementDirection.Clockwise ? 1 : -1;
             // Wraps the next index around the list, so going back from 0 gives Count-1; an empty
             // list would throw DivideByZeroException.
             var nextPos = (panelIndex + step) % mappings.Count;

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using log4net;
+using Olfactometer.Data;
+using Olfactometer.Motors;
 
 namespace Olfactometer.Evo
 {
@@ -9,6 +12,8 @@ namespace Olfactometer.Evo
     /// </summary>
     public class EvoPanelSelect : PanelSelectBase
     {
+        private new static readonly ILog Logger = LogManager.GetLogger(typeof(EvoPanelSelect));
+
         /// <summary>
         /// Initialize this class with a motor where we control the panel motor over
         /// </summary>

@@ -4,6 +4,10 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
+using log4net;
+using Olfactometer.Base;
+using Olfactometer.Networking;
+using Olfactometer.TouchInterface;
 
 namespace Olfactometer.Evo
 {
@@ -13,6 +17,8 @@ namespace Olfactometer.Evo
 	/// </summary>
 	public sealed class EvoSeatAggregate: SeatAggregateBase, IDisposable
 	{
+		private new static readonly ILog Logger = LogManager.GetLogger(typeof(EvoSeatAggregate));
+
 		private readonly PanelPortCommunication _seatComm;
 
 		/// <summary>

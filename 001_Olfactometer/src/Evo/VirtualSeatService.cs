@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Threading;
 using log4net;
+using Olfactometer.TouchInterface;
 
 namespace Olfactometer.Evo
 {

@@ -102,7 +102,7 @@ public abstract class PanelSelectBase
 	/// </summary>
 	public PanelMotorMapping PeekNext(MovementDirection dir)
 	{
-		int dirnum = (dir == MovementDirection.Left) ? 1 : -1;
+		int dirnum = (dir == MovementDirection.Clockwise) ? 1 : -1;
 		
 		int index = (PanelIndex + dirnum) % PanelMotorMappings.Count;
 		

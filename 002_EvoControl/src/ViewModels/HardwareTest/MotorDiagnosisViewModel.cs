@@ -27,43 +27,33 @@ public sealed partial class MotorDiagnosisViewModel : ObservableObject, IDisposa
     private Device Device { get; set; }
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int _panelEncoder;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int dilution1Position;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int dilution2Position;
     
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int panelPosition;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int dilution1MicroStep;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int dilution2MicroStep;
     
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int panelMicroStep;
     
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int dilution1Encoder;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int dilution2Encoder;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool isLoadTestRunning;
 
     private void OnMotorStatusChanged(object sender, MotorStatusEventArgs eventArgs)

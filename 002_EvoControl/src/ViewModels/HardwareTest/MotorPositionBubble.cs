@@ -8,11 +8,9 @@ namespace EvoControl.ViewModels.HardwareTest;
 public partial class MotorPositionBubble : ObservableObject
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private MotorStatus state;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int index;
 
     /// <summary>

@@ -42,19 +42,15 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
     }
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string label;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int column;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private List<MotorPositionBubble> bubbles;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private double lastVerified;
 
     private void OnMotorStatusChanged(object sender, MotorStatusEventArgs eventArgs)

@@ -10,7 +10,6 @@ namespace EvoControl.ViewModels.HardwareTest;
 public partial class PanelPortServiceViewModel : ObservableObject
 {
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string serial;
 
     public EvoSeatAggregate Seats { get; }
