@@ -13,7 +13,8 @@ namespace Olfactometer.Data
 
 		public string Name { get; set; }
 
-		public string Serial_No { get; set; }
+		[JsonProperty("serial_no")]
+		public string Serial { get; set; }
 
 		public CalibrationSet Calibration { get; set; }
 
@@ -23,7 +24,7 @@ namespace Olfactometer.Data
 			// unnoticed.
 			if (Calibration == null)
 			{
-				throw new InvalidOperationException("no calibrations present for device " + Serial_No);
+				throw new InvalidOperationException("no calibrations present for device " + Serial);
 			}
 
 			var calib = Calibration.Calibration_Data();
@@ -58,7 +59,7 @@ namespace Olfactometer.Data
 
 		public override string ToString()
 		{
-			return $"{Name} {Serial_No}";
+			return $"{Name} {Serial}";
 		}
 	}
 

@@ -6,7 +6,8 @@ namespace Olfactometer.Data
     public abstract class ModelBase : INotifyPropertyChanged
     {
         public abstract string WebAPISuffix { get; }
-        public long ID { get; set; }
+        [JsonProperty("id")]
+        public long Id { get; set; }
         [JsonProperty("is_active")]
         public bool IsActive { get; set; }
 
@@ -15,13 +16,13 @@ namespace Olfactometer.Data
             ModelBase other = obj as ModelBase;
             // Only ID counts, so records of different subclasses with the same ID are equal; null
             // or non-ModelBase gives false.
-            return other != null && other.ID == ID;
+            return other != null && other.Id == Id;
         }
         public override int GetHashCode()
         {
             // Kept in step with Equals; changing ID while stored in a hashed collection hides the
             // record.
-            return ID.GetHashCode();
+            return Id.GetHashCode();
         }
 
         #region INotifyPropertyChanged Members

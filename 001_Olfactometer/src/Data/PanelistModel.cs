@@ -84,7 +84,7 @@ namespace Olfactometer.Data
 		public void MergeFrom(PanelistModel panelistModel)
 		{
 			// Merges only a record with the same ID; null or another ID leaves this one as it was.
-			if (panelistModel == null || panelistModel.ID != this.ID)
+			if (panelistModel == null || panelistModel.Id != this.Id)
 			{
 				return;
 			}

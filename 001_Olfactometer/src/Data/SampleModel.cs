@@ -22,13 +22,14 @@ namespace Olfactometer.Data
 
 
 		private string _containedIn;
-		public string Contained_In
+		[JsonProperty("contained_in")]
+		public string ContainedIn
 		{
 			get => _containedIn;
 			set
 			{
 				_containedIn = value;
-				OnPropertyChanged(nameof(Contained_In));
+				OnPropertyChanged(nameof(ContainedIn));
 			}
 		}
 
@@ -101,7 +102,7 @@ namespace Olfactometer.Data
 		/// </summary>
 		public void MergeFrom(SampleModel sampleModel)
 		{
-			if (sampleModel == null || (sampleModel.ID!=this.ID))
+			if (sampleModel == null || (sampleModel.Id!=this.Id))
 			{
 				return;
 			}
@@ -110,7 +111,7 @@ namespace Olfactometer.Data
 			TotalDilution = sampleModel.TotalDilution;
 			Cylinder = sampleModel.Cylinder;
 			Project = sampleModel.Project;
-			Contained_In = sampleModel.Contained_In;
+			ContainedIn = sampleModel.ContainedIn;
 			Name = sampleModel.Name;
 
 		}
