@@ -41,7 +41,7 @@ namespace EvoControl.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080")]
         public string winose_url {
             get {
                 return ((string)(this["winose_url"]));
