@@ -12,6 +12,12 @@ namespace Olfactometer.Data
         TFC = 5,
         DFCHedonic = 6,
         DFCIntensity = 7,
+        CustomQuality = 8,
+        PausedForcedChoice = 9,
+        PausedForcedChoiceLowFlow = 10,
+        TriangleBag = 11,
+        Astme679 = 12,
+        Es09301 = 13,
         Unknown = 99
     }
 }

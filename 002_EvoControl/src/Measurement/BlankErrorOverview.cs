@@ -1,5 +1,4 @@
 using System.Linq;
-using EvoControl.Measurement.Standards;
 using Olfactometer.Data;
 
 namespace EvoControl.Measurement;
@@ -37,7 +36,7 @@ public class BlankErrorOverview
         {
             // A parse failure leaves unset counts at zero, though PresentedBlanks may already be
             // set.
-            MeasurementStandard.Logger.Information("failed to check for blank air errors {EMessage}", e.Message);
+            Serilog.Log.ForContext<BlankErrorOverview>().Information("failed to check for blank air errors {EMessage}", e.Message);
         }
     }
 

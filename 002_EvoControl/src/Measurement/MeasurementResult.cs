@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using EvoControl.Measurement.Standards.Methods;
 using EvoControl.Properties;
 using Newtonsoft.Json;
 using Olfactometer.Data;

@@ -1,6 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
-using EvoControl.Measurement.Standards.Methods;
+using Olfactometer.Data;
 using Newtonsoft.Json;
 using Olfactometer.Motors;
 

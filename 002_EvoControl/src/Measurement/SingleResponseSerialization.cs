@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EvoControl.Measurement.Standards.Methods;
+using Olfactometer.Data;
 using Serilog;
 
 namespace EvoControl.Measurement;
@@ -49,7 +49,7 @@ public static class SingleResponseSerialization
                     resultString += $"{single.ForcedChoiceCode},-1 ";
                     break;
                 }
-                case MeasurementKey.DualForcedChoice or MeasurementKey.Tfc or MeasurementKey.DFCHedonic
+                case MeasurementKey.DualForcedChoice or MeasurementKey.TFC or MeasurementKey.DFCHedonic
                     or MeasurementKey.DFCIntensity or MeasurementKey.PausedForcedChoice or MeasurementKey.TriangleBag
                     or MeasurementKey.PausedForcedChoiceLowFlow or MeasurementKey.Astme679:
                 {
@@ -119,7 +119,7 @@ public static class SingleResponseSerialization
                         entry.IntHedonicReply = hedonicMeasurementValue;
                         break;
 
-                    case MeasurementKey.DualForcedChoice or MeasurementKey.Tfc or MeasurementKey.DFCHedonic
+                    case MeasurementKey.DualForcedChoice or MeasurementKey.TFC or MeasurementKey.DFCHedonic
                         or MeasurementKey.DFCIntensity or MeasurementKey.PausedForcedChoice or MeasurementKey.TriangleBag
                         or MeasurementKey.PausedForcedChoiceLowFlow or MeasurementKey.Astme679 or MeasurementKey.Es09301:
                         entry.ForcedChoiceCode = hedonicMeasurementValue;
