@@ -14,6 +14,10 @@ namespace Olfactometer.Base;
 public class Device : IDeviceStateSupplier
 {
     private static readonly ILogger Logger = Log.ForContext<Device>();
+    /// <summary>
+    /// The first panel port version (DeviceRecord.PanelPortVersion: "there are currently 2").
+    /// </summary>
+    public const int DEVICE_PANELPORT_ORIGINAL = 1;
     public DeviceRecord MetaData { get; private set; } = new();
     /// <summary>
     /// the currently presented nose panel

@@ -12,5 +12,16 @@ public enum DeviceVariant
     EvoEight = 2,
     EvoNine = 3,
     EvolutionEightSeat = 4,
+    // Variants the program's methods and views name; DeviceRecord.Variant yields none of them yet.
+    EvoC01 = 5,
+    EvoC02 = 6,
+    Evo02 = 7,
+    EvoC444SV = 8,
+    WithExtraValve = 9,
+    Trio = 10,
+    Mini = 11,
+    Evo = 12,
+    Dynapt = 13,
+    Spaceship = 14,
     Unknown = 9999
 }

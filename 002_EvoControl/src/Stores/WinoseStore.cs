@@ -139,20 +139,22 @@ namespace EvoControl.Stores
             {
                 List<RoundResult> rounds = results.Rounds.Where(x => x.Id != null).ToList();
                 List<RoundResult> newRounds = results.Rounds.Where(x => x.Id == null).ToList();
+                // The PUT carries only the rounds that have an id; the caller's result keeps all of
+                // them, so a failed save loses none.
+                List<RoundResult> allRounds = results.Rounds;
                 results.Rounds = rounds;
-                request = new HttpRequestMessage(HttpMethod.Put)
+                request = new HttpRequestMessage(HttpMethod.Put, new Uri($"{BaseURL}/rst/putmeasurement/{results.Id.Value}/"))
                 {
-                    RequestUri = new Uri($"{BaseURL}/rst/putmeasurement/{results.Id.Value}/"),
                     Content = new StringContent(JsonConvert.SerializeObject(results), Encoding.UTF8, "application/json")
                 };
+                results.Rounds = allRounds;
                 (await httpClient.SendAsync(request)).EnsureSuccessStatusCode();
 
                 if (newRounds.Count == 0)
                     return;
 
-                var requestN = new HttpRequestMessage(HttpMethod.Post)
+                var requestN = new HttpRequestMessage(HttpMethod.Post, new Uri($"{BaseURL}/rst/postnewrounds/?m={results.Id.Value}"))
                 {
-                    RequestUri = new Uri($"{BaseURL}/rst/postnewrounds/?m={results.Id.Value}"),
                     Content = new StringContent(JsonConvert.SerializeObject(newRounds), Encoding.UTF8, "application/json")
                 };
                 (await httpClient.SendAsync(requestN)).EnsureSuccessStatusCode();
@@ -161,9 +163,8 @@ namespace EvoControl.Stores
             {
                 var url = $"{BaseURL}/rst/postmeasurement/";
 
-                request = new HttpRequestMessage(HttpMethod.Post)
+                request = new HttpRequestMessage(HttpMethod.Post, new Uri(url))
                 {
-                    RequestUri = new Uri(url),
                     Content = new StringContent(JsonConvert.SerializeObject(results), Encoding.UTF8, "application/json")
                 };
                 (await httpClient.SendAsync(request)).EnsureSuccessStatusCode();

@@ -17,6 +17,7 @@ using EvoControl.ViewModels.HardwareTest;
 using Microsoft.Extensions.DependencyInjection;
 using Olfactometer;
 using Olfactometer.Base;
+using Olfactometer.Data;
 
 namespace EvoControl.ViewModels;
 

@@ -91,13 +91,13 @@ public class ASTM : MeasurementScriptBase
             {
                 // Shuffled again per pair, so each pair gets its own order and the stored index is
                 // the one that pair must pick.
-                _presentationList.Shuffle();
+                PresentationShuffle.Shuffle(_presentationList);
                 var positionOfSamplePresentation =
                     _presentationList.FindIndex(x => x == PresentationType.Sample);
                 var positionOfReferencePresentation =
                     _presentationList.FindIndex(x => x == PresentationType.Reference);
                 // Filter all indices with NO sample presentation to be distracted and set the mask only for them
-                var allPausedCenters = mapping.AllSeatsWithPresentationOfType(PresentationType.Blocked);
+                var allPausedCenters = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
                 // First all sample air, then all reference air
                 var allSamplePresentations = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
                 var allReferencePresentations = mapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
@@ -136,7 +136,7 @@ public class ASTM : MeasurementScriptBase
                                 // status text.
                                 Olfactometer.PanelSelect.MoveTo(mapping.SampleAtSeat, false);
                                 var outSample = GetPresentationStatusAsString(
-                                    Olfactometer.PanelSelect.MoveTo(mapping.SampleAtSeat, false));
+                                    Olfactometer.PanelSelect.MoveTo(mapping.SampleAtSeat, false), false);
                                 OnEvoMessageEvent(new EvoMessageEventArgs { Message = status + outSample });
                                 break;
                             case PresentationType.Blank:
@@ -149,7 +149,7 @@ public class ASTM : MeasurementScriptBase
                                 Olfactometer.DilutionSystem.SetDilution(step, false);
                                 var outReference =
                                     GetPresentationStatusAsString(
-                                        Olfactometer.PanelSelect.MoveReferenceTo(mapping.SampleAtSeat));
+                                        Olfactometer.PanelSelect.MoveReferenceTo(mapping.SampleAtSeat), false);
                                 OnEvoMessageEvent(new EvoMessageEventArgs { Message = status + outReference });
                                 break;
                         }
@@ -169,7 +169,7 @@ public class ASTM : MeasurementScriptBase
                         {
                             // Get mapping of next pair. Movement direction is arbitrary
                             var nextPairIndices = Olfactometer.PanelSelect.PeekNext(MovementDirection.Clockwise)
-                                .AllSeatsWithPresentationOfType(PresentationType.Blocked);
+                                .AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
                             Olfactometer.SeatAggregate.ChangePanelProperty(nextPairIndices, "header", "text",
                                 Properties.Resources.GetReadyHint);
                         }

@@ -6,6 +6,7 @@ using EvoControl.Properties;
 using EvoControl.ViewModels;
 using Olfactometer;
 using Olfactometer.Base;
+using Olfactometer.Data;
 using Olfactometer.Motors;
 using Olfactometer.TouchInterface;
 
@@ -48,7 +49,7 @@ internal class DualForcedChoice : MeasurementScriptBase
         Logger.Information("Starting (randomized: {DefaultRandomizeStart}) at Seat {PanelMotorMapping}",
             Settings.Default.randomize_start, mapping);
 
-        var step = NextDilution();
+        var step = NextDilution(StartStep);
         Pause(500);
 
         SetAirState(true);
@@ -65,7 +66,7 @@ internal class DualForcedChoice : MeasurementScriptBase
             // panels give 3 presentations.
             for (var dirCount = 0; dirCount < mappingCycles; ++dirCount)
             {
-                mapping.AllSeatsWithPresentationOfType(PresentationType.ModeForcedChoice)
+                mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference)
                     .ForEach(s =>
                     {
                         Olfactometer.SeatAggregate.ChangePanelPropertySingle("root", "state", StandardMask, s);
@@ -79,10 +80,10 @@ internal class DualForcedChoice : MeasurementScriptBase
 
                 // step is one past the index being presented, hence step - 1. Sample seats get the
                 // sample on the right nose side, reference seats on the left.
-                BeginAirPhaseFor(mapping.AllSeatsWithPresentationOfType(PresentationType.ModeSample),
+                BeginAirPhaseFor(mapping.AllSeatsWithPresentationOfType(PresentationType.Sample),
                     step - 1, resp => { resp.SampleOnMask = NoseMask.Right; });
-                BeginAirPhaseFor(mapping.AllSeatsWithPresentationOfType(PresentationType.ModeReference),
-                    step - 1, resp => { resp.SampleOnMask = NoseMask.Left; });
+                BeginAirPhaseFor(mapping.AllSeatsWithPresentationOfType(PresentationType.Reference),
+                    step - 1, resp => { resp.SampleOnMask = NoseMask.PrimaryLeft; });
 
                 UpdateBreathingTimeIndicator(mapping);
 
@@ -93,7 +94,7 @@ internal class DualForcedChoice : MeasurementScriptBase
                 if (dirCount == mappingCycles - 1 && Random.Shared.NextDouble() < 0.5)
                 {
                     Logger.Information("DFC Switching cups!");
-                    var nextSeat = Olfactometer.PanelSelect.PeekNext().ReferenceAtSeat;
+                    var nextSeat = Olfactometer.PanelSelect.PeekNext(MovementDirection.Clockwise).ReferenceAtSeat;
                     mapping = Olfactometer.PanelSelect.MoveTo(nextSeat, false);
                 }
                 else
@@ -172,7 +173,7 @@ internal class DualForcedChoice : MeasurementScriptBase
     {
         // Swapped is true when the marked side is not the side carrying the sample, e.g. sample
         // Right with mask 0.
-        var swapped = (sampleMask == NoseMask.Right && mask == 0) || (sampleMask == NoseMask.Left && mask == 1);
+        var swapped = (sampleMask == NoseMask.Right && mask == 0) || (sampleMask == NoseMask.PrimaryLeft && mask == 1);
         return (swapped, reply) switch
         {
             (false, 2) => 1, //correct => state 1

@@ -1,41 +1,11 @@
 using System;
 using System.Linq;
-using Olfactometer;
+using Olfactometer.Motors;
 using System.Diagnostics;
 using EvoControl.Properties;
 
-namespace EvoControl.Measurement.Scripting
+namespace EvoControl.Measurement.Scripting.Flushing
 {
-    /// <summary>
-    /// Describes one of the flushing methods in a user friendly manner
-    /// </summary>
-	public class FlushMethodDescriptor {
-
-        /// <summary>
-        /// The user friendly name of the flush method
-        /// </summary>
-        public string Name { get; set; }
-        /// <summary>
-        /// Wether or not the flush method requires a user to place the sample bottles inside the aroma chamber
-        /// </summary>
-        public bool DetachedSampleRequired { get; set; }
-        /// <summary>
-        /// The method handle along with internal reference
-        /// </summary>
-        public FlushMethod MethodKey { get; set; }
-        /// <summary>
-        /// A detailed description of what occurs during the flushing cycle.
-        /// </summary>
-        public string Description { get; set; }
-
-        /// <summary>
-        /// Override of to string method to simplify combobox editor behavior and tracing.
-        /// </summary>
-        public override string ToString() {
-            return Name;
-        }
-    }
-
     /// <summary>
     /// This script serves as a template for running a flushing operation.
     /// </summary>
@@ -107,6 +77,11 @@ namespace EvoControl.Measurement.Scripting
             }
         };
 
+        /// <summary>
+        /// Two-cup methods blow through the extra valve too; it opens and closes with the main valve.
+        /// </summary>
+        public bool NeedsExtraValve { get; set; }
+
         protected int ExtraValve { get; set; }
         protected int FlushValve { get; set; }
         protected int MainValve { get; set; }
@@ -115,14 +90,15 @@ namespace EvoControl.Measurement.Scripting
         /// Automatic method for flushing the olfactometer. 
         /// </summary>
         protected override bool TaskMethod() {
-            DeviceScript.Log.TraceEvent(TraceEventType.Information, 0, "FlushScript launching...");
+            Logger.Information("FlushScript launching...");
             this.OnEvoMessageEvent(Resources.FlushingIndicator);
 
             // Fetch I/O
             //
-            FlushValve = Olfactometer.Outputs.GetByName("FlushValve");
-            MainValve = Olfactometer.Outputs.GetByName("MainValve");
-            ExtraValve = Olfactometer.Outputs.GetByName("ExtraValve");
+            Olfactometer.Outputs.GetOutputByName("FlushValve", out var flushValve);
+            Olfactometer.Outputs.GetOutputByName("MainValve", out var mainValve);
+            Olfactometer.Outputs.GetOutputByName("ExtraValve", out var extraValve);
+            (FlushValve, MainValve, ExtraValve) = (flushValve, mainValve, extraValve);
 
             // Ini
             //
@@ -162,7 +138,7 @@ namespace EvoControl.Measurement.Scripting
         /// What happens when you do a hard cancel/abort/pause from the gui. This shuts everything off and makes things safe.
         /// </summary>
         protected override bool CleanUpContinuation() {
-            DeviceScript.Log.TraceEvent(TraceEventType.Information, 0, "FlushScript: Running cleanup.");
+            Logger.Information("FlushScript: Running cleanup.");
             // The pauses on either side of EndFlush give the hardware settle time during cleanup
             // as well.
             Pause(350, true);
@@ -196,7 +172,7 @@ namespace EvoControl.Measurement.Scripting
                 if (lowestDil != null) {
                     Olfactometer.DilutionSystem.SetDilution(lowestDil);
                 } else {
-                    Log.TraceEvent(TraceEventType.Error, 0, "failed to determine the lowest dilution for medium flushing method.");
+                    Logger.Error("failed to determine the lowest dilution for medium flushing method.");
                 }
             } else if (Method == FlushMethod.BigFlush) {        
                 // Alternate between blank and dilutions until you get down to the lowest dilution
@@ -213,6 +189,8 @@ namespace EvoControl.Measurement.Scripting
             // valve with the main valve closed.
             if (Method == FlushMethod.SmallFlush || Method == FlushMethod.MediumFlush)  {
                 Olfactometer.Outputs.SetOutput(MainValve, true);
+                if (NeedsExtraValve)
+                    Olfactometer.Outputs.SetOutput(ExtraValve, true);
                 Olfactometer.Outputs.SetOutput(FlushValve, false);
             } else {
                 Olfactometer.Outputs.SetOutput(MainValve, false);
@@ -244,7 +222,7 @@ namespace EvoControl.Measurement.Scripting
                 
                 // Ensure we are always moving away from the initial position and i dont have to fix it manually
                 //
-                Olfactometer.PanelSelect.MoveBy(MovementDirection.Forward);
+                Olfactometer.PanelSelect.MoveBy(MovementDirection.Clockwise);
 
             } else if (Method == FlushMethod.BigFlush) {
                 

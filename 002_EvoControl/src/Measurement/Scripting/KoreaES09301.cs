@@ -25,9 +25,9 @@ public class KoreaES09301 : MeasurementScriptBase
         Name = "Korea ES09301";
         NeedsExtraValve = Olfactometer.MetaData.Variant == DeviceVariant.Trio;
         CustomEndOfRoundHandling = true;
-        _presentationList.Add(PresentationType.ModeClean);
-        _presentationList.Add(PresentationType.ModeSample);
-        _presentationList.Add(PresentationType.ModeReference);
+        _presentationList.Add(PresentationType.Blank);
+        _presentationList.Add(PresentationType.Sample);
+        _presentationList.Add(PresentationType.Reference);
     }
 
     public override StepByStepMethodAction HandleStepByStepMethod(UserInterfaceHost mainWindow)
@@ -84,12 +84,12 @@ public class KoreaES09301 : MeasurementScriptBase
             // Clean, sample and reference are shuffled per rotation, so each seat's correct answer
             // is the sample's new position (0-2).
             PresentationShuffle.Shuffle(_presentationList);
-            var positionOfSamplePresentation = _presentationList.FindIndex(x => x == PresentationType.ModeSample);
-            var positionOfReferencePresentation = _presentationList.FindIndex(x => x == PresentationType.ModeReference);
+            var positionOfSamplePresentation = _presentationList.FindIndex(x => x == PresentationType.Sample);
+            var positionOfReferencePresentation = _presentationList.FindIndex(x => x == PresentationType.Reference);
 
-            var allSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.ModeForcedChoice);
-            var sampleSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.ModeSample);
-            var referenceSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.ModeReference);
+            var allSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
+            var sampleSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
+            var referenceSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
 
             BeginAirPhaseFor(sampleSeats, _currentStep,
                 resp =>
@@ -109,13 +109,13 @@ public class KoreaES09301 : MeasurementScriptBase
             {
                 Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "koreaes09301", "activePresentation", subStep.ToString());
 
-                if (presentation == PresentationType.ModeSample)
+                if (presentation == PresentationType.Sample)
                 {
                     Olfactometer.DilutionSystem.SetDilution(dilution, false);
                     var msg = GetPresentationStatusAsString(Olfactometer.PanelSelect.MoveTo(mapping.SampleAtSeat, false), false);
                     OnEvoMessageEvent(new EvoMessageEventArgs {Message = $"{msg} ({subStep + 1}/3)"});
                 }
-                else if (presentation == PresentationType.ModeClean)
+                else if (presentation == PresentationType.Blank)
                 {
                     Olfactometer.DilutionSystem.SetToBlank(false);
                     var msg = GetPresentationStatusAsString(Olfactometer.PanelSelect.MoveTo(mapping.SampleAtSeat, false), true);
@@ -147,7 +147,7 @@ public class KoreaES09301 : MeasurementScriptBase
             Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "koreaes09301", "activePresentation", "-1");
 
             //peek at the next seat mapping instead of switching motors each time
-            mapping = Olfactometer.PanelSelect.PeekNext();
+            mapping = Olfactometer.PanelSelect.PeekNext(MovementDirection.Clockwise);
         }
         
         return true;

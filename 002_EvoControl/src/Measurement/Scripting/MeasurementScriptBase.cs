@@ -6,7 +6,6 @@ using EvoControl.ViewModels;
 using Olfactometer;
 using Olfactometer.Base;
 using Olfactometer.Data;
-using Olfactometer.Dilution;
 using Olfactometer.Motors;
 using Olfactometer.TouchInterface;
 
@@ -74,7 +73,7 @@ public abstract class MeasurementScriptBase : DeviceScript
         {
             var currentSetting = Session.Series[requestIndex];
             Logger.Information("Selected dilution {Value}", currentSetting.Value);
-            Olfactometer.DilutionSystem.SetDilution(currentSetting, setFAST: false);
+            Olfactometer.DilutionSystem.SetDilution(currentSetting, absolute: true);
         }
         else
         {
@@ -99,7 +98,7 @@ public abstract class MeasurementScriptBase : DeviceScript
 
     protected PanelMotorMapping MoveToNextSeat()
     {
-        var pmm = Olfactometer.PanelSelect.MoveBy(MovementDirection.LEFT);
+        var pmm = Olfactometer.PanelSelect.MoveBy(MovementDirection.Clockwise);
 
         Logger.Debug("moving presentation by relative 1 to {PanelMotorMapping}", pmm);
 
@@ -125,7 +124,7 @@ public abstract class MeasurementScriptBase : DeviceScript
             Olfactometer.SeatAggregate.ChangePanelProperty("header", "text", Name);
         }
         Task.Delay(500);
-        Olfactometer.DilutionSystem.SetToBlank(immediately: true);
+        Olfactometer.DilutionSystem.SetToBlank(absolute: true);
         Task.Delay(500);
         OnEvoMessageEvent("");
 
@@ -136,7 +135,7 @@ public abstract class MeasurementScriptBase : DeviceScript
     {
         if (Settings.Default.indicator_evo8_style)
         {
-            var zeroBasedSeatsWithAir = panelMapping.AllSeatsWithPresentationOfType(PresentationType.Air);
+            var zeroBasedSeatsWithAir = panelMapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
 
             // The evo8 style sets the indicator per seat: seats receiving air get their own index,
             // every other seat gets -1.
@@ -223,7 +222,7 @@ public abstract class MeasurementScriptBase : DeviceScript
 
         var allRoundResults = new List<bool>();
 
-        bool fcQualityMethod = Session.SelectedMethod.ScriptKey is MeasurementKey.Duo or MeasurementKey.Tri;
+        bool fcQualityMethod = Session.SelectedMethod.ScriptKey is MeasurementKey.DFCHedonic or MeasurementKey.DFCIntensity;
 
         for (int pid = 0; pid < Analysis.CurrentRound.Count; pid++)
         {

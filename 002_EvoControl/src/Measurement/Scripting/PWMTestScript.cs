@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Olfactometer;
 using Olfactometer.Evo;
+using Olfactometer.Motors;
 
 namespace EvoControl.Measurement.Scripting
 {
@@ -23,7 +24,8 @@ namespace EvoControl.Measurement.Scripting
             //
             Olfactometer.Outputs.SetOutput(PWMPort, true);
             // Both the port under test and the main valve are opened before the loop begins.
-            Olfactometer.Outputs.SetOutput(Olfactometer.Outputs.GetByName("MainValve"), true);
+            Olfactometer.Outputs.GetOutputByName("MainValve", out var mainValve);
+            Olfactometer.Outputs.SetOutput(mainValve, true);
 
             var validDilutions = Olfactometer.DilutionSystem.Dilutions
                 .Where(x => !x.IsBlank)
@@ -63,7 +65,8 @@ namespace EvoControl.Measurement.Scripting
         //
         protected override bool CleanUpContinuation() {
             // Closes the same two outputs that TaskMethod opened.
-            Olfactometer.Outputs.SetOutput(Olfactometer.Outputs.GetByName("MainValve"), false);
+            Olfactometer.Outputs.GetOutputByName("MainValve", out var mainValve);
+            Olfactometer.Outputs.SetOutput(mainValve, false);
             Olfactometer.Outputs.SetOutput(this.PWMPort, false);
             return true;
         }

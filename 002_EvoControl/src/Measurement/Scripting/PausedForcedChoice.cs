@@ -58,12 +58,12 @@ public class PausedForcedChoice : MeasurementScriptBase
 
             if (pidSample != -1)
             {
-                Analysis.CurrentRound[pidSample][_currentStep].SampleOnMask = NoseMask.LEFT;
+                Analysis.CurrentRound[pidSample][_currentStep].SampleOnMask = NoseMask.PrimaryLeft;
             }
 
             if (pidReference != -1)
             {
-                Analysis.CurrentRound[pidReference][_currentStep].SampleOnMask = NoseMask.RIGHT;
+                Analysis.CurrentRound[pidReference][_currentStep].SampleOnMask = NoseMask.Right;
             }
 
             // Both seats of the pair reply against the same step; presses from seats not yet
@@ -82,7 +82,7 @@ public class PausedForcedChoice : MeasurementScriptBase
     protected override bool CleanUpContinuation()
     {
         SetAirState(false);
-        Olfactometer.DilutionSystem.SetToBlank(immediately: true);
+        Olfactometer.DilutionSystem.SetToBlank(absolute: true);
         Olfactometer.SeatAggregate.ChangePanelProperty("topview", "airOnPair", "-1");
         OnEvoMessageEvent("");
         return true;
@@ -101,7 +101,7 @@ public class PausedForcedChoice : MeasurementScriptBase
 
         for (int pid = 0; pid < Analysis.CurrentRound.Count; pid++)
         {
-            Analysis.CurrentRound[pid][_currentStep].SampleOnMask = NoseMask.NONE;
+            Analysis.CurrentRound[pid][_currentStep].SampleOnMask = NoseMask.None;
         }
 
         Olfactometer.SeatAggregate.SeatButtonPressed -= SeatAggregate_SeatButtonPressed;

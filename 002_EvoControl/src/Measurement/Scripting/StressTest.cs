@@ -1,13 +1,16 @@
-using EvoDevice;
+using Olfactometer.Motors;
 using System;
 
 
-namespace EvoControl.Measurement.Scripting {
+namespace EvoControl.Measurement.Scripting.Flushing {
     public enum FlushMethod {
         SmallFlush,
         MediumFlush,
         BigFlush
     }
+}
+
+namespace EvoControl.Measurement.Scripting {
 
 
     /// <summary>
@@ -31,8 +34,7 @@ namespace EvoControl.Measurement.Scripting {
         /// is never reached and the device is reset only by CleanUpContinuation.
         /// </summary>
         protected override bool TaskMethod() {
-            Log.TraceEvent(System.Diagnostics.TraceEventType.Information, 0,
-                "Starting stress test procedure...");
+            Logger.Information("Starting stress test procedure...");
 
             var i = 0;
             var numDilutions = Olfactometer.DilutionSystem.Dilutions.Count;
@@ -53,7 +55,7 @@ namespace EvoControl.Measurement.Scripting {
 
                     for (var ii = 0; ii < numDilutions; ii++) {
                         Olfactometer.DilutionSystem.SetDilution(Olfactometer.DilutionSystem.Dilutions[ii]);
-                        Olfactometer.PanelSelect.MoveBy(Olfactometer.MovementDirection.Left);
+                        Olfactometer.PanelSelect.MoveBy(MovementDirection.Clockwise);
                         Pause(1500);
                         // Uses the 1-based step so the last dilution reports 100; with 4 dilutions
                         // the steps give 25, 50, 75, 100. An empty dilution list skips this loop,
@@ -75,7 +77,7 @@ namespace EvoControl.Measurement.Scripting {
                     // 100.
                     for (var ii = 0; ii < 10; ii++) {
                         Pause(1000);
-                        Olfactometer.PanelSelect.MoveBy(Olfactometer.MovementDirection.Left);
+                        Olfactometer.PanelSelect.MoveBy(MovementDirection.Clockwise);
                         OnProgress((ii + 1)*10);
                     }
                 }             
@@ -94,7 +96,7 @@ namespace EvoControl.Measurement.Scripting {
                 for (var ii = 0; ii < 10; ii++) {
                     Pause(1000);
                     // Moves right here, while the rounds and the small flush move left.
-                    Olfactometer.PanelSelect.MoveBy(Olfactometer.MovementDirection.Right);
+                    Olfactometer.PanelSelect.MoveBy(MovementDirection.Counterclockwise);
                     OnProgress((ii + 1)*10);
                 }
 
@@ -113,15 +115,13 @@ namespace EvoControl.Measurement.Scripting {
                 Olfactometer.Outputs.SetOutput(0, false);
 
                 Pause(5000);
-                Log.TraceEvent(System.Diagnostics.TraceEventType.Information, 0,
-                    "Finished measurement {0}", i);
+                Logger.Information("Finished measurement {Measurement}", i);
             }
         }
 
 
         protected override bool CleanUpContinuation() {
-            Log.TraceEvent(System.Diagnostics.TraceEventType.Information, 0,
-                "cleanup for stress test...");
+            Logger.Information("cleanup for stress test...");
 
             Olfactometer.DilutionSystem.SetToBlank();
             Olfactometer.PanelSelect.MoveTo(0);

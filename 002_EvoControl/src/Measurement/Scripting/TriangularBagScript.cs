@@ -44,7 +44,7 @@ namespace EvoControl.Measurement.Scripting
             CustomEndOfRoundHandling = true;
 
             // for defining the number of presentations per round
-            _presentationList.Add(PresentationType.AirOnly);
+            _presentationList.Add(PresentationType.Blank);
             _presentationList.Add(PresentationType.Sample);
             _presentationList.Add(PresentationType.Reference);
         }
@@ -227,7 +227,7 @@ namespace EvoControl.Measurement.Scripting
                 var positionOfSamplePresentation = _presentationList.FindIndex(x => x == PresentationType.Sample);
                 var positionOfReferencePresentation = _presentationList.FindIndex(x => x == PresentationType.Reference);
 
-                var unset_panelists = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Unset);
+                var unset_panelists = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
                 var sample_panelists = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
                 var reference_panelists = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
 
@@ -271,11 +271,11 @@ namespace EvoControl.Measurement.Scripting
                                 Olfactometer.PanelSelect.MoveTo(lastMapping.SampleAtSeat), false);
                             OnEvoMessageEvent(new EvoMessageEventArgs() { Message = textSample });
                             break;
-                        case PresentationType.AirOnly:
+                        case PresentationType.Blank:
                             Olfactometer.DilutionSystem.SetToBlank(false);
                             var textAir = 
                                 GetPresentationStatusAsString(
-                                    Olfactometer.PanelSelect.MoveTo(lastMapping.SampleAtSeat),showBlank:true);
+                                    Olfactometer.PanelSelect.MoveTo(lastMapping.SampleAtSeat),blankSample: true);
                             OnEvoMessageEvent(new EvoMessageEventArgs() { Message = textAir });
                             break;
                         case PresentationType.Reference:
@@ -283,7 +283,7 @@ namespace EvoControl.Measurement.Scripting
                             Olfactometer.DilutionSystem.SetDilution(currentDilution);
                             string textReference = 
                                 GetPresentationStatusAsString(
-                                    Olfactometer.PanelSelect.MoveReferenceTo(lastMapping.SampleAtSeat));
+                                    Olfactometer.PanelSelect.MoveReferenceTo(lastMapping.SampleAtSeat), false);
                             OnEvoMessageEvent(new EvoMessageEventArgs() { Message = textReference });
                             break;
                     }
@@ -326,7 +326,7 @@ namespace EvoControl.Measurement.Scripting
                 }
                  Olfactometer.SeatAggregate
                      .ChangePanelProperty(unset_panelists, "astmMask", "activePresentation", "-1");
-                lastMapping = Olfactometer.PanelSelect.PeekNext(MovementDirection.Next);
+                lastMapping = Olfactometer.PanelSelect.PeekNext(MovementDirection.Clockwise);
             }
 
             return true;

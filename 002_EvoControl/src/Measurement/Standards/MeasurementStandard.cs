@@ -8,7 +8,6 @@ using Olfactometer.Data;
 using Serilog;
 using EvoControl.Utils;
 using Olfactometer.Motors;
-using SingleResult = EvoControl.Measurement.Standards.SingleResult;
 
 namespace EvoControl.Measurement.Standards;
 
@@ -25,7 +24,7 @@ public static class MeasurementStandard
         new DFCIntensityMethod(MeasurementKey.DFCIntensity),
         new ClassicIntensityMethod(MeasurementKey.Intensity),
         new ClassicHedonicMethod(MeasurementKey.HedonicTone),
-        new AstmMethod(MeasurementKey.Tfc),
+        new AstmMethod(MeasurementKey.TFC),
         new CustomQualityMethod(MeasurementKey.CustomQuality),
         new PausedForcedChoiceMethod(MeasurementKey.PausedForcedChoice),
         new PausedForcedChoiceLowFlowMethod(MeasurementKey.PausedForcedChoiceLowFlow),
@@ -41,8 +40,7 @@ public static class MeasurementStandard
         if (method.IsForcedChoiceVariant && hasBlanks)
             return string.Format(Properties.Resources.BlanksInSeriesMessage, method);
 
-        var checkForActualSample = method.ScriptKey is MeasurementKey.TagUppedForcedChoice or MeasurementKey.CEN
-            or MeasurementKey.CustomQuality;
+        var checkForActualSample = method.ScriptKey is MeasurementKey.CustomQuality;
 
         // These methods only need one non-blank step. When they have it, the later checks,
         // including the minimum length, are skipped.

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using EvoControl.Measurement.Sessions;
 using EvoControl.Measurement.Standards.Methods;
 using EvoControl.Properties;
 using EvoControl.UserInterface;

@@ -3,6 +3,7 @@ using Olfactometer.Base;
 using System;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows.Media;
 
 namespace EvoControl.ViewModels.HardwareTest

@@ -13,6 +13,16 @@ namespace EvoControl.Measurement.Standards.Methods
     /// </summary>
     public class AstmMethod : MethodConfigBase
     {
+        public AstmMethod(MeasurementKey measurementKey)
+            : base(measurementKey)
+        {
+            IsThresholdEstimator = true;
+            IsForcedChoiceVariant = true;
+            ShowTFCOptions = true;
+            CupCount = 1;
+            PresentationTime = Properties.Settings.Default.presentation_tfc;
+        }
+
         protected override List<DeviceVariant> SupportedDevices { get; set; } = new List<DeviceVariant>
         {
             DeviceVariant.EvoC02,

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EvoControl.Core;
 using EvoControl.Measurement.Scripting;
 using EvoControl.Properties;
 using EvoControl.ViewModels;
@@ -16,6 +15,15 @@ namespace EvoControl.Measurement.Standards.Methods
     /// </summary>
     public class CustomQualityMethod : MethodConfigBase
     {
+        public CustomQualityMethod(MeasurementKey measurementKey)
+            : base(measurementKey)
+        {
+            ShowCustomQualityOptions = true;
+            UsesBlanks = true;
+            CupCount = 1;
+            PresentationTime = Properties.Settings.Default.presentation_custom_quality;
+        }
+
         public override MeasurementScriptBase CreateScriptInstance(SessionViewModel session, Device device, AnalysisViewModel analysis)
         {
             return new CustomQuality(session, device, analysis);

@@ -12,6 +12,17 @@ namespace EvoControl.Measurement.Standards.Methods
     /// </summary>
     public class DFCHedonicMethod : MethodConfigBase
     {
+        public DFCHedonicMethod(MeasurementKey measurementKey)
+            : base(measurementKey)
+        {
+            IsThresholdEstimator = true;
+            IsForcedChoiceVariant = true;
+            IsEN13725Method = true;
+            ShowDefaultDFCOptions = true;
+            CupCount = 2;
+            PresentationTime = Properties.Settings.Default.presentation_dfc;
+        }
+
         public override MeasurementScriptBase CreateScriptInstance(SessionViewModel session, Device device, AnalysisViewModel analysis)
         {
             if(device.MetaData.Variant == DeviceVariant.EvoC444SV)

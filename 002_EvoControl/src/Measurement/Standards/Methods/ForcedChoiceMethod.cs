@@ -13,6 +13,16 @@ namespace EvoControl.Measurement.Standards.Methods
     /// </summary>
     public class ForcedChoiceMethod : MethodConfigBase
     {
+        public ForcedChoiceMethod(MeasurementKey measurementKey)
+            : base(measurementKey)
+        {
+            IsThresholdEstimator = true;
+            IsForcedChoiceVariant = true;
+            IsEN13725Method = true;
+            CupCount = 2;
+            PresentationTime = Properties.Settings.Default.presentation_dfc;
+        }
+
         public override MeasurementScriptBase CreateScriptInstance(SessionViewModel session, Device device, AnalysisViewModel analysis)
         {
             // The dfc_single_mask setting forces the single-mask script on any device;

@@ -15,6 +15,11 @@ namespace EvoControl.Measurement.Standards.Methods
     /// </summary>
     public abstract class MethodConfigBase
     {
+        protected MethodConfigBase(MeasurementKey key)
+        {
+            ScriptKey = key;
+        }
+
         /// <summary>
         /// Is this a forced choice variant which uses 'NB' for nothing breathed wrong?
         /// </summary>
@@ -192,7 +197,7 @@ namespace EvoControl.Measurement.Standards.Methods
                 case MeasurementKey.YesNo: return Resources.YesNoMethodName;
                 case MeasurementKey.Intensity: return Resources.IntensityMethodName;
                 case MeasurementKey.HedonicTone: return Resources.HedonicsMethodName;
-                case MeasurementKey.Tfc: return Resources.TFCMethodName;
+                case MeasurementKey.TFC: return Resources.TFCMethodName;
                 case MeasurementKey.Astme679: return Resources.AstmE679;
                 case MeasurementKey.DFCHedonic: return Resources.ForcedChoiceHedonicMethodName;
                 case MeasurementKey.DFCIntensity: return Resources.ForcedChoiceIntensityMethodName;

@@ -1,6 +1,7 @@
 using EvoControl.Measurement.Scripting;
 using EvoControl.ViewModels;
 using Olfactometer.Base;
+using Olfactometer.Data;
 
 
 namespace EvoControl.Measurement.Standards.Methods

@@ -13,6 +13,18 @@ namespace EvoControl.Measurement.Standards.Methods
     /// </summary>
     public class TriangleBagMethod : MethodConfigBase
     {
+        public TriangleBagMethod(MeasurementKey measurementKey)
+            : base(measurementKey)
+        {
+            IsThresholdEstimator = true;
+            IsForcedChoiceVariant = true;
+            ShowTriangleBagMethodOptions = true;
+            CupCount = 1;
+            // The triangle bag ladder (10, 30, 100, ...) is its own calibration set.
+            SpecialCalibrationName = "3bag";
+            PresentationTime = Properties.Settings.Default.presentation_tfc;
+        }
+
         public override MeasurementScriptBase CreateScriptInstance(SessionViewModel session, Device device, AnalysisViewModel analysis)
         {
             return new TriangularBagScript(session, device, analysis);

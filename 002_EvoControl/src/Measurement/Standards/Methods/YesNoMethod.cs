@@ -11,6 +11,17 @@ namespace EvoControl.Measurement.Standards.Methods
     /// </summary>
     public class YesNoMethod : MethodConfigBase
     {
+        public YesNoMethod(MeasurementKey measurementKey)
+            : base(measurementKey)
+        {
+            IsThresholdEstimator = true;
+            IsEN13725Method = true;
+            UsesBlanks = true;
+            ShowVDIOptions = true;
+            CupCount = 1;
+            PresentationTime = Properties.Settings.Default.presentation_yn;
+        }
+
         public override MeasurementScriptBase CreateScriptInstance(SessionViewModel session, Device device, AnalysisViewModel analysis)
         {
             return new YesNoMeasurement(session, device, analysis);
