@@ -203,6 +203,19 @@ public sealed class DeviceJobTests : IDisposable
         await Expect(0, 0, 40);
     }
 
+    [Fact]
+    public async Task A_shortest_way_move_queued_behind_another_ends_on_its_step()
+    {
+        var device = await Connect();
+        var d1 = device.Dilution1;
+
+        // the second move is reckoned from where the first one ends, not from where the wheel stands
+        d1.MoveTo(3);
+        d1.MoveToRelative(5);
+
+        await Until(() => _standIn.Position(0) == -5 * 1600 && d1.PositionMicroSteps == -5 * 1600);
+    }
+
     [Theory]
     [InlineData(false, new[] { 0, 1 })]
     [InlineData(true, new[] { 0, 1, 2 })]

@@ -15,8 +15,9 @@ using Stubs;
 namespace EvoControl.Tests;
 
 /// <summary>what an assessor senses at a steady moment: its seat's place in the pair the panel
-/// motor stands at, the odour it gets there (the dilution value, null for clean air), and the
-/// presentation its panel shows; Smelled holds the odour of each presentation since its last press</summary>
+/// motor stands at, the odour the open main valve blows to that pair (the dilution value, null for
+/// clean air), and the presentation its panel shows; Smelled holds the odour its seat got in the
+/// sample place at each presentation since its last press</summary>
 internal sealed record Sniff(int Seat, bool AtSample, bool AtReference, double? Odour, int Presentation,
     IReadOnlyDictionary<int, double> Smelled);
 
@@ -39,8 +40,7 @@ internal sealed class MethodRig : IAsyncDisposable
     private readonly DeviceStandIn _standIn;
     private readonly CancellationTokenSource _stop = new();
     private readonly Dictionary<IStepperMotor, bool> _moving = [];
-    private readonly Dictionary<int, (string State, int Seen)> _seats = [];
-    private readonly Dictionary<int, Dictionary<int, double>> _smelled = [];
+    private readonly Dictionary<int, SeatView> _seats = [];
     private Task? _panel;
 
     public Device Device { get; } = new();
@@ -56,7 +56,7 @@ internal sealed class MethodRig : IAsyncDisposable
     public Func<Sniff, byte?> Answer { get; set; } = _ => null;
 
     /// <summary>the button code an assessor presses when its panel gets a property ("object.property=value")</summary>
-    public Func<int, string, byte?> Prompted { get; set; } = (_, _) => null;
+    public Func<int, string, IReadOnlyDictionary<int, double>, byte?> Prompted { get; set; } = (_, _, _) => null;
 
     private MethodRig(int seats)
     {
@@ -123,8 +123,7 @@ internal sealed class MethodRig : IAsyncDisposable
 
         for (var seat = 0; seat < Seats; seat++)
         {
-            _seats[seat] = ("", _standIn.Received(seat).Count);
-            _smelled[seat] = [];
+            _seats[seat] = new SeatView { Seen = _standIn.Received(seat).Count };
         }
         _panel = Task.Run(SitPanel);
     }
@@ -141,16 +140,27 @@ internal sealed class MethodRig : IAsyncDisposable
     /// <summary>the dilution value the dilution motors of the stand-in stand at (0 for the blank), null between steps</summary>
     public double? PresentedDilution()
     {
-        var (m1, m2) = (-_standIn.Position(0) / DilutionMicro, -_standIn.Position(1) / DilutionMicro);
+        // the dilution wheels turn the other way round (InvertFlow), the short way past the end
+        int Step(int wire) => ((-_standIn.Position(wire) / DilutionMicro) % 8 + 8) % 8;
+        var (m1, m2) = (Step(0), Step(1));
         return Device.DilutionSystem.Dilutions.FirstOrDefault(d => d.M1 == m1 && d.M2 == m2)?.Value;
     }
 
     private bool ValveOpen(string name) =>
         Device.Outputs.GetOutputByName(name, out var wire) && _standIn.Output(wire) == 1;
 
-    /// <summary>every 20 ms: once the motors have stood still for two looks, each seat of the pair
-    /// in front of the panel motor senses what is presented there; every new property a seat's
-    /// panel got is a prompt</summary>
+    /// <summary>what the panel knows of one seat: the properties its panel got so far, the state it
+    /// saw at the last look and the last one it judged, and what it smelled since its last press</summary>
+    private sealed class SeatView
+    {
+        public int Seen;
+        public string Looked = "", Judged = "";
+        public Dictionary<int, double> Smelled = [];
+    }
+
+    /// <summary>every 20 ms: a seat of the pair in front of the panel motor senses what is
+    /// presented there once the motors stood still and its panel showed the same presentation at
+    /// two looks in a row; every new property a seat's panel got is a prompt</summary>
     private async Task SitPanel()
     {
         var mappings = Enumerable.Range(0, Seats).Select(s => Device.PanelSelect.GetMappingForSeat(s)!).ToList();
@@ -158,49 +168,50 @@ internal sealed class MethodRig : IAsyncDisposable
         while (!_stop.IsCancellationRequested)
         {
             await Task.Delay(20);
+            var received = Enumerable.Range(0, Seats).Select(_standIn.Received).ToList();
             bool moving;
             lock (_moving) moving = _moving.Values.Any(m => m);
             var segment = ((_standIn.Position(2) / PanelMicro) % 6 + 6) % 6;
             var mapping = mappings.FirstOrDefault(m => m.MotorPosition == segment);
             var dilution = PresentedDilution();
-            var look = $"{segment} {dilution} {ValveOpen("MainValve")} {ValveOpen("ExtraValve")}";
-            var steady = !moving && look == last && mapping != null && dilution != null;
-            last = moving ? "" : look;
-            if (steady && Presented.LastOrDefault(-1) != dilution)
+            var mainValve = ValveOpen("MainValve");
+            var look = moving || mapping == null || dilution == null ? "" : $"{segment} {dilution} {mainValve}";
+            if (look != "" && look == last && Presented.LastOrDefault(-1) != dilution)
             {
                 Presented.Add(dilution!.Value);
             }
+            last = look;
 
             for (var seat = 0; seat < Seats; seat++)
             {
-                var received = _standIn.Received(seat);
-                foreach (var property in received.Skip(_seats[seat].Seen))
+                var view = _seats[seat];
+                foreach (var property in received[seat].Skip(view.Seen))
                 {
-                    Press(seat, Prompted(seat, property));
+                    Press(seat, Prompted(seat, property, view.Smelled));
                 }
+                view.Seen = received[seat].Count;
 
-                var presentation = received.LastOrDefault(p => p.Contains(".activePresentation=")) is { } active
+                var presentation = received[seat].LastOrDefault(p => p.Contains(".activePresentation=")) is { } active
                     ? int.Parse(active[(active.IndexOf('=') + 1)..])
                     : -1;
                 var atSample = mapping?.SampleAtSeat == seat;
                 var atReference = mapping?.ReferenceAtSeat == seat;
-                var state = $"{look} {presentation}";
-                if (!steady || !(atSample || atReference) || state == _seats[seat].State)
+                var state = look == "" || !(atSample || atReference) ? "" : $"{look} {presentation}";
+                var steady = state != "" && state == view.Looked && state != view.Judged;
+                view.Looked = state;
+                if (!steady)
                 {
-                    _seats[seat] = (_seats[seat].State, received.Count);
                     continue;
                 }
 
-                _seats[seat] = (state, received.Count);
-                double? odour = dilution > 0 && (atSample && ValveOpen("MainValve") || atReference && ValveOpen("ExtraValve"))
-                    ? dilution
-                    : null;
-                if (odour is { } v)
+                view.Judged = state;
+                double? odour = dilution > 0 && mainValve ? dilution : null;
+                if (odour is { } v && atSample)
                 {
-                    _smelled[seat][presentation] = v;
+                    view.Smelled[presentation] = v;
                 }
 
-                Press(seat, Answer(new Sniff(seat, atSample, atReference, odour, presentation, _smelled[seat])));
+                Press(seat, Answer(new Sniff(seat, atSample, atReference, odour, presentation, view.Smelled)));
             }
         }
     }
@@ -208,7 +219,7 @@ internal sealed class MethodRig : IAsyncDisposable
     private void Press(int seat, byte? code)
     {
         if (code is not { } c) return;
-        _smelled[seat] = [];
+        _seats[seat].Smelled = [];
         _standIn.Press(seat, c);
     }
 
@@ -268,3 +279,4 @@ internal sealed class MethodRig : IAsyncDisposable
         _standIn.Dispose();
     }
 }
+

@@ -93,8 +93,18 @@ namespace Olfactometer.Evo
                May be larger then Segments
             */
 
+            // A move still in the queue is made before this one, so the way is reckoned from its
+            // target rather than from where the motor stands now.
+            int fromMicroSteps, fromSteps;
+            lock (Lock)
+            {
+                (fromMicroSteps, fromSteps) = TargetQueue.Count > 0
+                    ? (TargetQueue.Last().TargetMicro, StepFromPosition(TargetQueue.Last().TargetMicro))
+                    : (PositionMicroSteps, PositionSteps);
+            }
+
             // check if we're better off going CCW
-            var step = (InvertFlow ? -moveToStep : moveToStep) - (PositionSteps % Segments);
+            var step = (InvertFlow ? -moveToStep : moveToStep) - (fromSteps % Segments);
             // The opposite way round the circle: when step is -3 and Segments is 6, this is +3;
             // when step is 2, it is -4.
             int distSteps;
@@ -122,7 +132,7 @@ namespace Olfactometer.Evo
 
             // The absolute microstep target is used only to detect arrival; the device receives
             // the relative offset.
-            var finalMoveMicroSteps = PositionMicroSteps + distMicroSteps;
+            var finalMoveMicroSteps = fromMicroSteps + distMicroSteps;
 
             // Passing queueTarget makes this a relative move, type 1.
             EnqueueNewTarget(distMicroSteps, finalMoveMicroSteps);

@@ -57,12 +57,14 @@ public abstract class DeviceScript : IDeviceStateSupplier
         try
         {
             // The task is created cold and started only after the continuation is attached, so
-            // clean-up runs however TaskMethod ends, including cancellation before start.
+            // clean-up runs however TaskMethod ends, including cancellation before start. The
+            // caller goes on once the clean-up is done, so it never races the next script.
             var mainTask = new Task<bool>(TaskMethod, ct, TaskCreationOptions.LongRunning);
-            mainTask.ContinueWith(_ => CleanUpContinuation());
+            var cleanUp = mainTask.ContinueWith(_ => CleanUpContinuation());
 
             Logger.Information("Starting device script {Name}", Name);
             mainTask.Start();
+            await cleanUp;
             return await mainTask;
         }
         catch (OperationCanceledException)
