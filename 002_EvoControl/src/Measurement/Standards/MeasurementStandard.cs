@@ -78,7 +78,8 @@ public static class MeasurementStandard
             if (idxOfSixOrSeven < 0)
                 // there is no 6 or 7 after the 8, it is a recognition threhsold
                 return Math.Sqrt(responses[index].Dilution!.Value * responses[index - 1].Dilution!.Value);
-        } while (index >= responses.Count);
+            // Otherwise the search goes on with the next 8 after this one.
+        } while (++index < responses.Count);
 
         return null;
     }
@@ -198,7 +199,7 @@ public static class MeasurementStandard
                 panelistResult.Valid = ite.HasValue;
                 if (session.SelectedMethod.ScriptKey == MeasurementKey.Astme679)
                 {
-                    if (session.CurrentSample?.IsReference == true)
+                    if (session.CurrentSample?.IsReference == false)
                         panelistResult.RecognitionThreshold = TryGetRecognitionThreshold(sampleSteps, panelistResult.ITE);
                 }
 
@@ -252,7 +253,7 @@ public static class MeasurementStandard
             // grab the next lowest series iteration from the device// match bag identification to correct selection;
             var dilutionStepTaken = device.DilutionSystem.Dilutions
                 .Where(v => !v.IsBlank)
-                .OrderBy(v => v.Value)
+                .OrderByDescending(v => v.Value)
                 .FirstOrDefault(v => v.Value < allPresentedSteps[0].Dilution!.Value);
 
             if (dilutionStepTaken is not null)
