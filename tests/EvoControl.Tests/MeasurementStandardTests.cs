@@ -169,3 +169,44 @@ public class MeasurementStandardTests
             replies.Select(r => r.ReplyCodeSample));
     }
 }
+
+/// <summary>
+/// Korea ES 09301 looks up the dilution below the first bag on the device (stubs/DeviceStandIn).
+/// </summary>
+[Collection("Device")]
+public sealed class KoreaThresholdOnDeviceTests : IDisposable
+{
+    private readonly Stubs.DeviceStandIn _standIn = new Stubs.DeviceStandIn("EVO-K1").Start();
+    private readonly Device _device = new();
+
+    public void Dispose()
+    {
+        _device.Disconnect();
+        _standIn.Dispose();
+    }
+
+    [Fact]
+    public async Task One_right_and_one_wrong_first_bag_take_the_next_lower_dilution_of_the_device()
+    {
+        await _device.ConfigureEvo(new DeviceRecord
+        {
+            Address = "127.0.0.1",
+            Serial = "EVO-K1",
+            Dilution1 = new() { Name = "Dilution1", Wired = 0, Resolution = 12800, Steps = 8 },
+            Dilution2 = new() { Name = "Dilution2", Wired = 1, Resolution = 12800, Steps = 8 },
+            PanelStepper = new() { Name = "Panel", Wired = 2, Resolution = 12800, Steps = 6 },
+            Dilutions = [.. Enumerable.Range(0, 5).Select(id => new DilutionSetting { ID = id })]
+        }, bindTarget: System.Net.IPAddress.Loopback);
+        // the device's ladder 10, 30, 100, 300
+        _device.DilutionSystem.FromRealData(new Dictionary<int, SingleCalibration>
+        {
+            [1] = new() { Id = 1, Value1 = 10 }, [2] = new() { Id = 2, Value1 = 30 },
+            [3] = new() { Id = 3, Value1 = 100 }, [4] = new() { Id = 4, Value1 = 300 },
+        });
+        var session = MeasurementStandardTests.NewSession(_device, MeasurementKey.Es09301, [300, 300, 1000], 1);
+
+        session.AddRoundResults(MeasurementStandardTests.Replies(session, [1, 2]), DateTime.Now);
+
+        Assert.Equal(Math.Sqrt(100 * 300), session.ResultsCurrentSample!.Rounds[0].Results[0].ITE!.Value, 6);
+    }
+}
