@@ -10,7 +10,9 @@ public enum MotorType : byte
     /// </summary>
     Dilution1 = 0,
     Dilution2 = 1,
-    Panel = 2
+    Panel = 2,
+    // No motor: the default of a dial control not yet given one.
+    None = 3
 }
 /// <summary>
 /// Values start at zero for None, so an unset field reads as no nose selected.

@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Olfactometer;
+using Olfactometer.Data;
 using System;
 using System.Collections.Generic;
 

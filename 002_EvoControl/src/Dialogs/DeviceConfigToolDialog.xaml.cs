@@ -1,7 +1,7 @@
-using MahApps.Metro.Controls;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Olfactometer;
+using Olfactometer.Data;
+using Olfactometer.PowerOutputs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -14,7 +14,7 @@ namespace EvoControl.Dialogs
     /// <summary>
     /// Interaktionslogik für DeviceConfigToolDialog.xaml
     /// </summary>
-    public partial class DeviceConfigToolDialog : MetroWindow, INotifyPropertyChanged
+    public partial class DeviceConfigToolDialog : Window, INotifyPropertyChanged
     {
         private string _currentMotorString;
         private DeviceRecord _deviceRecord=new DeviceRecord();

@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Converters;
-using Olfactometer;
+using Olfactometer.Motors;
 
 namespace EvoControl.Dialogs
 {

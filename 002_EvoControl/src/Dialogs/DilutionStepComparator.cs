@@ -1,4 +1,4 @@
-using Olfactometer;
+using Olfactometer.Motors;
 using System.Collections.Generic;
 
 namespace EvoControl.Dialogs

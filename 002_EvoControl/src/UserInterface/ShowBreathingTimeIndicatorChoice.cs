@@ -6,7 +6,7 @@ using System.Windows.Data;
 namespace EvoControl.UserInterface
 {
     /// <summary>
-    /// Shows the breathing-time indicator only for the Evo4Standard variant with panel port version
+    /// Shows the breathing-time indicator only for the Evolution (standard four-seat) variant with panel port version
     /// 3 or higher.
     /// </summary>
     public class ShowBreathingTimeIndicatorChoice : IMultiValueConverter
@@ -14,7 +14,7 @@ namespace EvoControl.UserInterface
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             // expected arguments in order
-            // Olfactometer.DeviceVariant DeviceVariant
+            // Olfactometer.Data.DeviceVariant DeviceVariant
             // int PanelPortVersion
             try
             {
@@ -22,16 +22,16 @@ namespace EvoControl.UserInterface
                 // never appears on doubtful data.
                 if (values.Length == 2) // check number of arguments
                 {
-                    if (values[0] is Olfactometer.DeviceVariant)
+                    if (values[0] is Olfactometer.Data.DeviceVariant)
                     {
-                        var deviceVariant = (Olfactometer.DeviceVariant)values[0];
+                        var deviceVariant = (Olfactometer.Data.DeviceVariant)values[0];
 
                         if (values[1] is int)
                         {
                             int panelPortVersion = (int)values[1];
-                            // For example, Evo4Standard with version 2 stays hidden, and with
+                            // For example, Evolution with version 2 stays hidden, and with
                             // version 3 it is visible.
-                            return (deviceVariant == Olfactometer.DeviceVariant.Evo4Standard && panelPortVersion >= 3) ? Visibility.Visible : Visibility.Hidden;
+                            return (deviceVariant == Olfactometer.Data.DeviceVariant.Evolution && panelPortVersion >= 3) ? Visibility.Visible : Visibility.Hidden;
                         }
                     }
                 }

@@ -8,10 +8,10 @@ namespace EvoControl.UserInterface.Controls
     public class BubbleClickEventArgs : EventArgs
     {
         public readonly int StepPosition;
-        public readonly Olfactometer.MotorType TargetMotor;
+        public readonly Olfactometer.Motors.MotorType TargetMotor;
         public readonly bool Absolute;
 
-        public BubbleClickEventArgs(int stepPosition, Olfactometer.MotorType targetMotor, bool absolute)
+        public BubbleClickEventArgs(int stepPosition, Olfactometer.Motors.MotorType targetMotor, bool absolute)
         {
             StepPosition = stepPosition;
             TargetMotor = targetMotor;

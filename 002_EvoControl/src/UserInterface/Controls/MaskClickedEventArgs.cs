@@ -1,6 +1,6 @@
 using System.Windows;
 
-using NoseMask = Olfactometer.NoseMask;
+using NoseMask = Olfactometer.Motors.NoseMask;
 
 namespace EvoControl.UserInterface.Controls
 {

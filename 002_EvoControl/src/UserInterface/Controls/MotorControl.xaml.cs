@@ -7,9 +7,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
 
-using MotorType = Olfactometer.MotorType;
-using IStepperMotor = Olfactometer.IStepperMotor;
-using MotorStatus = Olfactometer.MotorStatus;
+using MotorType = Olfactometer.Motors.MotorType;
+using IStepperMotor = Olfactometer.Motors.IStepperMotor;
+using MotorStatus = Olfactometer.Motors.MotorStatus;
 
 namespace EvoControl.UserInterface.Controls
 {
@@ -89,11 +89,11 @@ namespace EvoControl.UserInterface.Controls
         /// </summary>
         private void ResetBubbleState(object sender, MouseButtonEventArgs e)
         {
-            // A right-click anywhere on the control sets every bubble back to Absent. Each State
+            // A right-click anywhere on the control sets every bubble back to None. Each State
             // setter notifies, so every ellipse repaints.
             foreach (var item in Bubbles)
             {
-                item.State = MotorStatus.Absent;
+                item.State = MotorStatus.None;
             }
         }
 

@@ -25,7 +25,7 @@ namespace EvoControl.UserInterface.Controls
         {
             try
             {
-                Olfactometer.PanelMotorMapping motorMap = values[0] as Olfactometer.PanelMotorMapping;
+                Olfactometer.Motors.PanelMotorMapping motorMap = values[0] as Olfactometer.Motors.PanelMotorMapping;
                 int seat = System.Convert.ToInt32(values[1]);
                 String param = System.Convert.ToString(values[2]);
 

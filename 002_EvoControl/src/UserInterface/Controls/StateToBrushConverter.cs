@@ -1,4 +1,4 @@
-using Olfactometer;
+using Olfactometer.Motors;
 using System;
 using System.Windows;
 using System.Windows.Data;
@@ -84,11 +84,11 @@ namespace EvoControl.UserInterface.Controls
                 // matching status falls to the default brush.
                 switch ((MotorStatus)System.Convert.ToInt32(value))
                 {
-                    case MotorStatus.Absent:
+                    case MotorStatus.None:
                         return _defaultBrush;
                     case MotorStatus.Pending:
                         return _pendingBrush;
-                    case MotorStatus.Verified:
+                    case MotorStatus.Success:
                         return _verifiedBrush;
                     case MotorStatus.Failed:
                         return _failedBrush;
@@ -106,8 +106,8 @@ namespace EvoControl.UserInterface.Controls
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Always returns Absent, whatever brush comes back.
-            return MotorStatus.Absent;
+            // Always returns None, whatever brush comes back.
+            return MotorStatus.None;
         }
     }
 }

@@ -1,5 +1,9 @@
+using CommunityToolkit.Mvvm.Input;
+using EvoControl.Dialogs;
+using EvoControl.UserInterface;
 using Olfactometer.Base;
 using Olfactometer.Evo;
+using Olfactometer.Motors;
 
 namespace EvoControl.ViewModels.HardwareTest;
 
@@ -7,18 +11,30 @@ namespace EvoControl.ViewModels.HardwareTest;
 /// The hardware test (service) page: it owns the tool view models it shows and stops or
 /// disposes them when the page is left.
 /// </summary>
-public sealed class HardwareTestViewModel : ViewModelBase, IPageViewModel, IDisposable
+public sealed partial class HardwareTestViewModel : ViewModelBase, IPageViewModel, IDisposable
 {
-    public HardwareTestViewModel(Device device, PressureGaugeViewModel pressureGauge,
-        PowerOutputsViewModel powerOutputs, CalibrationToolViewModel calibrationTool)
+    private readonly UserInterfaceHost _mainWindow;
+
+    public HardwareTestViewModel(Device device, UserInterfaceHost mainWindow, MotorDiagnosisViewModel motorDiagnosis,
+        PressureGaugeViewModel pressureGauge, PowerOutputsViewModel powerOutputs, CalibrationToolViewModel calibrationTool)
     {
         Header = Properties.Resources.HardwareTestHeader;
+        _mainWindow = mainWindow;
+        MotorDiagnosis = motorDiagnosis;
+        MotorDials = [new(device, MotorType.Panel), new(device, MotorType.Dilution1), new(device, MotorType.Dilution2)];
         PressureGauge = pressureGauge;
         PowerOutputs = powerOutputs;
         CalibrationTool = calibrationTool;
         PanelPortService = new PanelPortServiceViewModel((EvoSeatAggregate)device.SeatAggregate);
         PressureGauge.TryStart();
     }
+
+    public MotorDiagnosisViewModel MotorDiagnosis { get; }
+
+    /// <summary>
+    /// The dials of the panel motor and the two dilution motors, in their Column order.
+    /// </summary>
+    public List<MotorStatusViewModel> MotorDials { get; }
 
     public PressureGaugeViewModel PressureGauge { get; }
 
@@ -28,8 +44,25 @@ public sealed class HardwareTestViewModel : ViewModelBase, IPageViewModel, IDisp
 
     public PanelPortServiceViewModel PanelPortService { get; }
 
+    [RelayCommand]
+    private void ShowCalibrationTool()
+    {
+        new CalibrationToolDialog(_mainWindow, CalibrationTool).ShowDialog();
+    }
+
+    [RelayCommand]
+    private void ShowDeviceConfigTool()
+    {
+        new DeviceConfigToolDialog { Owner = _mainWindow }.ShowDialog();
+    }
+
     public void Dispose()
     {
+        // A load test or calibration run left going would keep moving the motors.
+        MotorDiagnosis.StartLoadTestCancelCommand.Execute(null);
+        CalibrationTool.StartCalibrationCancelCommand.Execute(null);
+        MotorDiagnosis.Dispose();
+        MotorDials.ForEach(dial => dial.Dispose());
         PressureGauge.Stop();
     }
 }

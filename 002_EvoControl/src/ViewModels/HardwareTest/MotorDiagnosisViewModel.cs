@@ -93,7 +93,7 @@ public sealed partial class MotorDiagnosisViewModel : ObservableObject, IDisposa
             // Presentation time 2500 matches the 2500 ms wait per iteration.
             Device.SeatAggregate.ChangePanelProperty("root", "presentationTime", $"{2500}");
 
-            var panelDirection = MovementDirection.Forward;
+            var panelDirection = MovementDirection.Clockwise;
             while (!token.IsCancellationRequested)
             {
                 // switch dilution
@@ -104,7 +104,7 @@ public sealed partial class MotorDiagnosisViewModel : ObservableObject, IDisposa
 
                 // switch move direction
                 if (Random.Shared.NextDouble() > 0.8)
-                    panelDirection = panelDirection == MovementDirection.Forward ? MovementDirection.Backward : MovementDirection.Forward;
+                    panelDirection = panelDirection == MovementDirection.Clockwise ? MovementDirection.Counterclockwise : MovementDirection.Clockwise;
 
                 // move panel
                 var movedPanel = Random.Shared.NextDouble() > 0.3
@@ -112,7 +112,7 @@ public sealed partial class MotorDiagnosisViewModel : ObservableObject, IDisposa
                     : Device.PanelSelect.MoveRandom();
 
                 // show yesno for all presentation seats
-                var presenatationSeats = movedPanel.AllSeatsWithPresentationOfType(PresentationType.YesNo);
+                var presenatationSeats = movedPanel.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
                 Device.SeatAggregate.ChangePanelProperty(presenatationSeats, "root", "state", "yesno");
                 
                 // wait for motor movement

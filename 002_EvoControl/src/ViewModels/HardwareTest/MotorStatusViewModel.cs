@@ -15,25 +15,25 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
 
     public MotorStatusViewModel(Device device, MotorType motorType)
     {
-        // Any type other than Dilution1 or PanelSelect falls back to Dilution2, as do Label and
+        // Any type other than Dilution1 or Panel falls back to Dilution2, as do Label and
         // Column.
         _stepperMotor = motorType switch
         {
             MotorType.Dilution1 => device.Dilution1,
-            MotorType.PanelSelect => device.PanelStepper,
+            MotorType.Panel => device.PanelStepper,
             _ => device.Dilution2
         };
 
         Label = motorType switch
         {
             MotorType.Dilution1 => Resources.Dilution1Label,
-            MotorType.PanelSelect => Resources.PanelSelectLabel,
+            MotorType.Panel => Resources.PanelSelectLabel,
             _ => Resources.Dilution2Label
         };
         Column = motorType switch
         {
             MotorType.Dilution1 => 1,
-            MotorType.PanelSelect => 0,
+            MotorType.Panel => 0,
             _ => 2
         };
 
@@ -59,7 +59,7 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
         if (eventArgs.Step >= 0 && eventArgs.Step < Bubbles.Count)
         {
             Bubbles[eventArgs.Step].State = eventArgs.Status;
-            if (eventArgs.Status == MotorStatus.Verified)
+            if (eventArgs.Status == MotorStatus.Success)
                 LastVerified = Bubbles[eventArgs.Step].DegreePos;
         }
     }
@@ -92,7 +92,7 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
                         Math.Sin(posDegreeRad) * radiusL + circleCenter.Y - bubbleH / 2d
                     ),
                     DegreePos = degreePos,
-                    State = MotorStatus.Unknown,
+                    State = MotorStatus.None,
                     Index = motor.InvertFlow ? Index == 0 ? 0 : stepMap.Count - Index : Index
                 };
             }).ToList();
@@ -104,7 +104,7 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
         // The mirroring is its own inverse, so oldIndex is the clicked bubble's own list position.
         var oldIndex = Bubbles[bubble.Index].Index;
         _stepperMotor.MoveTo(bubble.Index);
-        Bubbles[oldIndex].State = MotorStatus.Moving;
+        Bubbles[oldIndex].State = MotorStatus.Pending;
     }
 
     [RelayCommand]
@@ -112,14 +112,14 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
     {
         var oldIndex = Bubbles[bubble.Index].Index;
         _stepperMotor.MoveToRelative(bubble.Index);
-        Bubbles[oldIndex].State = MotorStatus.Moving;
+        Bubbles[oldIndex].State = MotorStatus.Pending;
     }
 
     [RelayCommand]
     private void ResetBubbles()
     {
         // Only resets the display; no motor is commanded.
-        Bubbles.ForEach(b => b.State = MotorStatus.Unknown);
+        Bubbles.ForEach(b => b.State = MotorStatus.None);
     }
 
     public void Dispose()

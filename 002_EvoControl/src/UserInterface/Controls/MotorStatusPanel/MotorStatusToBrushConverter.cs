@@ -112,9 +112,9 @@ namespace EvoControl.UserInterface.Controls.MotorStatusPanel
 
             switch (status)
             {
-                case MotorStatus.Default: return DefaultBrush;
+                case MotorStatus.None: return DefaultBrush;
                 case MotorStatus.Pending: return PendingBrush;
-                case MotorStatus.Verified: return VerifiedBrush;
+                case MotorStatus.Success: return VerifiedBrush;
                 case MotorStatus.Failed: return FailedBrush;
 
                 // Values outside the four named states also render grey, so a newly added status
@@ -123,12 +123,12 @@ namespace EvoControl.UserInterface.Controls.MotorStatusPanel
             }
         }
         /// <summary>
-        /// Always reports Default, since a brush cannot be mapped back to a status; two-way
+        /// Always reports None, since a brush cannot be mapped back to a status; two-way
         /// bindings would reset the status.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return MotorStatus.Default;
+            return MotorStatus.None;
         }
     }
 }
