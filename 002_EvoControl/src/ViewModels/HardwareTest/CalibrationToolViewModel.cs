@@ -43,7 +43,10 @@ public partial class CalibrationToolViewModel : ObservableObject
     [ObservableProperty] private double singleMaskPressure = -1;
     [ObservableProperty] private double dualMaskPressure = -1;
 
-    [ObservableProperty] private bool running;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(NotRunning))]
+    [NotifyCanExecuteChangedFor(nameof(ImportCalibrationFromFileCommand), nameof(ExportCalibrationToFileCommand), nameof(ResetToDefaultCommand))]
+    private bool running;
 
     public bool NotRunning => !Running;
 
@@ -91,8 +94,14 @@ public partial class CalibrationToolViewModel : ObservableObject
             return;
         }
 
-        var stringContent = File.ReadAllText(openFileDialog.FileName);
+        ImportCalibration(File.ReadAllText(openFileDialog.FileName));
+    }
 
+    /// <summary>
+    /// Reads a calibration file's JSON into the step list, the validity and the mask pressures.
+    /// </summary>
+    internal void ImportCalibration(string stringContent)
+    {
         var deserialized = JsonConvert.DeserializeObject<CalibrationSetHelper>(stringContent);
         if (deserialized == null)
         {
@@ -130,6 +139,21 @@ public partial class CalibrationToolViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(NotRunning))]
     private void ExportCalibrationToFile()
     {
+        var json = ExportCalibration();
+
+        var saveFileDialog = new SaveFileDialog()
+        {
+            DefaultExt = "*.json",
+            Filter = "Json (.json)|*.json|Alle|*.*"
+        };
+        if (saveFileDialog.ShowDialog() == true)
+        {
+            File.WriteAllText(saveFileDialog.FileName, json);
+        }
+    }
+
+    internal string ExportCalibration()
+    {
         // export the calibration to a json file
         var export = new CalibrationSetHelper()
         {
@@ -152,17 +176,7 @@ public partial class CalibrationToolViewModel : ObservableObject
             });
         }
 
-        var json = JsonConvert.SerializeObject(export);
-
-        var saveFileDialog = new SaveFileDialog()
-        {
-            DefaultExt = "*.json",
-            Filter = "Json (.json)|*.json|Alle|*.*"
-        };
-        if (saveFileDialog.ShowDialog() == true)
-        {
-            File.WriteAllText(saveFileDialog.FileName, json);
-        }
+        return JsonConvert.SerializeObject(export);
     }
 
     [RelayCommand]
@@ -259,6 +273,7 @@ public partial class CalibrationToolViewModel : ObservableObject
         };
 
         script.HighlightCurrentStep += ScriptOnHighlightCurrentStep;
+        script.EvoMessageEvent += (_, e) => ScriptMessage = e.Message;
 
         try
         {
