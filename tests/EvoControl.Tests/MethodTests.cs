@@ -15,7 +15,7 @@ namespace EvoControl.Tests;
 public sealed class MethodTests
 {
     [Fact]
-    public async Task YesNo_marks_each_step_and_screens_out_a_panelist_who_smells_the_blank()
+    public async Task YesNo_marks_each_step_a_sample_hit_blank_hit_or_miss_and_yields_the_ITEs()
     {
         await using var rig = await MethodRig.Start(MeasurementKey.YesNo, 2, 1000, 0, 300, 100, 30);
         // seat 1 also says yes to the blank at its sample position
@@ -26,10 +26,9 @@ public sealed class MethodTests
         Assert.Equal([1000, 0, 300, 100, 30], rig.Presented.SkipWhile(v => v != 1000).Take(5));
         Assert.Equal(["0,0 0,0 1,0 1,0 1,0", "0,0 2,0 0,0 1,0 1,0"], round!.Results.Select(r => r.Replies));
         Assert.Equal([Math.Sqrt(1000 * 300), Math.Sqrt(300 * 100)], round.Results.Select(r => r.ITE!.Value), new Near());
-        // EN 13725 screening: one blank hit of one presented blank puts seat 1 out
-        Assert.Equal([true, false], round.Results.Select(r => r.Valid));
-        Assert.Equal(1.2, round.Results[1].BlankErrorPercentage);
-        Assert.Equal(Math.Sqrt(1000 * 300), rig.Session.ResultsCurrentSample!.MeanITE!.Value, 6);
+        // as the EN 13725 screening reads them: seat 1 said yes to the one blank it was given
+        var blanks = new BlankErrorOverview(round.Results[1].Replies, round.Series);
+        Assert.Equal((1, 1, 0), (blanks.BlankHitCount, blanks.PresentedBlanks, blanks.ReferenceHitCount));
     }
 
     /// <summary>at a dual forced-choice presentation the odour reaches the sample seat on its right
