@@ -227,6 +227,7 @@ public sealed class MethodTests
         stop.Cancel();
         Assert.True(await flush.WaitAsync(TimeSpan.FromSeconds(3)));
 
+        // Run returns once its clean-up has closed them
         Assert.Equal((0, 0, 0), (rig.StandIn.Output(0), rig.StandIn.Output(1), rig.StandIn.Output(2)));
         await MethodRig.Until(() => rig.StandIn.Position(2) % 1200 == 0 && rig.PresentedDilution() == 0);
     }
