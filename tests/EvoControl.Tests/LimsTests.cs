@@ -14,7 +14,9 @@ namespace EvoControl.Tests;
 /// <summary>
 /// The LIMS jobs through WinoseStore and its named HttpClient "winose", against the LIMS stand-in
 /// started in-process on a free loopback port (a fresh one, with no measurements, per test).
+/// In the "Settings" collection, as every test that points winose_url at its own stand-in.
 /// </summary>
+[Collection("Settings")]
 public class LimsTests : IAsyncLifetime
 {
     private WinoseServer _server = null!;

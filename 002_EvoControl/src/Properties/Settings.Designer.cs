@@ -87,39 +87,51 @@ namespace EvoControl.Properties {
             }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool auto_next_round {
             get {
                 return ((bool)(this["auto_next_round"]));
             }
+            set {
+                this["auto_next_round"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool halt_missed_reply_dfc {
             get {
                 return ((bool)(this["halt_missed_reply_dfc"]));
             }
+            set {
+                this["halt_missed_reply_dfc"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("30000")]
         public int flush_round {
             get {
                 return ((int)(this["flush_round"]));
             }
+            set {
+                this["flush_round"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("60000")]
         public int flush_sample {
             get {
                 return ((int)(this["flush_sample"]));
+            }
+            set {
+                this["flush_sample"] = value;
             }
         }
         
@@ -135,48 +147,63 @@ namespace EvoControl.Properties {
             }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("2")]
         public int random_blank_count {
             get {
                 return ((int)(this["random_blank_count"]));
             }
+            set {
+                this["random_blank_count"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("1")]
         public int start_blank_count {
             get {
                 return ((int)(this["start_blank_count"]));
             }
+            set {
+                this["start_blank_count"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("16")]
         public double lower_limit {
             get {
                 return ((double)(this["lower_limit"]));
             }
+            set {
+                this["lower_limit"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("65536")]
         public double upper_limit {
             get {
                 return ((double)(this["upper_limit"]));
             }
+            set {
+                this["upper_limit"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public string dil_series_use_all {
             get {
                 return ((string)(this["dil_series_use_all"]));
+            }
+            set {
+                this["dil_series_use_all"] = value;
             }
         }
         
@@ -240,21 +267,27 @@ namespace EvoControl.Properties {
             }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool custom_quality_indicate_sample {
             get {
                 return ((bool)(this["custom_quality_indicate_sample"]));
             }
+            set {
+                this["custom_quality_indicate_sample"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool custom_quality_show_description {
             get {
                 return ((bool)(this["custom_quality_show_description"]));
+            }
+            set {
+                this["custom_quality_show_description"] = value;
             }
         }
         
@@ -276,30 +309,39 @@ namespace EvoControl.Properties {
             }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool prepend_blank {
             get {
                 return ((bool)(this["prepend_blank"]));
             }
+            set {
+                this["prepend_blank"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool randomize_start {
             get {
                 return ((bool)(this["randomize_start"]));
             }
+            set {
+                this["randomize_start"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("1")]
         public int tfc_repeat {
             get {
                 return ((int)(this["tfc_repeat"]));
+            }
+            set {
+                this["tfc_repeat"] = value;
             }
         }
         
@@ -363,30 +405,39 @@ namespace EvoControl.Properties {
             }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool dfc_single_mask {
             get {
                 return ((bool)(this["dfc_single_mask"]));
             }
+            set {
+                this["dfc_single_mask"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool triangle_bag_boundary_variant {
             get {
                 return ((bool)(this["triangle_bag_boundary_variant"]));
             }
+            set {
+                this["triangle_bag_boundary_variant"] = value;
+            }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool use_quick_ite {
             get {
                 return ((bool)(this["use_quick_ite"]));
+            }
+            set {
+                this["use_quick_ite"] = value;
             }
         }
         
@@ -408,12 +459,15 @@ namespace EvoControl.Properties {
             }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool fully_present_thresholds {
             get {
                 return ((bool)(this["fully_present_thresholds"]));
+            }
+            set {
+                this["fully_present_thresholds"] = value;
             }
         }
         

@@ -7,4 +7,9 @@ namespace EvoControl.ViewModels;
 /// </summary>
 public partial class SampleFilterSettings : ObservableObject
 {
+    /// <summary>
+    /// Part of the sample name to look for; empty shows all samples.
+    /// </summary>
+    [ObservableProperty]
+    private string _searchText = string.Empty;
 }

@@ -312,6 +312,8 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
         // The parameter must be a boxed long. An int or string parameter is ignored.
         if (parameter is not long id || Session.ResultsCurrentSample is null) return;
         MeasurementStandard.TogglePanelist(Session.ResultsCurrentSample, id);
+        // TogglePanelist recomputes as if no panel screening ran; the page's screening state holds.
+        MeasurementStandard.UpdateMeasurementWideResults(Session.ResultsCurrentSample, IsPanelScreening);
         Session.ForceRefreshBindings();
     }
 

@@ -159,7 +159,9 @@ namespace EvoControl.Measurement.Standards.Methods
 
         /// <summary>
         /// All three conditions must hold: enough masks, a new enough panel port and a listed
-        /// variant.
+        /// variant. The lists name the program's variants, which DeviceRecord.Variant never
+        /// yields; the library's Evolution variants (the only ones ConfigureEvo accepts) count as
+        /// listed for every method, as the library's MethodConfig offered its methods on each.
         /// </summary>
         public bool HasDeviceSupport(DeviceRecord deviceRecord)
         {
@@ -173,7 +175,8 @@ namespace EvoControl.Measurement.Standards.Methods
                 return false;
             }
 
-            if (!SupportedDevices.Contains(deviceRecord.Variant))
+            if (!SupportedDevices.Contains(deviceRecord.Variant) && deviceRecord.Variant is not (DeviceVariant.Evolution
+                    or DeviceVariant.EvoEight or DeviceVariant.EvoNine or DeviceVariant.EvolutionEightSeat))
             {
                 return false; 
             }
