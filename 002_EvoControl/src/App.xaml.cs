@@ -195,7 +195,8 @@ public partial class App : Application
     private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
     {
         // ExceptionObject may not be an Exception, in which case a null is passed to the dialog.
-        new CrashDialog(e.ExceptionObject as Exception).ShowDialog();
+        // The event may come on any thread; the dialog is shown on the UI thread.
+        Dispatcher.Invoke(() => new CrashDialog(e.ExceptionObject as Exception).ShowDialog());
         // The process ends with exit code -1 once the dialog is closed.
         Environment.Exit(-1);
     }

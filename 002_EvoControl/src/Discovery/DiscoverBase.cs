@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Net;
 using System.Runtime.CompilerServices;
 using Olfactometer;
+using Olfactometer.Data;
 
 namespace EvoControl.Discovery
 {

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace EvoControl.UserInterface.Views
+{
+    public partial class AboutView : UserControl
+    {
+        public AboutView()
+        {
+            InitializeComponent();
+        }
+    }
+}

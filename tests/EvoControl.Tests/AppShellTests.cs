@@ -1,0 +1,153 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using EvoControl.Discovery;
+using EvoControl.Properties;
+using EvoControl.Services;
+using EvoControl.Stores;
+using EvoControl.ViewModels;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Olfactometer.Base;
+using Olfactometer.Data;
+using Stubs;
+using WinoseStandIn;
+
+namespace EvoControl.Tests;
+
+/// <summary>
+/// The tests on the device stand-in's fixed ports (50020-50022, 54321). They run alone, after the
+/// others, as the main menu tests also point winose_url at their LIMS stand-in.
+/// </summary>
+[CollectionDefinition("Device", DisableParallelization = true)]
+public sealed class DeviceCollection;
+
+/// <summary>
+/// The main menu against the device stand-in and the LIMS stand-in, with the services registered as
+/// App registers them, and About's update check against a local source.
+/// </summary>
+[Collection("Device")]
+public sealed class AppShellTests : IAsyncLifetime
+{
+    private readonly DeviceStandIn _standIn = new DeviceStandIn("EVO-0001", "EVO-0001").Start();
+    private WinoseServer _lims = null!;
+    private ServiceProvider _services = null!;
+
+    public async Task InitializeAsync()
+    {
+        _lims = await WinoseServer.StartAsync(0);
+        Settings.Default["winose_url"] = _lims.Url;
+
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+        services.AddSingleton<Device>();
+        services.AddSingleton<WinoseStore>();
+        services.AddSingleton<NavigationStore>();
+        services.AddSingleton<NavigationService>();
+        services.AddTransient<EvoDiscover>();
+        services.AddTransient<MainMenuViewModel>();
+        services.AddHttpClient("winose", (serviceProvider, client) =>
+        {
+            var winose = serviceProvider.GetRequiredService<WinoseStore>();
+            client.BaseAddress = new Uri(winose.BaseURL);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(Encoding.UTF8.GetBytes(winose.UserName + ":" + winose.Password)));
+        });
+        _services = services.BuildServiceProvider();
+    }
+
+    public async Task DisposeAsync()
+    {
+        _services.GetRequiredService<Device>().Disconnect();
+        await _services.DisposeAsync();
+        await _lims.DisposeAsync();
+        _standIn.Dispose();
+    }
+
+    private MainMenuViewModel Menu(string password)
+    {
+        var menu = _services.GetRequiredService<MainMenuViewModel>();
+        menu.Discover.DescriptorFile = Path.Combine(AppContext.BaseDirectory, "descriptor.json");
+        menu.Password = password;
+        return menu;
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            Assert.True(waited < 5000, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    [Fact]
+    public async Task The_main_menu_finds_connects_and_disconnects_the_device_with_its_LIMS_calibration()
+    {
+        var menu = Menu("winose");
+        var device = _services.GetRequiredService<Device>();
+        var found = new TaskCompletionSource();
+        menu.Discover.DevicesFound += (_, _) => found.TrySetResult();
+
+        menu.SearchForDevicesCommand.Execute(null);
+        await found.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        // found on the panel bus, its record from the stand-in's descriptor
+        var record = Assert.Single(menu.Discover.DiscoveredDevices);
+        Assert.Same(record, menu.SelectedDevice);
+        Assert.Equal(("EVO-0001", "127.0.0.1", 9), (record.Serial, record.Address, record.Dilutions.Count));
+
+        await menu.ConnectCommand.ExecuteAsync(null);
+
+        Assert.True(menu.IsConnected, menu.Message.Message);
+        Assert.True(device.Status);
+        var lims = _services.GetRequiredService<WinoseStore>();
+        Assert.Equal((4, 3, "EVO-0001"), (lims.Panelists.Count, lims.Samples.Count, device.ModelData.Serial));
+        // the single-mask set of the LIMS calibration: blank and IDs 1..8, ID 1 at 32768 with PWM 45
+        Assert.Equal(Enumerable.Range(0, 9), device.DilutionSystem.Dilutions.Select(d => d.ID));
+        Assert.Equal((32768.0, 45), (device.DilutionSystem.Dilutions[1].Value, device.DilutionSystem.Dilutions[1].PWMValue));
+        Assert.True(device.DilutionSystem.HasSetForMethod("3bag"));
+        // InitEvoScript: both seats discovered and told the device size
+        await Until(() => device.SeatAggregate.Seats.Count == 2);
+        await Until(() => _standIn.Received(1).Contains("root.deviceSize=6"));
+        Assert.True(menu.NavigateToSessionSettingsCommand.CanExecute(null));
+
+        menu.DisconnectCommand.Execute(null);
+
+        Assert.False(device.Status);
+        Assert.False(menu.NavigateToHardwareTestCommand.CanExecute(null));
+        await Until(() => _standIn.BoardClients == 0);
+    }
+
+    [Fact]
+    public async Task A_wrong_LIMS_password_stops_the_connect_before_the_device()
+    {
+        var menu = Menu("wrong");
+        menu.SelectedDevice = new DeviceRecord { Serial = "EVO-0001", Address = "127.0.0.1" };
+
+        await menu.ConnectCommand.ExecuteAsync(null);
+
+        Assert.Equal((Resources.LIMSPWWrong, true), (menu.Message.Message, menu.Message.IsError));
+        Assert.False(menu.IsConnected);
+        Assert.Equal(0, _standIn.BoardClients);
+    }
+
+    [Fact]
+    public async Task The_update_check_reads_the_offered_version_and_where_its_setup_is()
+    {
+        await using var source = WebApplication.CreateSlimBuilder().Build();
+        source.Urls.Add("http://127.0.0.1:0");
+        source.MapGet("/version.json", () => Results.Json(new Dictionary<string, int> { ["Major"] = 3, ["Minor"] = 1 }));
+        await source.StartAsync();
+        Settings.Default["update_meta_location"] = source.Urls.First() + "/version.json";
+        Settings.Default["update_base_location"] = "http://127.0.0.1/setup/";
+
+        var (remote, location) = await AboutViewModel.RetrieveAvailableVersion(new Version(2, 4, 7));
+
+        // the build number the source leaves out is the current one
+        Assert.Equal(new Version(3, 1, 7), remote);
+        Assert.Equal("http://127.0.0.1/setup/ToEvoSetup_3.1.7.exe", location);
+    }
+}
