@@ -107,7 +107,7 @@ internal sealed class MethodRig : IAsyncDisposable
         Session = new SessionViewModel(Device, steps)
         {
             SelectedMethod = MeasurementStandard.AvailableMethods.First(m => m.ScriptKey == method),
-            PresentationTime = 400,
+            PresentationTime = 500,
         };
         Session.Samples.Add(new SampleModel { Id = 7, Name = "n-butanol" });
         for (var seat = 0; seat < Seats; seat++)
@@ -211,7 +211,7 @@ internal sealed class MethodRig : IAsyncDisposable
                     view.Smelled[presentation] = v;
                 }
 
-                Press(seat, Answer(new Sniff(seat, atSample, atReference, odour, presentation, view.Smelled)));
+                        Press(seat, Answer(new Sniff(seat, atSample, atReference, odour, presentation, view.Smelled)));
             }
         }
     }
