@@ -142,6 +142,7 @@ public partial class App : Application
         services.AddSingleton<UserInterfaceHost>(s => new UserInterfaceHost()
         {
             Session = s.GetRequiredService<SessionViewModel>(),
+            Olfactometer = s.GetRequiredService<Device>(),
             DataContext = s.GetRequiredService<MainViewModel>()
         });
 

@@ -1,13 +1,9 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Text;
 using EvoControl.Discovery;
 using EvoControl.Properties;
 using EvoControl.Services;
 using EvoControl.Stores;
 using EvoControl.ViewModels;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Olfactometer.Base;
@@ -26,7 +22,7 @@ public sealed class DeviceCollection;
 
 /// <summary>
 /// The main menu against the device stand-in and the LIMS stand-in, with the services registered as
-/// App registers them, and About's update check against a local source.
+/// App registers them.
 /// </summary>
 [Collection("Device")]
 public sealed class AppShellTests : IAsyncLifetime
@@ -48,13 +44,7 @@ public sealed class AppShellTests : IAsyncLifetime
         services.AddSingleton<NavigationService>();
         services.AddTransient<EvoDiscover>();
         services.AddTransient<MainMenuViewModel>();
-        services.AddHttpClient("winose", (serviceProvider, client) =>
-        {
-            var winose = serviceProvider.GetRequiredService<WinoseStore>();
-            client.BaseAddress = new Uri(winose.BaseURL);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(winose.UserName + ":" + winose.Password)));
-        });
+        services.AddWinoseClient();
         _services = services.BuildServiceProvider();
     }
 
@@ -132,22 +122,5 @@ public sealed class AppShellTests : IAsyncLifetime
         Assert.Equal((Resources.LIMSPWWrong, true), (menu.Message.Message, menu.Message.IsError));
         Assert.False(menu.IsConnected);
         Assert.Equal(0, _standIn.BoardClients);
-    }
-
-    [Fact]
-    public async Task The_update_check_reads_the_offered_version_and_where_its_setup_is()
-    {
-        await using var source = WebApplication.CreateSlimBuilder().Build();
-        source.Urls.Add("http://127.0.0.1:0");
-        source.MapGet("/version.json", () => Results.Json(new Dictionary<string, int> { ["Major"] = 3, ["Minor"] = 1 }));
-        await source.StartAsync();
-        Settings.Default["update_meta_location"] = source.Urls.First() + "/version.json";
-        Settings.Default["update_base_location"] = "http://127.0.0.1/setup/";
-
-        var (remote, location) = await AboutViewModel.RetrieveAvailableVersion(new Version(2, 4, 7));
-
-        // the build number the source leaves out is the current one
-        Assert.Equal(new Version(3, 1, 7), remote);
-        Assert.Equal("http://127.0.0.1/setup/ToEvoSetup_3.1.7.exe", location);
     }
 }

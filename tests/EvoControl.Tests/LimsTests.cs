@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using EvoControl.Measurement;
 using EvoControl.Properties;
 using EvoControl.Stores;
@@ -30,18 +28,7 @@ public class LimsTests : IAsyncLifetime
 
         var services = new ServiceCollection();
         services.AddSingleton<WinoseStore>();
-        // registered as App.xaml.cs registers it
-        services.AddHttpClient("winose", (serviceProvider, client) =>
-        {
-            var winose = serviceProvider.GetRequiredService<WinoseStore>();
-            string authToken = Convert.ToBase64String(Encoding.UTF8.GetBytes(winose.UserName + ":" + winose.Password));
-
-            client.Timeout = TimeSpan.FromSeconds(10);
-            client.BaseAddress = new Uri(winose.BaseURL);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authToken);
-            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            client.DefaultRequestHeaders.AcceptCharset.Add(new StringWithQualityHeaderValue("utf-8"));
-        });
+        services.AddWinoseClient();
         _services = services.BuildServiceProvider();
         _store = _services.GetRequiredService<WinoseStore>();
         _store.Password = "winose";

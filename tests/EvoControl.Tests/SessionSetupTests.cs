@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
 using EvoControl.Measurement.Standards;
 using EvoControl.Properties;
 using EvoControl.Services;
@@ -45,13 +43,7 @@ public sealed class SessionSetupTests : IAsyncLifetime
         services.AddTransient<PanelistSelectionViewModel>();
         services.AddSingleton<Func<PanelistSelectionViewModel>>(s => () => s.GetRequiredService<PanelistSelectionViewModel>());
         services.AddSingleton<SessionOverviewViewModel>();
-        services.AddHttpClient("winose", (serviceProvider, client) =>
-        {
-            var winose = serviceProvider.GetRequiredService<WinoseStore>();
-            client.BaseAddress = new Uri(winose.BaseURL);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(winose.UserName + ":" + winose.Password)));
-        });
+        services.AddWinoseClient();
         _services = services.BuildServiceProvider();
         Get<WinoseStore>().Password = "winose";
     }

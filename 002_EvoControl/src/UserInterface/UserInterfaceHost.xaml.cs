@@ -1,5 +1,6 @@
 using System.Windows;
 using EvoControl.ViewModels;
+using Olfactometer.Base;
 
 namespace EvoControl.UserInterface
 {
@@ -9,6 +10,11 @@ namespace EvoControl.UserInterface
     public partial class UserInterfaceHost : Window
     {
         public SessionViewModel Session { get; set; }
+
+        /// <summary>
+        /// The device, for the calibration dialog of the older version.
+        /// </summary>
+        public Device Olfactometer { get; set; }
 
         public UserInterfaceHost()
         {

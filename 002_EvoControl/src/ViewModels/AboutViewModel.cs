@@ -79,27 +79,42 @@ namespace EvoControl.ViewModels
             IsBusy = true;
             try
             {
-                var (remoteVersion, location) = await RetrieveAvailableVersion(currentVersion);
-                var res = remoteVersion.CompareTo(currentVersion);
-
-                if (res > 0)
+                using (var httpClient = new HttpClient())
                 {
-                    var query = MessageBox.Show(_mainWindow, Properties.Resources.DownloadNewerVersionQuestion, Properties.Resources.AttentionNoun, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.Yes);
+                    httpClient.Timeout = TimeSpan.FromSeconds(5);
+                    Logger.Information("Retrieving update infos at {UpdateLocation}", Properties.Settings.Default.update_meta_location);
+                    var remoteVersionDefinition = await httpClient.GetFromJsonAsync<Dictionary<string, int>>(Properties.Settings.Default.update_meta_location);
+                    var remoteVersion = new Version(
+                        remoteVersionDefinition!.GetValueOrDefault("Major", currentVersion.Major),
+                        remoteVersionDefinition.GetValueOrDefault("Minor", currentVersion.Minor),
+                        remoteVersionDefinition.GetValueOrDefault("Build", currentVersion.Build));
 
-                    if (query == MessageBoxResult.Yes)
+                    Logger.Information("Available Version is {Available}, current is {Current}", remoteVersion, currentVersion);
+
+                    var res = remoteVersion.CompareTo(currentVersion);
+                    var location = $"{Properties.Settings.Default.update_base_location}ToEvoSetup_{remoteVersion.Major}.{remoteVersion.Minor}.{remoteVersion.Build}.exe";
+
+                    Logger.Information("update file is expected at {Location}", location);
+
+                    if (res > 0)
                     {
-                        var psi = new ProcessStartInfo
+                        var query = MessageBox.Show(_mainWindow, Properties.Resources.DownloadNewerVersionQuestion, Properties.Resources.AttentionNoun, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.Yes);
+
+                        if (query == MessageBoxResult.Yes)
                         {
-                            UseShellExecute = true,
-                            FileName = location,
-                        };
-                        Process.Start(psi);
+                            var psi = new ProcessStartInfo
+                            {
+                                UseShellExecute = true,
+                                FileName = location,
+                            };
+                            Process.Start(psi);
+                        }
                     }
-                }
-                else
-                {
-                    // on the latest version
-                    MessageBox.Show(_mainWindow, Properties.Resources.VersionIsMostRecent, Properties.Resources.AttentionNoun, MessageBoxButton.OK, MessageBoxImage.Information);
+                    else
+                    {
+                        // on the latest version
+                        MessageBox.Show(_mainWindow, Properties.Resources.VersionIsMostRecent, Properties.Resources.AttentionNoun, MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
                 }
             }
             catch (Exception ex)
@@ -112,32 +127,6 @@ namespace EvoControl.ViewModels
             finally
             {
                 IsBusy = false;
-            }
-        }
-
-        /// <summary>
-        /// Reads the version the update source offers (a key it lacks is taken from the current
-        /// version) and where the setup of that version is expected.
-        /// </summary>
-        internal static async Task<(Version Remote, string Location)> RetrieveAvailableVersion(Version currentVersion)
-        {
-            using (var httpClient = new HttpClient())
-            {
-                httpClient.Timeout = TimeSpan.FromSeconds(5);
-                Logger.Information("Retrieving update infos at {UpdateLocation}", Properties.Settings.Default.update_meta_location);
-                var remoteVersionDefinition = await httpClient.GetFromJsonAsync<Dictionary<string, int>>(Properties.Settings.Default.update_meta_location);
-                var remoteVersion = new Version(
-                    remoteVersionDefinition!.GetValueOrDefault("Major", currentVersion.Major),
-                    remoteVersionDefinition.GetValueOrDefault("Minor", currentVersion.Minor),
-                    remoteVersionDefinition.GetValueOrDefault("Build", currentVersion.Build));
-
-                Logger.Information("Available Version is {Available}, current is {Current}", remoteVersion, currentVersion);
-
-                var location = $"{Properties.Settings.Default.update_base_location}ToEvoSetup_{remoteVersion.Major}.{remoteVersion.Minor}.{remoteVersion.Build}.exe";
-
-                Logger.Information("update file is expected at {Location}", location);
-
-                return (remoteVersion, location);
             }
         }
     }

@@ -47,7 +47,7 @@ public sealed partial class HardwareTestViewModel : ViewModelBase, IPageViewMode
     [RelayCommand]
     private void ShowCalibrationTool()
     {
-        new CalibrationToolDialog(_mainWindow, CalibrationTool).ShowDialog();
+        new CalibrationToolWindow(_mainWindow, CalibrationTool).ShowDialog();
     }
 
     [RelayCommand]

@@ -1,0 +1,29 @@
+using System.Net.Http.Headers;
+using System.Text;
+using EvoControl.Stores;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvoControl.Tests;
+
+internal static class ProgramServices
+{
+    /// <summary>
+    /// The named client "winose" as App.xaml.cs registers it.
+    /// </summary>
+    public static IServiceCollection AddWinoseClient(this IServiceCollection services)
+    {
+        return services.AddHttpClient("winose", (serviceProvider, client) =>
+        {
+            var winose = serviceProvider.GetRequiredService<WinoseStore>();
+            string authToken = Convert.ToBase64String(Encoding.UTF8.GetBytes(winose.UserName + ":" + winose.Password));
+
+            client.Timeout = TimeSpan.FromSeconds(10);
+            client.BaseAddress = new Uri(winose.BaseURL);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authToken);
+            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            client.DefaultRequestHeaders.AcceptCharset.Add(new StringWithQualityHeaderValue("utf-8"));
+        }).Services;
+    }
+}
