@@ -63,7 +63,8 @@ public sealed class DeviceStandIn(params string[] seatSerials) : IDisposable
 
         var discovery = new UdpClient(new IPEndPoint(IPAddress.Any, DiscoverPort));
         _closers.Add(discovery.Dispose);
-        _ = ServeDiscovery(discovery);
+        // its own thread, so the reply leaves within the host's 500 ms even while the pool is busy
+        new Thread(() => ServeDiscovery(discovery)) { IsBackground = true }.Start();
         return this;
     }
 
@@ -216,25 +217,26 @@ public sealed class DeviceStandIn(params string[] seatSerials) : IDisposable
         return reply;
     }
 
-    private async Task ServeDiscovery(UdpClient udp)
+    private void ServeDiscovery(UdpClient udp)
     {
         try
         {
             while (true)
             {
-                var request = await udp.ReceiveAsync(_stop.Token);
+                var remote = new IPEndPoint(IPAddress.Any, 0);
+                var request = udp.Receive(ref remote);
                 // only hosts on this machine get an answer
-                if (!IPAddress.IsLoopback(request.RemoteEndPoint.Address)) continue;
-                Note?.Invoke($"discovery for \"{Encoding.ASCII.GetString(request.Buffer)}\" from {request.RemoteEndPoint}");
+                if (!IPAddress.IsLoopback(remote.Address)) continue;
+                Note?.Invoke($"discovery for \"{Encoding.ASCII.GetString(request)}\" from {remote}");
                 for (var seat = 0; seat < seatSerials.Length; seat++)
                 {
                     using var from = new UdpClient(new IPEndPoint(SeatAddress(seat), 0));
                     byte[] reply = [(byte)seat, ..Encoding.ASCII.GetBytes(seatSerials[seat])];
-                    await from.SendAsync(reply, request.RemoteEndPoint, _stop.Token);
+                    from.Send(reply, remote);
                 }
             }
         }
-        catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException) { }
+        catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
     }
 
     /// <summary>reads frames 04 object 04 property 04 value 04 until the host closes</summary>

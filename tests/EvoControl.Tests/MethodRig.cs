@@ -67,7 +67,16 @@ internal sealed class MethodRig : IAsyncDisposable
     public static async Task<MethodRig> Start(MeasurementKey method, int seats, params double[] series)
     {
         var rig = new MethodRig(seats);
-        await rig.Setup(method, series);
+        try
+        {
+            await rig.Setup(method, series);
+        }
+        catch
+        {
+            await rig.DisposeAsync();
+            throw;
+        }
+
         return rig;
     }
 
@@ -274,9 +283,15 @@ internal sealed class MethodRig : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _stop.Cancel();
-        if (_panel != null) await _panel;
-        Device.Disconnect();
-        _standIn.Dispose();
+        try
+        {
+            if (_panel != null) await _panel;
+            Device.Disconnect();
+        }
+        finally
+        {
+            _standIn.Dispose();
+        }
     }
 }
 
