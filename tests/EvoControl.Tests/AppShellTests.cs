@@ -42,6 +42,7 @@ public sealed class AppShellTests : IAsyncLifetime
         services.AddSingleton<WinoseStore>();
         services.AddSingleton<NavigationStore>();
         services.AddSingleton<NavigationService>();
+        services.AddSingleton<VirtualSeatService>();
         services.AddTransient<EvoDiscover>();
         services.AddTransient<MainMenuViewModel>();
         services.AddWinoseClient();
@@ -103,10 +104,14 @@ public sealed class AppShellTests : IAsyncLifetime
         await Until(() => device.SeatAggregate.Seats.Count == 2);
         await Until(() => _standIn.Received(1).Contains("root.deviceSize=6"));
         Assert.True(menu.NavigateToSessionSettingsCommand.CanExecute(null));
+        // the virtual seats listen while the device is connected
+        var virtualSeats = _services.GetRequiredService<VirtualSeatService>();
+        await Until(() => virtualSeats.IsRunning);
 
         menu.DisconnectCommand.Execute(null);
 
         Assert.False(device.Status);
+        Assert.False(virtualSeats.IsRunning);
         Assert.False(menu.NavigateToHardwareTestCommand.CanExecute(null));
         await Until(() => _standIn.BoardClients == 0);
     }

@@ -39,15 +39,17 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IPageViewModel
     private readonly NavigationService _navigationService;
     private readonly IConfiguration _configuration;
     private readonly IServiceProvider _serviceProvider;
+    private readonly VirtualSeatService _virtualSeatService;
 
     public MainMenuViewModel(Device device, WinoseStore winoseStore, EvoDiscover discover, NavigationService navigationService,
-        IConfiguration configuration, IServiceProvider serviceProvider)
+        IConfiguration configuration, IServiceProvider serviceProvider, VirtualSeatService virtualSeatService)
     {
         _device = device;
         _winoseStore = winoseStore;
         _navigationService = navigationService;
         _configuration = configuration;
         _serviceProvider = serviceProvider;
+        _virtualSeatService = virtualSeatService;
         Discover = discover;
         Discover.EvoMessageEvent += (_, e) => Message = e;
         Discover.DevicesFound += (_, _) => SelectedDevice = Discover.DiscoveredDevices.FirstOrDefault();
@@ -134,6 +136,8 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IPageViewModel
                 return;
             }
 
+            // virtual seats press buttons over UDP once the seats are known
+            _virtualSeatService.Activate();
             Message = new EvoMessageEventArgs { Message = SelectedDevice.ToString(), IsSuccess = true };
         }
         finally
@@ -183,6 +187,7 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IPageViewModel
     [RelayCommand(CanExecute = nameof(IsConnected))]
     private void Disconnect()
     {
+        _virtualSeatService.Deactivate();
         _device.Disconnect();
         Message = new EvoMessageEventArgs();
         OnConnectionChanged();
