@@ -52,19 +52,29 @@ public sealed class DeviceStandIn(params string[] seatSerials) : IDisposable
 
     public DeviceStandIn Start()
     {
-        _ = Accept(Listen(IPAddress.Loopback, BoardPort), ServeBoard);
-        for (var seat = 0; seat < seatSerials.Length; seat++)
+        try
         {
-            var s = seat;
-            _panels[s] = [];
-            _received[s] = [];
-            _ = Accept(Listen(SeatAddress(s), PanelPort), client => ServePanel(s, client));
+            _ = Accept(Listen(IPAddress.Loopback, BoardPort), ServeBoard);
+            for (var seat = 0; seat < seatSerials.Length; seat++)
+            {
+                var s = seat;
+                _panels[s] = [];
+                _received[s] = [];
+                _ = Accept(Listen(SeatAddress(s), PanelPort), client => ServePanel(s, client));
+            }
+
+            var discovery = new UdpClient(new IPEndPoint(IPAddress.Any, DiscoverPort));
+            _closers.Add(discovery.Dispose);
+            // its own thread, so the reply leaves within the host's 500 ms even while the pool is busy
+            new Thread(() => ServeDiscovery(discovery)) { IsBackground = true }.Start();
+        }
+        catch
+        {
+            // a port already taken: what was bound is given back
+            Dispose();
+            throw;
         }
 
-        var discovery = new UdpClient(new IPEndPoint(IPAddress.Any, DiscoverPort));
-        _closers.Add(discovery.Dispose);
-        // its own thread, so the reply leaves within the host's 500 ms even while the pool is busy
-        new Thread(() => ServeDiscovery(discovery)) { IsBackground = true }.Start();
         return this;
     }
 

@@ -56,14 +56,7 @@ public sealed class DeviceJobTests : IDisposable
         return device;
     }
 
-    private static async Task Until(Func<bool> condition, int ms = 3000)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            Assert.True(waited < ms, "timed out");
-            await Task.Delay(20);
-        }
-    }
+    private static Task Until(Func<bool> condition) => MethodRig.Until(condition, 3000);
 
     /// <summary>runs a move and returns the statuses the motor reports up to its Success or Failed</summary>
     private static async Task<List<MotorStatus>> Move(IStepperMotor motor, Action move)

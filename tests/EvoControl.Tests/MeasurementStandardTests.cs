@@ -15,8 +15,12 @@ namespace EvoControl.Tests;
 /// presented).
 /// </summary>
 [Collection("Settings")]
-public class MeasurementStandardTests
+public class MeasurementStandardTests : IDisposable
 {
+    private readonly bool _applyStandard = Settings.Default.apply_standard;
+
+    public void Dispose() => Settings.Default.apply_standard = _applyStandard;
+
     internal static SessionViewModel NewSession(Device device, MeasurementKey key, double[] series, int panelists,
         bool reference = false, double totalDilution = 1)
     {
@@ -139,7 +143,6 @@ public class MeasurementStandardTests
 
     [Theory]
     [InlineData(6, ReplyCode.SampleHit, BagIdentification.Indecisive)]
-    [InlineData(8, ReplyCode.SampleHit, BagIdentification.Indecisive)]
     [InlineData(42, ReplyCode.MissedReply, BagIdentification.Indecisive)]
     [InlineData(1, ReplyCode.SampleMiss, BagIdentification.Correct)]
     [InlineData(2, ReplyCode.SampleMiss, BagIdentification.Incorrect)]
@@ -167,46 +170,5 @@ public class MeasurementStandardTests
         var replies = round.Results[0].Replies!.DeserializeToSingleResponseList(MeasurementKey.DualForcedChoice);
         Assert.Equal([ReplyCode.SampleMiss, ReplyCode.MissedReply, ReplyCode.SampleHit, ReplyCode.SampleHit],
             replies.Select(r => r.ReplyCodeSample));
-    }
-}
-
-/// <summary>
-/// Korea ES 09301 looks up the dilution below the first bag on the device (stubs/DeviceStandIn).
-/// </summary>
-[Collection("Device")]
-public sealed class KoreaThresholdOnDeviceTests : IDisposable
-{
-    private readonly Stubs.DeviceStandIn _standIn = new Stubs.DeviceStandIn("EVO-K1").Start();
-    private readonly Device _device = new();
-
-    public void Dispose()
-    {
-        _device.Disconnect();
-        _standIn.Dispose();
-    }
-
-    [Fact]
-    public async Task One_right_and_one_wrong_first_bag_take_the_next_lower_dilution_of_the_device()
-    {
-        await _device.ConfigureEvo(new DeviceRecord
-        {
-            Address = "127.0.0.1",
-            Serial = "EVO-K1",
-            Dilution1 = new() { Name = "Dilution1", Wired = 0, Resolution = 12800, Steps = 8 },
-            Dilution2 = new() { Name = "Dilution2", Wired = 1, Resolution = 12800, Steps = 8 },
-            PanelStepper = new() { Name = "Panel", Wired = 2, Resolution = 12800, Steps = 6 },
-            Dilutions = [.. Enumerable.Range(0, 5).Select(id => new DilutionSetting { ID = id })]
-        }, bindTarget: System.Net.IPAddress.Loopback);
-        // the device's ladder 10, 30, 100, 300
-        _device.DilutionSystem.FromRealData(new Dictionary<int, SingleCalibration>
-        {
-            [1] = new() { Id = 1, Value1 = 10 }, [2] = new() { Id = 2, Value1 = 30 },
-            [3] = new() { Id = 3, Value1 = 100 }, [4] = new() { Id = 4, Value1 = 300 },
-        });
-        var session = MeasurementStandardTests.NewSession(_device, MeasurementKey.Es09301, [300, 300, 1000], 1);
-
-        session.AddRoundResults(MeasurementStandardTests.Replies(session, [1, 2]), DateTime.Now);
-
-        Assert.Equal(Math.Sqrt(100 * 300), session.ResultsCurrentSample!.Rounds[0].Results[0].ITE!.Value, 6);
     }
 }

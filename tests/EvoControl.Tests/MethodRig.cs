@@ -50,7 +50,12 @@ internal sealed class MethodRig : IAsyncDisposable
     public int Seats { get; }
 
     /// <summary>the dilution values the stand-in's dilution motors stood at, one entry a change</summary>
-    public List<double> Presented { get; } = [];
+    public List<double> Presented
+    {
+        get { lock (_presented) return [.. _presented]; }
+    }
+
+    private readonly List<double> _presented = [];
 
     /// <summary>the button code an assessor presses at a steady moment, if any</summary>
     public Func<Sniff, byte?> Answer { get; set; } = _ => null;
@@ -185,9 +190,12 @@ internal sealed class MethodRig : IAsyncDisposable
             var dilution = PresentedDilution();
             var mainValve = ValveOpen("MainValve");
             var look = moving || mapping == null || dilution == null ? "" : $"{segment} {dilution} {mainValve}";
-            if (look != "" && look == last && Presented.LastOrDefault(-1) != dilution)
+            lock (_presented)
             {
-                Presented.Add(dilution!.Value);
+                if (look != "" && look == last && _presented.LastOrDefault(-1) != dilution)
+                {
+                    _presented.Add(dilution!.Value);
+                }
             }
             last = look;
 
@@ -286,10 +294,10 @@ internal sealed class MethodRig : IAsyncDisposable
         try
         {
             if (_panel != null) await _panel;
-            Device.Disconnect();
         }
         finally
         {
+            Device.Disconnect();
             _standIn.Dispose();
         }
     }

@@ -19,6 +19,7 @@ namespace EvoControl.Tests;
 [Collection("Settings")]
 public sealed class SessionSetupTests : IAsyncLifetime
 {
+    private readonly bool _applyStandard = Settings.Default.apply_standard;
     private WinoseServer _server = null!;
     private ServiceProvider _services = null!;
 
@@ -50,6 +51,7 @@ public sealed class SessionSetupTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        Settings.Default.apply_standard = _applyStandard;
         await _services.DisposeAsync();
         await _server.DisposeAsync();
     }

@@ -97,7 +97,7 @@ public abstract class PanelSelectBase
 	}
 
 	/// <summary>
-	/// Left steps the list index up and anything else steps it down, wrapping both ways. With 6
+	/// Clockwise steps the list index up and anything else steps it down, wrapping both ways. With 6
 	/// mappings, index 0 stepping down gives -1, which becomes 5. An empty list divides by zero.
 	/// </summary>
 	public PanelMotorMapping PeekNext(MovementDirection dir)

@@ -1,4 +1,5 @@
 using System.Linq;
+using EvoControl.Measurement.Standards;
 using Olfactometer.Data;
 
 namespace EvoControl.Measurement;
@@ -36,7 +37,7 @@ public class BlankErrorOverview
         {
             // A parse failure leaves unset counts at zero, though PresentedBlanks may already be
             // set.
-            Serilog.Log.ForContext<BlankErrorOverview>().Information("failed to check for blank air errors {EMessage}", e.Message);
+            MeasurementStandard.Logger.Information("failed to check for blank air errors {EMessage}", e.Message);
         }
     }
 

@@ -96,7 +96,7 @@ public class ASTM : MeasurementScriptBase
                     _presentationList.FindIndex(x => x == PresentationType.Sample);
                 var positionOfReferencePresentation =
                     _presentationList.FindIndex(x => x == PresentationType.Reference);
-                // Filter all indices with NO sample presentation to be distracted and set the mask only for them
+                // All seats of the pair take part: the mask, header and presentation counter go to each of them
                 var allPausedCenters = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
                 // First all sample air, then all reference air
                 var allSamplePresentations = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);

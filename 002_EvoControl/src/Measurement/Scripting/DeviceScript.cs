@@ -64,7 +64,7 @@ public abstract class DeviceScript : IDeviceStateSupplier
 
             Logger.Information("Starting device script {Name}", Name);
             mainTask.Start();
-            await cleanUp;
+            await Task.WhenAny(cleanUp); // waits for the clean-up without taking on its faults
             return await mainTask;
         }
         catch (OperationCanceledException)

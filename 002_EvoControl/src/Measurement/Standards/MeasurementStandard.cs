@@ -42,7 +42,7 @@ public static class MeasurementStandard
 
         var checkForActualSample = method.ScriptKey is MeasurementKey.CustomQuality;
 
-        // These methods only need one non-blank step. When they have it, the later checks,
+        // This method only needs one non-blank step. When it has it, the later checks,
         // including the minimum length, are skipped.
         if (checkForActualSample && dilSeries.Any(x => !x.IsBlank))
             return null;
