@@ -14,8 +14,8 @@ using WinoseStandIn;
 namespace EvoControl.Tests;
 
 /// <summary>
-/// The tests on the device stand-in's fixed ports (50020-50022, 54321). They run alone, after the
-/// others, as the main menu tests also point winose_url at their LIMS stand-in.
+/// The tests on the device stand-in's fixed ports (50020-50022, 54321). They never run beside
+/// another test (nor does any test of this project: Settings is one for the whole process).
 /// </summary>
 [CollectionDefinition("Device", DisableParallelization = true)]
 public sealed class DeviceCollection;
@@ -51,6 +51,7 @@ public sealed class AppShellTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        _services.GetRequiredService<VirtualSeatService>().Deactivate();
         _services.GetRequiredService<Device>().Disconnect();
         await _services.DisposeAsync();
         await _lims.DisposeAsync();

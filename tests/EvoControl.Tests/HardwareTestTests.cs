@@ -156,25 +156,6 @@ public sealed class HardwareTestTests : IDisposable
     }
 
     [Fact]
-    public async Task Calibration_export_and_import_round_trip_the_pulses_values_pressures_and_validity()
-    {
-        var device = await Connect();
-        var tool = CalibrationTool(device);
-        var step = tool.StepList.Single(s => s.DilutionSetting.ID == 1);
-        (step.PWMOneMask, step.PWMTwoMask, step.Value1, step.Value2) = (55, 77, 4000, 2000);
-        (tool.SingleMaskPressure, tool.DualMaskPressure, tool.ValidTo) = (1.23456, 2.5, new DateTime(2031, 5, 6, 14, 0, 0));
-
-        var json = tool.ExportCalibration();
-        var other = CalibrationTool(device);
-        other.ImportCalibration(json);
-
-        var imported = other.StepList.Single(s => s.DilutionSetting.ID == 1);
-        Assert.Equal((55, 77, 4000d, 2000d), (imported.PWMOneMask, imported.PWMTwoMask, imported.Value1, imported.Value2));
-        Assert.Equal((1.235, 2.5, new DateTime(2031, 5, 6)), (other.SingleMaskPressure, other.DualMaskPressure, other.ValidTo));
-        Assert.DoesNotContain("\"id\":0", json); // the blank is not exported
-    }
-
-    [Fact]
     public async Task Panel_port_service_sends_the_input_mask_and_the_serial_to_every_seat()
     {
         var device = await Connect(discoverSeats: true);

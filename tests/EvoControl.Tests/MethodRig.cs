@@ -114,8 +114,7 @@ internal sealed class MethodRig : IAsyncDisposable
         }
 
         await new InitEvoScript { Olfactometer = Device }.Run(CancellationToken.None);
-        // under load the seats may connect after the script sent its first panel properties
-        await Until(() => Device.SeatAggregate.Seats.Count == Seats);
+        await Until(() => Device.SeatAggregate.Seats.Count == Seats && Enumerable.Range(0, Seats).All(s => _standIn.Received(s).Count > 0));
 
         var steps = new DilutionSeriesViewModel(Device);
         steps.FromCollection(series.Select(v => Device.DilutionSystem.Dilutions.First(d => d.Value == v)));

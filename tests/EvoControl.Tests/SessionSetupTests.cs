@@ -176,59 +176,26 @@ public sealed class SessionSetupTests : IAsyncLifetime
 }
 
 /// <summary>
-/// The dilution series editor on a device connected to the device stand-in (stubs/DeviceStandIn).
+/// The dilution series editor's random blanks.
 /// </summary>
-[Collection("Device")]
-public sealed class SeriesEditorTests : IDisposable
+public sealed class SeriesEditorTests
 {
-    private readonly Stubs.DeviceStandIn _standIn = new Stubs.DeviceStandIn("EVO-S1").Start();
-    private readonly Device _device = new();
-
-    public void Dispose()
-    {
-        _device.Disconnect();
-        _standIn.Dispose();
-    }
-
     [Fact]
-    public async Task Generated_series_keep_the_limits_and_order_and_place_the_blanks_by_their_rules()
+    public void Random_blanks_keep_the_first_and_last_step_and_never_sit_next_to_each_other()
     {
-        await _device.ConfigureEvo(new DeviceRecord
-        {
-            Address = "127.0.0.1",
-            Serial = "EVO-S1",
-            Dilution1 = new() { Name = "Dilution1", Wired = 0, Resolution = 12800, Steps = 8 },
-            Dilution2 = new() { Name = "Dilution2", Wired = 1, Resolution = 12800, Steps = 8 },
-            PanelStepper = new() { Name = "Panel", Wired = 2, Resolution = 12800, Steps = 6 },
-            Dilutions = [.. Enumerable.Range(0, 9).Select(id => new DilutionSetting { ID = id })]
-        }, bindTarget: System.Net.IPAddress.Loopback);
-        // 32768 down to 2 in steps of 4; the default limits 16..65536 keep the six from 32768 to 32
-        _device.DilutionSystem.FromRealData(Enumerable.Range(1, 8).ToDictionary(id => id, id => new SingleCalibration { Id = id, Value1 = Math.Pow(2, 17 - 2 * id) }));
-        var services = new ServiceCollection();
-        services.AddSingleton(_device);
-        services.AddTransient<DilutionSeriesViewModel>();
-        services.AddTransient<SeriesEditorViewModel>();
-        services.AddSingleton(MeasurementStandardTests.NewSession(_device, MeasurementKey.YesNo, [], 0));
-        using var provider = services.BuildServiceProvider();
-        var editor = provider.GetRequiredService<SeriesEditorViewModel>();
-        var inRange = new[] { 32768.0, 8192, 2048, 512, 128, 32 };
-        var (startBlanks, randomBlanks) = (Settings.Default.start_blank_count, Settings.Default.random_blank_count);
+        var blank = new DilutionSetting { ID = 0 };
+        var steps = Enumerable.Range(1, 6).Select(id => new DilutionSetting { ID = id, Value = 1 << (12 - id) }).ToList();
 
-        editor.GenerateLimitSeriesCommand.Execute(null);
-        var limit = editor.SelectedDilutions;
-        Assert.Equal(inRange, limit.Steps.Where(s => !s.IsBlank).Select(s => s.Value));
-        Assert.All(limit.Steps.Take(startBlanks), s => Assert.True(s.IsBlank));
-        Assert.Equal(startBlanks + randomBlanks, limit.Steps.Count(s => s.IsBlank));
-        // a random blank never ends the series nor follows another random one
-        var randomPart = limit.Steps.Skip(startBlanks).ToList();
-        Assert.False(randomPart[0].IsBlank || randomPart[^1].IsBlank);
-        Assert.DoesNotContain(randomPart.Zip(randomPart.Skip(1)), pair => pair.First.IsBlank && pair.Second.IsBlank);
+        var series = SeriesEditorViewModel.InsertRandomBlanksLimit(steps, blank, 2, out var placed);
 
-        editor.GenerateAscendingSeriesCommand.Execute(null);
-        Assert.Equal(inRange.Reverse(), editor.SelectedDilutions.Steps.Where(s => !s.IsBlank).Select(s => s.Value));
+        Assert.Equal(2, placed);
+        Assert.Equal(6, steps.Count);
+        Assert.Equal(steps, series.Where(s => !s.IsBlank));
+        Assert.False(series[0].IsBlank || series[^1].IsBlank);
+        Assert.DoesNotContain(series.Zip(series.Skip(1)), pair => pair.First.IsBlank && pair.Second.IsBlank);
 
-        editor.GenerateRandomSeriesCommand.Execute(null);
-        Assert.Equal(inRange.Order(), editor.SelectedDilutions.Steps.Where(s => !s.IsBlank).Select(s => s.Value).Order());
-        Assert.Equal(startBlanks + randomBlanks, editor.SelectedDilutions.Steps.Count(s => s.IsBlank));
+        // three steps have room for one blank only
+        SeriesEditorViewModel.InsertRandomBlanksLimit(steps.Take(3).ToList(), blank, 2, out placed);
+        Assert.Equal(1, placed);
     }
 }

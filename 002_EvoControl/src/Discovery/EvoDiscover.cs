@@ -25,7 +25,7 @@ namespace EvoControl.Discovery
         private const string AnySerial = "Alder";
 
         /// <summary>
-        /// the panel bus reads the replies 500 ms after the broadcast
+        /// how long the replies are waited for: the panel bus reads them 500 ms after the broadcast
         /// </summary>
         private static readonly TimeSpan ReplyTime = TimeSpan.FromMilliseconds(1000);
 

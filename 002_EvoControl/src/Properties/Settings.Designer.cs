@@ -450,12 +450,15 @@ namespace EvoControl.Properties {
             }
         }
         
-        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool indicator_evo8_style {
             get {
                 return ((bool)(this["indicator_evo8_style"]));
+            }
+            set {
+                this["indicator_evo8_style"] = value;
             }
         }
         

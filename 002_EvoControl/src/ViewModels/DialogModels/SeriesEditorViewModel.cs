@@ -11,14 +11,13 @@ namespace EvoControl.ViewModels.DialogModels;
 
 public partial class SeriesEditorViewModel : ObservableObject
 {
-    private readonly IServiceProvider _serviceProvider;
+    private readonly UserInterfaceHost _mainWindow;
     private readonly SessionViewModel _session;
     private readonly bool _methodUsesBlanks;
 
-    public SeriesEditorViewModel(Device device, IServiceProvider serviceProvider, SessionViewModel session)
+    public SeriesEditorViewModel(Device device, UserInterfaceHost mainWindow, IServiceProvider serviceProvider, SessionViewModel session)
     {
-        // The host window is looked up only when a warning is shown.
-        _serviceProvider = serviceProvider;
+        _mainWindow = mainWindow;
         _session = session;
         // Получить список доступных концентраций из моторной панели устройства, кроме холостых.
         NonBlankDilutions = device.DilutionSystem.Dilutions.Where(x => !x.IsBlank).Select(x => x.Value).OrderByDescending(x => x).ToList();
@@ -215,7 +214,7 @@ public partial class SeriesEditorViewModel : ObservableObject
         // Warn when the row had too few free spots for the configured number of random blanks. The
         // series is still returned.
         if (blankCount < Settings.Default.random_blank_count)
-            ShowBlankPlacementFailed();
+            _ = System.Windows.MessageBox.Show(_mainWindow, Resources.BlankPlacementFailed, Resources.AttentionNoun, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
 
         //Добавляем холостые в начало серии.
         for (int i = 0; i < Settings.Default.start_blank_count; i++)
@@ -227,7 +226,4 @@ public partial class SeriesEditorViewModel : ObservableObject
 
         return dilutions;
     }
-
-    private void ShowBlankPlacementFailed() =>
-        _ = System.Windows.MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), Resources.BlankPlacementFailed, Resources.AttentionNoun, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
 }

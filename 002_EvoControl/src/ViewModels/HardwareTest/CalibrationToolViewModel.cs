@@ -94,14 +94,8 @@ public partial class CalibrationToolViewModel : ObservableObject
             return;
         }
 
-        ImportCalibration(File.ReadAllText(openFileDialog.FileName));
-    }
+        var stringContent = File.ReadAllText(openFileDialog.FileName);
 
-    /// <summary>
-    /// Reads a calibration file's JSON into the step list, the validity and the mask pressures.
-    /// </summary>
-    internal void ImportCalibration(string stringContent)
-    {
         var deserialized = JsonConvert.DeserializeObject<CalibrationSetHelper>(stringContent);
         if (deserialized == null)
         {
@@ -139,21 +133,6 @@ public partial class CalibrationToolViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(NotRunning))]
     private void ExportCalibrationToFile()
     {
-        var json = ExportCalibration();
-
-        var saveFileDialog = new SaveFileDialog()
-        {
-            DefaultExt = "*.json",
-            Filter = "Json (.json)|*.json|Alle|*.*"
-        };
-        if (saveFileDialog.ShowDialog() == true)
-        {
-            File.WriteAllText(saveFileDialog.FileName, json);
-        }
-    }
-
-    internal string ExportCalibration()
-    {
         // export the calibration to a json file
         var export = new CalibrationSetHelper()
         {
@@ -176,7 +155,17 @@ public partial class CalibrationToolViewModel : ObservableObject
             });
         }
 
-        return JsonConvert.SerializeObject(export);
+        var json = JsonConvert.SerializeObject(export);
+
+        var saveFileDialog = new SaveFileDialog()
+        {
+            DefaultExt = "*.json",
+            Filter = "Json (.json)|*.json|Alle|*.*"
+        };
+        if (saveFileDialog.ShowDialog() == true)
+        {
+            File.WriteAllText(saveFileDialog.FileName, json);
+        }
     }
 
     [RelayCommand]
