@@ -87,6 +87,12 @@ public partial class SessionSettingsViewModel : ViewModelBase, IPageViewModel
         _serviceProvider.GetRequiredService<NavigationService>().Navigate<SampleSelectionViewModel>();
     }
 
+    [RelayCommand]
+    private void NavigateBackToMainMenu()
+    {
+        _serviceProvider.GetRequiredService<NavigationService>().Navigate<MainMenuViewModel>();
+    }
+
     private void ShowProblem(string problem) =>
         MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), problem, Resources.AttentionNoun, MessageBoxButton.OK, MessageBoxImage.Warning);
 }

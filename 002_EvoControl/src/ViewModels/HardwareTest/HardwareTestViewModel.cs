@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.Input;
 using EvoControl.Dialogs;
+using EvoControl.Services;
 using EvoControl.UserInterface;
 using Olfactometer.Base;
 using Olfactometer.Evo;
@@ -14,12 +15,14 @@ namespace EvoControl.ViewModels.HardwareTest;
 public sealed partial class HardwareTestViewModel : ViewModelBase, IPageViewModel, IDisposable
 {
     private readonly UserInterfaceHost _mainWindow;
+    private readonly NavigationService _navigationService;
 
-    public HardwareTestViewModel(Device device, UserInterfaceHost mainWindow, MotorDiagnosisViewModel motorDiagnosis,
+    public HardwareTestViewModel(Device device, UserInterfaceHost mainWindow, NavigationService navigationService, MotorDiagnosisViewModel motorDiagnosis,
         PressureGaugeViewModel pressureGauge, PowerOutputsViewModel powerOutputs, CalibrationToolViewModel calibrationTool)
     {
         Header = Properties.Resources.HardwareTestHeader;
         _mainWindow = mainWindow;
+        _navigationService = navigationService;
         MotorDiagnosis = motorDiagnosis;
         MotorDials = [new(device, MotorType.Panel), new(device, MotorType.Dilution1), new(device, MotorType.Dilution2)];
         PressureGauge = pressureGauge;
@@ -54,6 +57,12 @@ public sealed partial class HardwareTestViewModel : ViewModelBase, IPageViewMode
     private void ShowDeviceConfigTool()
     {
         new DeviceConfigToolDialog { Owner = _mainWindow }.ShowDialog();
+    }
+
+    [RelayCommand]
+    private void NavigateBackToMainMenu()
+    {
+        _navigationService.Navigate<MainMenuViewModel>();
     }
 
     public void Dispose()
