@@ -1,4 +1,8 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using EvoControl.ViewModels;
+using Olfactometer.Motors;
 
 namespace EvoControl.Dialogs
 {
@@ -16,6 +20,24 @@ namespace EvoControl.Dialogs
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
+        }
+
+        /// <summary>
+        /// Drags the selected available dilution, where its list may start a drag.
+        /// </summary>
+        private void AvailableDilutions_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (e.LeftButton == MouseButtonState.Pressed && sender is ListBox { DataContext: DilutionSeriesViewModel { CanStartDrag: true, SelectedDilution: { } step } } list)
+                DragDrop.DoDragDrop(list, step, DragDropEffects.Copy);
+        }
+
+        /// <summary>
+        /// A dilution dropped on the selected series is added at its end.
+        /// </summary>
+        private void SelectedDilutions_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(typeof(DilutionSetting)) is DilutionSetting step)
+                ((DilutionSeriesViewModel)((FrameworkElement)sender).DataContext).Steps.Add(step);
         }
     }
 }

@@ -15,7 +15,8 @@ namespace EvoControl.Dialogs
 
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
-            DialogResult = ((ViewModels.DialogModels.LoadExistingMeasurementsViewModel)DataContext).SelectedItem != null;
+            if (((ViewModels.DialogModels.LoadExistingMeasurementsViewModel)DataContext).SelectedItem != null)
+                DialogResult = true;
         }
     }
 }

@@ -96,7 +96,14 @@ public partial class SessionViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Tells the views that any value may have changed, e.g. inside the results.
+    /// Tells the views that any value may have changed, e.g. inside the results; the results are
+    /// set anew, so lists of the same instances rebuild their rows.
     /// </summary>
-    public void ForceRefreshBindings() => OnPropertyChanged(string.Empty);
+    public void ForceRefreshBindings()
+    {
+        var results = ResultsCurrentSample;
+        ResultsCurrentSample = null;
+        ResultsCurrentSample = results;
+        OnPropertyChanged(string.Empty);
+    }
 }
