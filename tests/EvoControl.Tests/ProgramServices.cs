@@ -10,6 +10,13 @@ namespace EvoControl.Tests;
 internal static class ProgramServices
 {
     /// <summary>
+    /// On two cores the pool starts with two threads and adds more slowly; the device's timers,
+    /// seats and stand-ins then wait for a thread longer than the device's 500 ms discovery window.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartWithEnoughThreads() => ThreadPool.SetMinThreads(16, 16);
+
+    /// <summary>
     /// The named client "winose" as App.xaml.cs registers it.
     /// </summary>
     public static IServiceCollection AddWinoseClient(this IServiceCollection services)
