@@ -60,6 +60,19 @@ public sealed class MethodTests
         }
     }
 
+    [Fact]
+    public async Task Forced_choice_notes_a_missed_reply_on_the_seat_that_missed_it()
+    {
+        await using var rig = await MethodRig.Start(MeasurementKey.DualForcedChoice, 2, 1000, 300);
+        rig.Answer = s => s.Seat == 0 ? ForcedChoice(s, 1000) : null;
+
+        await rig.Measure();
+
+        Assert.All(rig.Codes(1), code => Assert.Equal(42, code));
+        Assert.Contains($"header.text={Resources.MissedReplyNote}", rig.StandIn.Received(1));
+        Assert.DoesNotContain($"header.text={Resources.MissedReplyNote}", rig.StandIn.Received(0));
+    }
+
     /// <summary>after the third presentation of a pair the assessor names the presentation it got
     /// the odour at, with the reply kind Kind gives (0 sure, 1 unsure), or says "other" (kind 2) of
     /// the first when it detected none; once it pressed it has nothing more to say</summary>

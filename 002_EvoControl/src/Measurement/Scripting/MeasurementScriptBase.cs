@@ -297,6 +297,7 @@ public abstract class MeasurementScriptBase : DeviceScript
                     EndReplyWindow(seat);
                 }
                 ReplyMap[seat] = reply;
+                reply.SeatNumber = seat;
 
                 response(reply);
             }
