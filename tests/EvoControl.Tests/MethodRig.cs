@@ -114,7 +114,10 @@ internal sealed class MethodRig : IAsyncDisposable
         }
 
         await new InitEvoScript { Olfactometer = Device }.Run(CancellationToken.None);
-        await Until(() => Device.SeatAggregate.Seats.Count == Seats && Enumerable.Range(0, Seats).All(s => _standIn.Received(s).Count > 0));
+        // The script sends its panel properties about 700 ms after the discovery; a seat connected
+        // later than that (a busy machine) has none. The frames in flight land before the panel sits.
+        await Until(() => Device.SeatAggregate.Seats.Count == Seats);
+        await Task.Delay(300);
 
         var steps = new DilutionSeriesViewModel(Device);
         steps.FromCollection(series.Select(v => Device.DilutionSystem.Dilutions.First(d => d.Value == v)));
