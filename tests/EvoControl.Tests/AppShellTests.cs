@@ -66,14 +66,7 @@ public sealed class AppShellTests : IAsyncLifetime
         return menu;
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            Assert.True(waited < 5000, "timed out");
-            await Task.Delay(20);
-        }
-    }
+    private static Task Until(Func<bool> condition) => MethodRig.Until(condition);
 
     [Fact]
     public async Task The_main_menu_finds_connects_and_disconnects_the_device_with_its_LIMS_calibration()

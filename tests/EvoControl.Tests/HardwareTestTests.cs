@@ -62,14 +62,7 @@ public sealed class HardwareTestTests : IDisposable
         return _device;
     }
 
-    private static async Task Until(Func<bool> condition, int ms = 5000)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            Assert.True(waited < ms, "timed out");
-            await Task.Delay(20);
-        }
-    }
+    private static Task Until(Func<bool> condition) => MethodRig.Until(condition);
 
     private static CalibrationToolViewModel CalibrationTool(Device device)
     {
