@@ -111,8 +111,12 @@ namespace Olfactometer.Evo
 					{
 						await _seatComm.Connect(seat);
 						// The seat is added only after Connect succeeds, so Seats never holds a
-						// seat that failed to connect.
-						Seats.Add(seat);
+						// seat that failed to connect. Replies of several seats finish their
+						// connects on several threads at once, so the adds take turns.
+						lock (Seats)
+						{
+							Seats.Add(seat);
+						}
 					}
 					catch(Exception ex)
 					{
