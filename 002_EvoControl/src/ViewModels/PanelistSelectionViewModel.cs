@@ -85,13 +85,13 @@ public partial class PanelistSelectionViewModel : ViewModelBase, IPageViewModel,
         catch (Exception ex)
         {
             Logger.Warning("Failed to load the panelists {ErrorMessage}", ex.Message);
-            ShowLimsError();
+            ShowLimsError(ex.Message);
         }
         OnPropertyChanged(nameof(AvailablePanelists));
     }
 
-    private void ShowLimsError() =>
-        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), Resources.LIMSAccessError, Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
+    private void ShowLimsError(string reason) =>
+        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), string.Format(Resources.LIMSAccessError, reason), Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
 
     /// <summary>
     /// Seats the selected panelist at the (zero-based) seat, in place of whoever sat there.

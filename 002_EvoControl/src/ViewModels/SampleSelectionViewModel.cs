@@ -55,13 +55,13 @@ public partial class SampleSelectionViewModel : ViewModelBase, IPageViewModel, I
         catch (Exception ex)
         {
             Logger.Warning("Failed to load the samples {ErrorMessage}", ex.Message);
-            ShowLimsError();
+            ShowLimsError(ex.Message);
         }
         OnPropertyChanged(nameof(AvailableSamples));
     }
 
-    private void ShowLimsError() =>
-        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), Resources.LIMSAccessError, Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
+    private void ShowLimsError(string reason) =>
+        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), string.Format(Resources.LIMSAccessError, reason), Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
 
     [RelayCommand]
     private void AddSample(SampleModel? sample)
