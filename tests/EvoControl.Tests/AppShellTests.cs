@@ -1,5 +1,6 @@
 using System.Net;
 using EvoControl.Discovery;
+using EvoControl.Measurement.Standards;
 using EvoControl.Properties;
 using EvoControl.Services;
 using EvoControl.Stores;
@@ -45,6 +46,9 @@ public sealed class AppShellTests : IAsyncLifetime
         services.AddSingleton<VirtualSeatService>();
         services.AddTransient<EvoDiscover>();
         services.AddTransient<MainMenuViewModel>();
+        services.AddSingleton<SessionViewModel>();
+        services.AddTransient<DilutionSeriesViewModel>();
+        services.AddTransient<SessionSettingsViewModel>();
         services.AddWinoseClient();
         _services = services.BuildServiceProvider();
     }
@@ -108,6 +112,30 @@ public sealed class AppShellTests : IAsyncLifetime
         Assert.False(virtualSeats.IsRunning);
         Assert.False(menu.NavigateToHardwareTestCommand.CanExecute(null));
         await Until(() => _standIn.BoardClients == 0);
+    }
+
+    [Fact]
+    public async Task The_session_settings_page_offers_every_method_and_switches_the_device_to_its_dilution_set()
+    {
+        var menu = Menu("winose");
+        var found = new TaskCompletionSource();
+        menu.Discover.DevicesFound += (_, _) => found.TrySetResult();
+        menu.SearchForDevicesCommand.Execute(null);
+        await found.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await menu.ConnectCommand.ExecuteAsync(null);
+        var dilutions = _services.GetRequiredService<Device>().DilutionSystem;
+        var page = _services.GetRequiredService<SessionSettingsViewModel>();
+        (double, int) Id2() => dilutions.Dilutions.Where(d => d.ID == 2).Select(d => (d.Value, d.PWMValue)).Single();
+
+        Assert.Equal(MeasurementStandard.AvailableMethods, page.Methods);
+        page.SelectedMethod = page.Methods.First(m => m.ScriptKey == MeasurementKey.YesNo);
+        Assert.Equal((16384.0, 50), Id2());
+        // two cups: the dual-mask set (value2, pwmTwoMask)
+        page.SelectedMethod = page.Methods.First(m => m.ScriptKey == MeasurementKey.DualForcedChoice);
+        Assert.Equal((8192.0, 70), Id2());
+        page.SelectedMethod = page.Methods.First(m => m.ScriptKey == MeasurementKey.TriangleBag);
+        Assert.Equal([0, 1, 2, 3, 4], dilutions.Dilutions.Select(d => d.ID));
+        Assert.Equal((30.0, 20), Id2());
     }
 
     [Fact]

@@ -52,6 +52,10 @@ public partial class SessionSettingsViewModel : ViewModelBase, IPageViewModel
     {
         Session.SelectedMethod = value;
         if (value != null) PresentationTime = value.PresentationTime;
+        // the dilution set the method is calibrated for: its mask count's set, or its own named set where the device has it
+        if (value != null && _device.DilutionSystem is { } dilutions)
+            dilutions.SwitchSet(value.OverrideCupCount ?? value.CupCount,
+                value.SpecialCalibrationName != null && dilutions.HasSetForMethod(value.SpecialCalibrationName) ? value.SpecialCalibrationName : null);
     }
 
     partial void OnPresentationTimeChanged(int value)
