@@ -127,6 +127,18 @@ public class MeasurementStandardTests : IDisposable
     }
 
     [Fact]
+    public void Triangle_bag_threshold_lies_at_the_boundary_next_to_the_lowest_correct_bag()
+    {
+        // right at 1024 and 2048, wrong beyond; a chance hit at 4096 above a miss; never wrong
+        var results = Round(MeasurementKey.TriangleBag, [1024, 2048, 4096, 8192], false,
+            [6, 6, 1, 1], [6, 1, 6, 1], [6, 6, 6, 6]).Rounds[0].Results;
+
+        Assert.Equal(0.5 * (Math.Log10(2048) + Math.Log10(4096)), results[0].ITE!.Value, 6);
+        Assert.Equal(0.5 * (Math.Log10(4096) + Math.Log10(8192)), results[1].ITE!.Value, 6);
+        Assert.Equal((null, false), (results[2].ITE, results[2].Valid));
+    }
+
+    [Fact]
     public void Korea_ES09301_threshold_is_the_step_before_the_first_wrong_bag_after_two_right_ones()
     {
         // codes 1 = right bag, 2 = wrong bag

@@ -302,9 +302,10 @@ public static class MeasurementStandard
                 .OrderByDescending(step => step.Dilution.Value)
                 .FirstOrDefault();
 
+            // the miss next to the lowest correct step, on its more dilute side
             var highestIncorrectStep = allPresentedSteps
-                .Where(step => step.ReplyCodeSample == ReplyCode.SampleMiss)
-                .OrderByDescending(step => step.Dilution.Value)
+                .Where(step => step.ReplyCodeSample == ReplyCode.SampleMiss && step.Dilution.Value > lowestCorrectStep?.Dilution.Value)
+                .OrderBy(step => step.Dilution.Value)
                 .FirstOrDefault();
 
             // if both are not-null and the correctness goes from incorrect->correct going higher in the series //
