@@ -59,7 +59,7 @@ namespace EvoControl.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5090/version.json")]
         public string update_meta_location {
             get {
                 return ((string)(this["update_meta_location"]));
@@ -68,7 +68,7 @@ namespace EvoControl.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5090/")]
         public string update_base_location {
             get {
                 return ((string)(this["update_base_location"]));
