@@ -133,6 +133,19 @@ public sealed class AppShellTests : IAsyncLifetime
         // two cups: the dual-mask set (value2, pwmTwoMask)
         page.SelectedMethod = page.Methods.First(m => m.ScriptKey == MeasurementKey.DualForcedChoice);
         Assert.Equal((8192.0, 70), Id2());
+        // "use single mask" ticked after choosing it: the check box reconfigures the methods, the set follows
+        var singleMask = Settings.Default.dfc_single_mask;
+        try
+        {
+            Settings.Default.dfc_single_mask = true;
+            page.UpdateMethodsCommand.Execute(null);
+            Assert.Equal((16384.0, 50), Id2());
+        }
+        finally
+        {
+            Settings.Default.dfc_single_mask = singleMask;
+            page.UpdateMethodsCommand.Execute(null);
+        }
         page.SelectedMethod = page.Methods.First(m => m.ScriptKey == MeasurementKey.TriangleBag);
         Assert.Equal([0, 1, 2, 3, 4], dilutions.Dilutions.Select(d => d.ID));
         Assert.Equal((30.0, 20), Id2());

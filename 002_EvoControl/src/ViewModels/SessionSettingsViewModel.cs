@@ -52,10 +52,17 @@ public partial class SessionSettingsViewModel : ViewModelBase, IPageViewModel
     {
         Session.SelectedMethod = value;
         if (value != null) PresentationTime = value.PresentationTime;
-        // the dilution set the method is calibrated for: its mask count's set, or its own named set where the device has it
-        if (value != null && _device.DilutionSystem is { } dilutions)
-            dilutions.SwitchSet(value.OverrideCupCount ?? value.CupCount,
-                value.SpecialCalibrationName != null && dilutions.HasSetForMethod(value.SpecialCalibrationName) ? value.SpecialCalibrationName : null);
+        SwitchDilutionSet(value);
+    }
+
+    /// <summary>
+    /// The dilution set the method is calibrated for: its mask count's set, or its own named set where the device has it.
+    /// </summary>
+    private void SwitchDilutionSet(MethodConfigBase? method)
+    {
+        if (method != null && _device.DilutionSystem is { } dilutions)
+            dilutions.SwitchSet(method.OverrideCupCount ?? method.CupCount,
+                method.SpecialCalibrationName != null && dilutions.HasSetForMethod(method.SpecialCalibrationName) ? method.SpecialCalibrationName : null);
     }
 
     partial void OnPresentationTimeChanged(int value)
@@ -74,6 +81,7 @@ public partial class SessionSettingsViewModel : ViewModelBase, IPageViewModel
             method.ReconfigureForDevice(_device.MetaData.Variant);
         Methods = MeasurementStandard.AvailableMethods.Where(m => m.HasDeviceSupport(_device.MetaData)).ToList();
         if (SelectedMethod != null && !Methods.Contains(SelectedMethod)) SelectedMethod = null;
+        SwitchDilutionSet(SelectedMethod); // its cup count may have changed
     }
 
     public bool CanNavigateToSampleSelection => SelectedMethod != null;
