@@ -95,7 +95,7 @@ public sealed class HardwareTestTests : IDisposable
         Assert.True(diagnosis.IsLoadTestRunning);
         await Until(() => Enumerable.Range(0, 6).Count(seat => _standIn.Received(seat).Contains("root.state=yesno")) == 2);
         Assert.All(Enumerable.Range(0, 6), seat => Assert.Contains("root.presentationTime=2500", _standIn.Received(seat)));
-        await Until(() => diagnosis.PanelPosition == device.PanelStepper.PositionSteps && diagnosis.PanelMicroStep == _standIn.Position(2));
+        await Until(() => diagnosis.PanelPosition == device.PanelStepper.StepModulo && diagnosis.PanelMicroStep == _standIn.Position(2));
 
         diagnosis.StartLoadTestCancelCommand.Execute(null);
         await run;
