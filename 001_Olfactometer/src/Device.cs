@@ -320,9 +320,10 @@ namespace Olfactometer
             }
             catch (Exception exception)
             {
-                // The exception is logged as indented JSON. "throw;" rethrows it with its original
-                // stack trace.
+                // The exception is logged as indented JSON and the queue's connection closed.
+                // "throw;" rethrows it with its original stack trace.
                 Logger.Error($"{JsonConvert.SerializeObject(exception, Formatting.Indented)}");
+                CommandQueue?.Dispose();
                 throw;
             }
 

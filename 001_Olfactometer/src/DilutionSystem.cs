@@ -53,6 +53,11 @@ namespace Olfactometer
         public int PWMBlank { get; set; }
         public int StageDelay { get; set; }
 
+        /// <summary>
+        /// Counts the DriveTo calls, so a deferred move sees whether a later dilution came after it.
+        /// </summary>
+        private int _driveCount;
+
         private IStepperMotor DilutionMotor1 { get; set; }
         private IStepperMotor DilutionMotor2 { get; set; }
         private EvoOutputAggregate Outputs { get; set; }
@@ -139,6 +144,7 @@ namespace Olfactometer
             Logger.Info(
                 $"Setting dilution {setting.Detail}, with Delay {StageDelay}," +
                 $" M1-Delay {setting.DelayFirstStage}, M2-Delay {setting.DelaySecondStage}");
+            var drive = ++_driveCount;
 
             if (setting.PWMValue >= 0 && PWMWired >= 0)
             {
@@ -161,11 +167,14 @@ namespace Olfactometer
                 {
                     
                     // The task completes at its first await, so DriveTo returns, and the valve
-                    // below is switched, before the deferred motor moves.
+                    // below is switched, before the deferred motor moves. A dilution set meanwhile
+                    // drops the deferred move.
                     new Task(async () =>
                     {
                         
                         await Task.Delay(StageDelay);
+                        if (drive != _driveCount)
+                            return;
                         if (absolute)
                             DilutionMotor1.MoveTo(setting.M1);
                         else
@@ -183,6 +192,8 @@ namespace Olfactometer
                     {
                         
                         await Task.Delay(StageDelay);
+                        if (drive != _driveCount)
+                            return;
                         if (absolute)
                             DilutionMotor2.MoveTo(setting.M2);
                         else

@@ -167,7 +167,17 @@ namespace Olfactometer
                 Logger.Info($"Sending panel broadcast with serial {serial}");
                 byte[] buffer = Encoding.ASCII.GetBytes(serial);
 
-                udpClient.Send(buffer, buffer.Length, new IPEndPoint(IPAddress.Broadcast, PanelDiscoverPort));
+                try
+                {
+                    udpClient.Send(buffer, buffer.Length, new IPEndPoint(IPAddress.Broadcast, PanelDiscoverPort));
+                }
+                catch (SocketException ex)
+                {
+                    // No replies to wait for; nothing awaits this method, so the failure ends here.
+                    Logger.Error("failed to send panel broadcast " + ex.Message);
+                    udpClient.Close();
+                    return;
+                }
 
                 // otherwise it's dropped by the OS before we processed the return
                 Task.Delay(TimeSpan.FromMilliseconds(500)).ContinueWith(antec =>

@@ -39,16 +39,26 @@ namespace Olfactometer
                 throw new InvalidOperationException($"invalid message size: {MessageSize}");
             }
 
+            // Bytes left over from an earlier connection belong to no message of this one.
+            accum.Clear();
             _socket = new TcpClient();
-            await _socket.ConnectAsync(target.Address, target.Port);
+            try
+            {
+                await _socket.ConnectAsync(target.Address, target.Port);
+            }
+            catch
+            {
+                _socket.Close();
+                throw;
+            }
 
             NetworkStream s = _socket.GetStream();
 
             Logger.Info($"Connected to {target}");
 
-            s.BeginRead(_buf, 0, _buf.Length, ReceiveCallback, s);
-
             this.Remote = target;
+
+            s.BeginRead(_buf, 0, _buf.Length, ReceiveCallback, s);
         }
 
         private void ReceiveCallback(IAsyncResult result)
@@ -91,6 +101,7 @@ namespace Olfactometer
             catch (IOException e)
             {
                 Logger.Error("io Ex in receive " + e.Message + ", raising connection lost");
+                Disconnect();
                 ConnectionLost?.Invoke(this, new ConnectionLostEventArgs(this.Remote));
             }
             catch (Exception e)
@@ -150,9 +161,20 @@ namespace Olfactometer
 
         public event EventHandler<IncomingEventArgs> IncomingEvent;
 
+        /// <summary>
+        /// A handler's fault is logged, so it neither drops the messages behind it nor stops the
+        /// read loop.
+        /// </summary>
         protected void OnIncomingEvent(IncomingEventArgs e)
         {
-            IncomingEvent?.Invoke(this, e);
+            try
+            {
+                IncomingEvent?.Invoke(this, e);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Error in a handler of incoming data " + ex.Message);
+            }
         }
     }
 }

@@ -33,8 +33,15 @@ namespace Olfactometer
         {
             if (_socket != null)
             {
-                int cnt = await _socket.SendAsync(datagram, datagram.Length, target);
-                return cnt == datagram.Length;
+                try
+                {
+                    int cnt = await _socket.SendAsync(datagram, datagram.Length, target);
+                    return cnt == datagram.Length;
+                }
+                catch (ObjectDisposedException)
+                {
+                    // closed by Dispose
+                }
             }
             return false;
         }
@@ -86,6 +93,13 @@ namespace Olfactometer
             {
                 // happens normally on app shut down
                 Log.TraceEvent(TraceEventType.Information, 0, "Halted EndReceive due to disposing...");
+            }
+            catch (SocketException ex)
+            {
+                // A transient error, such as a reset reported for an earlier send to a closed
+                // port, ends only this receive: the next one is queued.
+                Log.TraceEvent(TraceEventType.Error, 0, "Error while receiving {0}", ex.Message);
+                _socket.BeginReceive(ReceiveCallback, null);
             }
             catch (Exception ex)
             {

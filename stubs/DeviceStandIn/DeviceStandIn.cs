@@ -46,6 +46,9 @@ public sealed class DeviceStandIn(params string[] seatSerials) : IDisposable
     /// <summary>commands are still carried out, but none is answered</summary>
     public bool WithholdReplies { get; set; }
 
+    /// <summary>replies leave with a bit of their value flipped, so their checksum fails</summary>
+    public bool CorruptReplies { get; set; }
+
     public int BoardClients => _boardClients;
 
     public static IPAddress SeatAddress(int seat) => new([127, 0, 0, (byte)(seat + 2)]);
@@ -224,6 +227,7 @@ public sealed class DeviceStandIn(params string[] seatSerials) : IDisposable
         reply[3] = op;
         BinaryPrimitives.WriteInt32BigEndian(reply.AsSpan(4), result);
         for (var i = 0; i < 8; i++) reply[8] += reply[i];
+        if (CorruptReplies) reply[7] ^= 1;
         return reply;
     }
 

@@ -48,10 +48,10 @@ public sealed class DeviceJobTests : IDisposable
         PWMBlank = 40,
     };
 
-    private async Task<Device> Connect(bool skipSerial = false)
+    private async Task<Device> Connect(bool skipSerial = false, DeviceRecord? record = null)
     {
         var device = new Device();
-        await device.ConfigureEvo(Record(), bindTarget: IPAddress.Loopback, skipSerial: skipSerial);
+        await device.ConfigureEvo(record ?? Record(), bindTarget: IPAddress.Loopback, skipSerial: skipSerial);
         _devices.Add(device);
         return device;
     }
@@ -90,6 +90,12 @@ public sealed class DeviceJobTests : IDisposable
         Assert.NotNull(device.PanelSelect.GetMappingForSeat(5));
 
         device.Disconnect();
+        await Until(() => _standIn.BoardClients == 0);
+
+        // a variant it does not know stops the set-up, and the board connection it opened is closed
+        var unknown = Record();
+        unknown.Type = "Other";
+        await Assert.ThrowsAsync<ArgumentException>(() => new Device().ConfigureEvo(unknown, bindTarget: IPAddress.Loopback));
         await Until(() => _standIn.BoardClients == 0);
     }
 
@@ -164,12 +170,24 @@ public sealed class DeviceJobTests : IDisposable
     [Fact]
     public async Task GetAnalogOutput_reads_the_pressure_value()
     {
-        var device = await Connect();
+        var record = Record();
+        record.Outputs.Add(new Output { Name = "Flow", Wired = 1, Bank = 5 });
+        var device = await Connect(record: record);
         _standIn.Pressure = 7218;
 
         device.Outputs.GetAnalogOutput(0);
 
         await Until(() => device.Outputs.Inputs[0].Value == 7218);
+
+        // a reply whose checksum fails is dropped, and the read after it still reaches its own input
+        _standIn.Pressure = 100;
+        _standIn.CorruptReplies = true;
+        device.Outputs.GetAnalogOutput(0);
+        await Task.Delay(300);
+        _standIn.CorruptReplies = false;
+        device.Outputs.GetAnalogOutput(1);
+        await MethodRig.Until(() => device.Outputs.Inputs[1].Value == 100, 6000);
+        Assert.Equal(7218, device.Outputs.Inputs[0].Value);
     }
 
     [Fact]
@@ -194,6 +212,14 @@ public sealed class DeviceJobTests : IDisposable
 
         dilutions.SetToBlank();
         await Expect(0, 0, 40);
+
+        // a step whose first stage is delayed, followed at once by the blank: the delayed move is dropped
+        dilutions.StageDelay = 300;
+        dilutions.Dilutions[2].DelayFirstStage = true;
+        dilutions.SetDilution(2);
+        dilutions.SetToBlank();
+        await Until(() => _standIn.Position(1) == -5 * 1600); // wheel 2 turns to the step and back, past the delay
+        await Expect(0, 0, 40);
     }
 
     [Fact]
@@ -216,8 +242,16 @@ public sealed class DeviceJobTests : IDisposable
     {
         var device = await Connect(skipSerial);
         var pressed = new TaskCompletionSource<SeatButtonPressedEventArgs>();
-        device.SeatAggregate.SeatButtonPressed += (_, e) => pressed.TrySetResult(e);
+        // a handler that fails on one press does not keep the next one from the others
+        device.SeatAggregate.SeatButtonPressed += (_, e) =>
+        {
+            if (e.ButtonCode == 0x08) throw new InvalidOperationException("handler fault");
+            pressed.TrySetResult(e);
+        };
 
+        // overlapping searches: each seat answers every one of them, and is connected once
+        device.SeatAggregate.DiscoverSeats(Serial);
+        device.SeatAggregate.DiscoverSeats(Serial);
         device.SeatAggregate.DiscoverSeats(Serial);
         await Until(() => device.SeatAggregate.Seats.Count == seats.Length);
         await Task.Delay(200);
@@ -228,6 +262,7 @@ public sealed class DeviceJobTests : IDisposable
         foreach (var seat in seats)
             await Until(() => _standIn.Received(seat).Contains("root.state=start"));
 
+        _standIn.Press(1, 0x08);
         _standIn.Press(1, 0x09);
         var e = await pressed.Task.WaitAsync(TimeSpan.FromSeconds(3));
         Assert.Equal((1, 0x09), (e.Seat, e.ButtonCode));

@@ -193,7 +193,7 @@ public class Device : IDeviceStateSupplier
         //the panel assumes it is centered at #2 in the panel (defined by the map index) - equals main sector/main seat position
         var motMap = new List<int>();
         // Every known variant shares one six-position panel map; Unknown or an unlisted value
-        // throws, after the queue has already been started.
+        // throws, after the queue has already been started, so the queue is closed first.
         switch (devRecord.Variant)
         {
             case DeviceVariant.EvoEight:
@@ -216,6 +216,7 @@ public class Device : IDeviceStateSupplier
             }
             default:
             {
+                CommandQueue.Dispose();
                 throw new ArgumentException($"unknown device variant/type {devRecord.Variant}");
             }
         }

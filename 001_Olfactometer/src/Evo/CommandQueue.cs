@@ -133,7 +133,14 @@ namespace Olfactometer.Evo
         public IPAddress Target
         {
             get => _boardIPE.Address;
-            set => _boardIPE.Address = value;
+            set
+            {
+                // The board connection follows the address: the socket is closed and connected to
+                // the new one.
+                _boardIPE.Address = value;
+                _socket.Disconnect();
+                Task.Run(() => _socket.Connect(_boardIPE)).Wait();
+            }
         }
         #region IDisposable Support
 
@@ -185,10 +192,12 @@ namespace Olfactometer.Evo
             IActor actor = null;
 
 
-            // A bad checksum is logged, but the reply is still matched and passed on.
+            // A reply with a bad checksum is logged and dropped; the head stays pending, so the
+            // timeout handling deals with it.
             if (!reply.HasValidChecksum())
             {
                 Logger.Warn($"Invalid checksum in {reply}");
+                return;
             }
 
             lock (_lock)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using log4net;
 using Olfactometer.Base;
@@ -40,12 +39,6 @@ namespace Olfactometer.Evo
         }
 
         /// <summary>
-        /// Holds the input indices of analog reads that have been sent and are waiting for a reply;
-        /// replies use them in FIFO order.
-        /// </summary>
-        private ConcurrentQueue<int> _queue = new ConcurrentQueue<int>();
- 
-        /// <summary>
         /// Implemented abstract base class function
         /// </summary>
         /// <param name="which"> the ordinal number of the val in the Inputs list</param>
@@ -55,8 +48,8 @@ namespace Olfactometer.Evo
             if (analogInput != null)
             {
                 Logger.Debug($"Reading analog output/input {analogInput}");
-                // Bank 5 is the one the command queue drops on timeout instead of failing, which
-                // leaves this index queued. The next reply is then paired with the wrong input.
+                // Bank 5 is the one the command queue drops on timeout instead of failing; the
+                // input index goes with the command, so a dropped read leaves nothing behind.
                 var command = new TMCLCommand
                 {
                     CommandID = TMCL_COMMAND.GET_OUTPUT,
@@ -65,10 +58,7 @@ namespace Olfactometer.Evo
                     Value = 0
                 };
 
-                // The index is queued before the command is sent, so the reply always finds its
-                // entry.
-                _queue.Enqueue(which);                
-                OnCommandEvent(new CommandEventArgs(command, this, OnActorFeedBack));
+                OnCommandEvent(new CommandEventArgs(command, this, e => OnActorFeedBack(e, which)));
             }
             else
             {
@@ -118,32 +108,23 @@ namespace Olfactometer.Evo
         /// <summary>
         /// Late binding of feedback from the device...
         /// </summary>
-        protected void OnActorFeedBack(ActorFeedbackEventArgs e)
+        protected void OnActorFeedBack(ActorFeedbackEventArgs e, int inputWire)
         {
             if (e.Reply.CommandID == TMCL_COMMAND.GET_OUTPUT )
             {
-                // we expect something
-                int inputWire;
-                if (_queue.TryDequeue(out inputWire))
-                {
-                    // The first input with this wire number wins; if none is found, the value is
-                    // only logged.
-                    var entry =
-                        Inputs.FirstOrDefault(
-                            inp => inp.Wired == inputWire);
+                // The first input with this wire number wins; if none is found, the value is
+                // only logged.
+                var entry =
+                    Inputs.FirstOrDefault(
+                        inp => inp.Wired == inputWire);
 
-                    // mutable, but immutable structure: there's no value notify mechanism in the base class yet
-                    if (entry != null)
-                    {
-                        entry.Value = e.Reply.Value;
-                    }
-
-                    Logger.Debug($"Read analog input value {e.Reply.Value} for WiredTo {entry?.Wired}");
-                }
-                else
+                // mutable, but immutable structure: there's no value notify mechanism in the base class yet
+                if (entry != null)
                 {
-                    Logger.Warn("actor feedback for input without enqueued input index");
+                    entry.Value = e.Reply.Value;
                 }
+
+                Logger.Debug($"Read analog input value {e.Reply.Value} for WiredTo {entry?.Wired}");
             }
         }
 

@@ -22,6 +22,11 @@ namespace Olfactometer.Evo
 		private readonly PanelPortCommunication _seatComm;
 
 		/// <summary>
+		/// Seats whose connect is still awaited, so a second reply from one of them is a duplicate.
+		/// </summary>
+		private readonly HashSet<SeatDescriptor> _connecting = [];
+
+		/// <summary>
 		/// the device serial we are (exclusively) supposed to talk to.
 		/// </summary>
 		public string DeviceSerial { get; set; }
@@ -100,8 +105,14 @@ namespace Olfactometer.Evo
 			{
 				var seat = new SeatDescriptor {Seat = e.Seat, Host = e.Host, Serial = e.Serial};
 				// Contains depends on how SeatDescriptor defines equality, so a repeated broadcast
-				// reply is skipped instead of connecting twice.
-				if(Seats.Contains(seat))
+				// reply is skipped instead of connecting twice, also while the first connect is
+				// still awaited.
+				bool known;
+				lock (Seats)
+				{
+					known = Seats.Contains(seat) || !_connecting.Add(seat);
+				}
+				if(known)
 				{
 					Logger.Warn($"duplicate seat {seat}");
 				} else
@@ -122,6 +133,13 @@ namespace Olfactometer.Evo
 					{
 						Logger.Error($"failed to connect to {seat}, {ex.Message}");
 
+					}
+					finally
+					{
+						lock (Seats)
+						{
+							_connecting.Remove(seat);
+						}
 					}
 				}
 			} else

@@ -27,6 +27,11 @@ public class DilutionSystem
 	public int PWMBlank { get; set; }
 	
 	public int StageDelay { get; set; }
+
+	/// <summary>
+	/// Counts the DriveTo calls, so a delayed stage sees whether a later dilution came after it.
+	/// </summary>
+	private int _driveCount;
 	
 	public readonly Dictionary<int, DilutionSetting> SingleMaskSet = new();
 	public readonly Dictionary<int, DilutionSetting> DualMaskSet = new();
@@ -79,7 +84,7 @@ public class DilutionSystem
 
     public void SetDilution(DilutionSetting dilutionSetting, bool absolute = true)
     {
-        if (Dilutions.Contains(dilutionSetting))
+        if (Dilutions?.Contains(dilutionSetting) == true)
         {
             DriveTo(dilutionSetting, absolute);
             return;
@@ -106,6 +111,7 @@ public class DilutionSystem
 	    Logger.Information(
 		    $"Setting dilution {setting.Detail}, with Delay {StageDelay}," +
 			 $" M1-Delay {setting.DelayFirstStage}, M2-Delay {setting.DelaySecondStage}");
+	    int drive = ++_driveCount;
 	    
 	    if (setting.PWMValue >= 0 && PWMWired >= 0)
 	    {
@@ -132,9 +138,11 @@ public class DilutionSystem
 			    if (setting.DelayFirstStage)
 			    {
 				    // The delayed move is started and not awaited, so DriveTo returns before the
-				    // delayed motor moves.
+				    // delayed motor moves. A dilution set meanwhile drops the delayed move.
 				    new Task(async () => {
 					    await Task.Delay(StageDelay);
+					    if (drive != _driveCount)
+						    return;
 					    if (absolute)
 						    DilutionMotor1.MoveTo(setting.M1);
 					    else 
@@ -150,6 +158,8 @@ public class DilutionSystem
 			    {
 				    new Task(async () => {
 					    await Task.Delay(StageDelay);
+					    if (drive != _driveCount)
+						    return;
 					    if (absolute)
 						    DilutionMotor2.MoveTo(setting.M2);
 					    else

@@ -36,14 +36,24 @@ public class TcpSocket
         if (MessageSize <= 0)
             throw new InvalidOperationException($"invalid message size: {MessageSize}");
 
+        // Bytes left over from an earlier connection belong to no message of this one.
+        _accum.Clear();
         _socket = new();
-        await _socket.ConnectAsync(target.Address, target.Port);
+        try
+        {
+            await _socket.ConnectAsync(target.Address, target.Port);
+        }
+        catch
+        {
+            _socket.Close();
+            throw;
+        }
 
         var stream = _socket.GetStream();
         Logger.Information("Connected to {IpEndPoint}", target);
+        _remote = target;
         // Starts the read loop. Each callback re-arms the read until a zero read or an exception.
         stream.BeginRead(_buf, 0, _buf.Length, ReceiveCallback, stream);
-        _remote = target;
     }
 
     private void ReceiveCallback(IAsyncResult result)
@@ -86,6 +96,7 @@ public class TcpSocket
         catch (System.IO.IOException ioEx)
         {
             Logger.Error("io Ex in receive {IOExMessage}, raising connection lost", ioEx.Message);
+            Disconnect();
             ConnectionLost?.Invoke(this, new(_remote!));
         }
         catch (Exception ex)
@@ -144,8 +155,19 @@ public class TcpSocket
     /// </summary>
     public event EventHandler<IncomingEventArgs> IncomingEvent;
 
+    /// <summary>
+    /// A handler's fault is logged, so it neither drops the messages behind it nor stops the read
+    /// loop.
+    /// </summary>
     private void OnIncomingEvent(IncomingEventArgs e)
     {
-        IncomingEvent?.Invoke(this, e);
+        try
+        {
+            IncomingEvent?.Invoke(this, e);
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex, "Error in a handler of incoming data {EMessage}", ex.Message);
+        }
     }
 }

@@ -142,7 +142,16 @@ public sealed class PanelPortCommunication(IPAddress address) : IDisposable
             Logger.Information("Sending panel broadcast with serial {Serial}", serial);
 
             var bytes = Encoding.ASCII.GetBytes(serial);
-            udpClient.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Broadcast, PanelDiscoverPort));
+            try
+            {
+                udpClient.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Broadcast, PanelDiscoverPort));
+            }
+            catch
+            {
+                // no replies to wait for: the client is closed here
+                udpClient.Close();
+                throw;
+            }
 
             // This continuation is not awaited, so Broadcast returns right after sending. Replies
             // are raised about 500 ms later on a pool thread. Only datagrams already queued by
