@@ -105,8 +105,9 @@ public class MeasurementStandardTests : IDisposable
     [Fact]
     public void A_non_reference_sample_gets_recognition_thresholds_from_the_last_sure_recognition()
     {
-        // ASTM E679 codes: 8 = recognised; a code below 6 after an 8 makes a later 8 the threshold
-        var result = Round(MeasurementKey.Astme679, [2048, 1024, 512, 256, 128], false, [1, 1, 6, 8, 8], [1, 8, 5, 6, 8]);
+        // ASTM E679 codes: 8 = recognised; a code below 8 after an 8 (a miss, or a 6 or 7: detected
+        // without recognition) makes a later 8 the threshold
+        var result = Round(MeasurementKey.Astme679, [2048, 1024, 512, 256, 128], false, [1, 8, 5, 8, 8], [1, 8, 7, 6, 8]);
 
         var results = result.Rounds[0].Results;
         Assert.Equal(Math.Sqrt(512 * 256), results[0].RecognitionThreshold!.Value, 6);

@@ -243,6 +243,10 @@ public sealed class MethodTests
         // Run returns once its clean-up has closed them
         Assert.Equal((0, 0, 0), (rig.StandIn.Output(0), rig.StandIn.Output(1), rig.StandIn.Output(2)));
         await MethodRig.Until(() => rig.StandIn.Position(2) % 1200 == 0 && rig.PresentedDilution() == 0);
+
+        // with the total flushing time DoFlush gives it, the flush ends by itself
+        Assert.True(await new FlushingScript { Method = FlushMethod.SmallFlush, Olfactometer = rig.Device, TotalFlushingTime = 1000 }
+            .Run(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(6)));
     }
 
     private sealed class Near : IEqualityComparer<double>

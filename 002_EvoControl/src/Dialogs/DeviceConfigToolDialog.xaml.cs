@@ -143,6 +143,8 @@ namespace EvoControl.Dialogs
             CurrentOutput = DeviceData.Outputs.First();
             DeviceData.PanelCount = 6;
             DeviceData.MaskCount = 2;
+            // The selected motor is looked up again among the new descriptors.
+            CurrentMotorString = CurrentMotorString;
         }
 
 
@@ -164,9 +166,12 @@ namespace EvoControl.Dialogs
                 try
                 {
                     string json=File.ReadAllText(filename);
-                    // The whole record is replaced. A file that fails to read or parse leaves the
-                    // previous data and shows the error.
+                    // The whole record is replaced, and the shown motor and output are taken from
+                    // it. A file that fails to read or parse leaves the previous data and shows
+                    // the error.
                     DeviceData = JsonConvert.DeserializeObject<DeviceRecord>(json);
+                    CurrentMotorString = CurrentMotorString;
+                    CurrentOutput = DeviceData.Outputs.FirstOrDefault();
                 }catch (Exception ex)
                 {
                     MessageBox.Show(this, ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);

@@ -15,14 +15,15 @@ public class BlankErrorOverview
             var blanks = series.Split(TupleSplitCharacter,
                     System.StringSplitOptions.RemoveEmptyEntries)
                 .ToList();
-            var firstNonZeroIndex = blanks.FindIndex(step => step.Trim() != "0");
+            // A series of blanks only has all of them leading.
+            var firstNonZeroIndex = blanks.FindIndex(step => step.Trim() != "0") is var index and >= 0 ? index : blanks.Count;
 
             var tuples = replies.Trim()
                 .Split(TupleSplitCharacter, System.StringSplitOptions.RemoveEmptyEntries);
             
-            // Counts blank ("0") steps that received a reply, minus leading blanks. Example:
-            // series "0 0 1 0 2" with four replies gives three zeros minus two leading, so 1.
-            PresentedBlanks = blanks.Take(tuples.Length).Count(p => p=="0") - firstNonZeroIndex;
+            // Counts blank ("0") steps that received a reply, minus the leading blanks among them.
+            // Example: series "0 0 1 0 2" with four replies gives three zeros minus two leading, so 1.
+            PresentedBlanks = blanks.Take(tuples.Length).Count(p => p=="0") - System.Math.Min(firstNonZeroIndex, tuples.Length);
 
             var initValue = (0, 0);
             // Replies line up with series steps by position, so skipping leading blanks counts

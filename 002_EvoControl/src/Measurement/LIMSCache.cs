@@ -203,15 +203,17 @@ namespace EvoControl.Measurement
                     IEnumerable<RoundResult> new_rounds =
                         results.Rounds.Where((x) => x.ID == null);
                     // new_rounds still enumerates the original Rounds collection captured by
-                    // Where, so replacing Rounds here leaves it intact. The PUT body then carries
-                    // only rounds that already have an ID, and the caller's Rounds is left without
-                    // the new ones.
+                    // Where, so replacing Rounds here leaves it intact. The PUT body carries only
+                    // rounds that already have an ID; the caller's Rounds gets all of them back.
+                    var all_rounds = results.Rounds;
                     results.Rounds = new ObservableCollection<RoundResult>(existing_rounds.ToList());
+                    var putJson = JsonConvert.SerializeObject(results);
+                    results.Rounds = all_rounds;
 
 
                     var storeUriPut = WinoseURL + "/rst/putmeasurement/" + results.ID.Value.ToString() + "/";
                     var existingResult = await PostOrPut(storeUriPut, 
-                                                         JsonConvert.SerializeObject(results),
+                                                         putJson,
                                                          "put");
 
                     // New rounds are posted even when the PUT failed. A failed post is returned
@@ -371,7 +373,7 @@ namespace EvoControl.Measurement
                 Application.Current.MainWindow.IsEnabled = false;
                 Mouse.OverrideCursor = Cursors.Wait;
 
-                var webClient = new WebClient();
+                using var webClient = new WebClient();
                 webClient.Credentials = new NetworkCredential()
                                         {
                                             SecurePassword = Password,

@@ -63,6 +63,7 @@ namespace EvoControl.Services
             {
                 Logger.Error(ex, "V-Seat service error");
             }
+            IsRunning = false;
             Logger.Information("V-Seat service stopped naturally...");
         }
     }

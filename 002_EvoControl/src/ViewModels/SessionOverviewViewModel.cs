@@ -390,16 +390,25 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
             // reloaded after saving.
             if (Session.ResultsCurrentSample.SampleModel.IsReference)
             {
-                // update panel member histories after updating
-                var allPanelists = await winoseStore.LoadPanelists();
-                foreach (var panelMember in Session.Panel)
+                // update panel member histories after updating. The results are stored by now, so
+                // a failed reload is shown and the sample still moves on below.
+                try
                 {
-                    panelMember.MergeFrom(allPanelists.FirstOrDefault(reloaded => reloaded.Id == panelMember.Id));
+                    var allPanelists = await winoseStore.LoadPanelists();
+                    foreach (var panelMember in Session.Panel)
+                    {
+                        panelMember.MergeFrom(allPanelists.FirstOrDefault(reloaded => reloaded.Id == panelMember.Id));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warning("Failed to reload the panelists {ErrorMessage}", ex.Message);
+                    ShowLimsError(ex.Message);
                 }
             }
 
             // Flushing runs only after a successful save. If saving throws, the results and the
-            // sample list are kept and the error is only logged.
+            // sample list are kept and the error is shown.
             await RunPostSaveOrDiscardFlush();
 
             // initialize for next result
@@ -414,8 +423,12 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
         catch (Exception ex)
         {
             Logger.Warning("Failed to save measurement results {ErrorMessage}", ex.Message);
+            ShowLimsError(ex.Message);
         }
     }
+
+    private void ShowLimsError(string reason) =>
+        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), string.Format(Resources.LIMSAccessError, reason), Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
 
     private async Task RunPostSaveOrDiscardFlush()
     {

@@ -215,8 +215,8 @@ public class ASTM : MeasurementScriptBase
         else
         {
             responseTab.ForcedChoiceCode = GetFCCodeForASTM(status, mask, responseTab.PresentationWithSample);
-            // If it's a correct reply, we want to switch to the quality mask
-            if (responseTab.ForcedChoiceCode == 6)
+            // If it's a correct reply (code 6, 4 or 2), we want to switch to the quality mask
+            if (responseTab.PresentationWithSample == mask)
             {
                 // No need to do so if no mask was defined in Ctor
                 if (QualityKey != null)

@@ -76,7 +76,7 @@ public abstract class DeviceScript : IDeviceStateSupplier
         catch (AggregateException ae)
         {
             // Cancelled delays inside Wait surface wrapped in an AggregateException; those are not
-            // logged as warnings, but every AggregateException still returns true.
+            // logged as warnings and count as success, any other fault as failure.
             if (ae.InnerException is not TaskCanceledException)
             {
                 foreach (var e in ae.InnerExceptions)
@@ -90,7 +90,7 @@ public abstract class DeviceScript : IDeviceStateSupplier
                 Console.WriteLine(ae.InnerException);
             }
 
-            return true;
+            return ae.InnerException is TaskCanceledException;
         }
         catch (Exception e)
         {

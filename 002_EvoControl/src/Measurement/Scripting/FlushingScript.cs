@@ -115,9 +115,9 @@ namespace EvoControl.Measurement.Scripting.Flushing
             if (TotalFlushingTime != null)
                 OnProgress(100);
 
-            // This loop never exits on its own; the script ends only when it is cancelled, which
-            // then runs CleanUpContinuation.
-            while (true) {
+            // With a total flushing time the loop ends once it has passed; without one the script
+            // ends only when it is cancelled. Either way CleanUpContinuation runs next.
+            while (TotalFlushingTime == null || elapsed.ElapsedMilliseconds < TotalFlushingTime) {
                 // Do work
                 //
                 this.Pause(WaitingTime);        // changes device status to paused. This should likely not be fired with high frequency
@@ -127,11 +127,13 @@ namespace EvoControl.Measurement.Scripting.Flushing
                 //
                 if (TotalFlushingTime != null) {
                     int reportval = 100;
-                    // Progress counts down from 100. For example, 30 s elapsed of a 120 s total
-                    // reports 75, and past the total it goes negative.
-                    OnProgress(reportval - (int)((elapsed.ElapsedMilliseconds / (double)TotalFlushingTime) * 100));      // hidden floating point math
+                    // Progress counts down from 100 to 0. For example, 30 s elapsed of a 120 s total
+                    // reports 75.
+                    OnProgress(Math.Max(0, reportval - (int)((elapsed.ElapsedMilliseconds / (double)TotalFlushingTime) * 100)));      // hidden floating point math
                 }
             }
+
+            return true;
         }
 
         /// <summary>

@@ -123,9 +123,9 @@ public abstract class MeasurementScriptBase : DeviceScript
         {
             Olfactometer.SeatAggregate.ChangePanelProperty("header", "text", Name);
         }
-        Task.Delay(500);
+        Pause(500, true);
         Olfactometer.DilutionSystem.SetToBlank(absolute: true);
-        Task.Delay(500);
+        Pause(500, true);
         OnEvoMessageEvent("");
 
         return true;
@@ -181,15 +181,15 @@ public abstract class MeasurementScriptBase : DeviceScript
     protected virtual void SeatAggregate_SeatButtonPressed(object? sender, SeatButtonPressedEventArgs e)
     {
         int panelistId = PanelistAtSeat(e.Seat);
-        // Checked before taking the lock, so a press racing with EndAllReplyWindows can still
-        // reach the lock while the flag is being set.
         if (StopAcceptingReplies || panelistId == -1)
         {
             return;
         }
         lock (ReplyLock)
         {
-            if (!ReplyMap.TryGetValue(e.Seat, out var responseTab))
+            // Checked again under the lock, so a press racing with EndAllReplyWindows is not
+            // recorded after its window was evaluated.
+            if (StopAcceptingReplies || !ReplyMap.TryGetValue(e.Seat, out var responseTab))
             {
                 return;
             }

@@ -21,11 +21,10 @@ namespace EvoControl.Measurement.Scripting {
         public event EventHandler<StressTestProgressUpdate> StatusUpdate;
 
         /// <summary>
-        /// Copies nothing before the null check, so a handler removed on another thread between the
-        /// check and the call can still cause a NullReferenceException.
+        /// The handlers are read once, so one removed on another thread meanwhile does no harm.
         /// </summary>
         protected void OnStatusUpdate(StressTestProgressUpdate e) {
-            if (StatusUpdate != null) StatusUpdate(this, e);
+            StatusUpdate?.Invoke(this, e);
         }
 
 

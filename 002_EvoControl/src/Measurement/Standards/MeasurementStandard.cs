@@ -72,9 +72,9 @@ public static class MeasurementStandard
             // preceding step at index - 1.
             if (index <= 0) return null;
 
-            // Searches from the 8 onward for any code below 6. If none follows, the step before
-            // the 8 and the 8 itself bound the recognition threshold.
-            var idxOfSixOrSeven = responses.FindIndex(index, x => x.ForcedChoiceCode < 6);
+            // Searches from the 8 onward for any code below 8: a 6 or 7, or a miss. If none
+            // follows, the step before the 8 and the 8 itself bound the recognition threshold.
+            var idxOfSixOrSeven = responses.FindIndex(index, x => x.ForcedChoiceCode < 8);
             if (idxOfSixOrSeven < 0)
                 // there is no 6 or 7 after the 8, it is a recognition threhsold
                 return Math.Sqrt(responses[index].Dilution!.Value * responses[index - 1].Dilution!.Value);

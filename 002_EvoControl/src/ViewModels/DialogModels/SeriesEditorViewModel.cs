@@ -145,14 +145,15 @@ public partial class SeriesEditorViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Случайное перемешивание ряда: каждый элемент меняется местами со случайно выбранным.
+    /// Случайное перемешивание ряда: каждый элемент меняется местами со случайно выбранным из
+    /// оставшихся (Fisher–Yates), так что все порядки равновероятны.
     /// </summary>
     private static List<DilutionSetting> ShuffleRow(IReadOnlyList<DilutionSetting> dilutions)
     {
         List<DilutionSetting> shuffledDilutions = new(dilutions);
         for (int i = 0; i < shuffledDilutions.Count; i++)
         {
-            int j = Random.Shared.Next(0, shuffledDilutions.Count);
+            int j = Random.Shared.Next(i, shuffledDilutions.Count);
             (shuffledDilutions[i], shuffledDilutions[j]) = (shuffledDilutions[j], shuffledDilutions[i]);
         }
         return shuffledDilutions;
@@ -185,9 +186,9 @@ public partial class SeriesEditorViewModel : ObservableObject
         // например, 8 концентраций с 6.25 до 100 заменяются на 4 с 12.5 до 100.
         if (Settings.Default.dil_series_use_all == "True")
         {
-            // Keeps indices 0, 2, 4, …, so 8 steps become 4, starting from the first one in the
-            // current order.
-            dilutions = dilutions.Where((_, i) => i % 2 == 0).ToList();
+            // Keeps every second step counted from the highest value, so 8 steps become 4 and an
+            // ascending row holds the same ones as a descending row.
+            dilutions = dilutions.Where((_, i) => (ascending ? dilutions.Count - 1 - i : i) % 2 == 0).ToList();
         }
 
         if (!_methodUsesBlanks && dilutions.Count > 0)

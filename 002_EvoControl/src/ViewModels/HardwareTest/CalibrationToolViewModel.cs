@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvoControl.Dialogs.Internal;
@@ -94,9 +95,20 @@ public partial class CalibrationToolViewModel : ObservableObject
             return;
         }
 
-        var stringContent = File.ReadAllText(openFileDialog.FileName);
+        CalibrationSetHelper? deserialized;
+        try
+        {
+            var stringContent = File.ReadAllText(openFileDialog.FileName);
 
-        var deserialized = JsonConvert.DeserializeObject<CalibrationSetHelper>(stringContent);
+            deserialized = JsonConvert.DeserializeObject<CalibrationSetHelper>(stringContent);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            // A file that cannot be read or parsed changes nothing; the reason is shown.
+            MessageBox.Show(ex.Message, Properties.Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         if (deserialized == null)
         {
             return;

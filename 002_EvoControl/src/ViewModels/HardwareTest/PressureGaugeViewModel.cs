@@ -70,7 +70,7 @@ namespace EvoControl.ViewModels.HardwareTest
         static (double pointerRotation, double bar, string reading) ReadingToBar(double? reading)
         {
             if (reading == null)
-                return (0, 0, "?");
+                return (-90, 0, "?");
 
             const double value2BarAmplification = 0.0003814697265625;
             const double value2BarOffset = -2.5;
