@@ -1,11 +1,9 @@
 using System.Collections.Specialized;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvoControl.Properties;
 using EvoControl.Services;
 using EvoControl.Stores;
-using EvoControl.UserInterface;
 using EvoControl.ViewModels.DeviceTopView;
 using Microsoft.Extensions.DependencyInjection;
 using Olfactometer.Data;
@@ -85,13 +83,10 @@ public partial class PanelistSelectionViewModel : ViewModelBase, IPageViewModel,
         catch (Exception ex)
         {
             Logger.Warning("Failed to load the panelists {ErrorMessage}", ex.Message);
-            ShowLimsError(ex.Message);
+            ShowLimsError(_serviceProvider, ex.Message);
         }
         OnPropertyChanged(nameof(AvailablePanelists));
     }
-
-    private void ShowLimsError(string reason) =>
-        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), string.Format(Resources.LIMSAccessError, reason), Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
 
     /// <summary>
     /// Seats the selected panelist at the (zero-based) seat, in place of whoever sat there.

@@ -1,10 +1,8 @@
 using System.ComponentModel;
-using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using EvoControl.Properties;
 using EvoControl.Services;
 using EvoControl.Stores;
-using EvoControl.UserInterface;
 using Microsoft.Extensions.DependencyInjection;
 using Olfactometer.Data;
 
@@ -55,13 +53,10 @@ public partial class SampleSelectionViewModel : ViewModelBase, IPageViewModel, I
         catch (Exception ex)
         {
             Logger.Warning("Failed to load the samples {ErrorMessage}", ex.Message);
-            ShowLimsError(ex.Message);
+            ShowLimsError(_serviceProvider, ex.Message);
         }
         OnPropertyChanged(nameof(AvailableSamples));
     }
-
-    private void ShowLimsError(string reason) =>
-        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), string.Format(Resources.LIMSAccessError, reason), Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
 
     [RelayCommand]
     private void AddSample(SampleModel? sample)

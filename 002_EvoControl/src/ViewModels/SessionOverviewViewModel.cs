@@ -403,7 +403,7 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
                 catch (Exception ex)
                 {
                     Logger.Warning("Failed to reload the panelists {ErrorMessage}", ex.Message);
-                    ShowLimsError(ex.Message);
+                    ShowLimsError(_serviceProvider, ex.Message);
                 }
             }
 
@@ -423,12 +423,9 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
         catch (Exception ex)
         {
             Logger.Warning("Failed to save measurement results {ErrorMessage}", ex.Message);
-            ShowLimsError(ex.Message);
+            ShowLimsError(_serviceProvider, ex.Message);
         }
     }
-
-    private void ShowLimsError(string reason) =>
-        MessageBox.Show(_serviceProvider.GetRequiredService<UserInterfaceHost>(), string.Format(Resources.LIMSAccessError, reason), Resources.ErrorNoun, MessageBoxButton.OK, MessageBoxImage.Error);
 
     private async Task RunPostSaveOrDiscardFlush()
     {

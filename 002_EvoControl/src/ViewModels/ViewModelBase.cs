@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvoControl.Measurement.Scripting;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace EvoControl.ViewModels;
 
@@ -58,6 +59,14 @@ public abstract partial class ViewModelBase : ObservableValidator
 
         return _operationCancelledByUser;
     }
+
+    /// <summary>
+    /// Tells the user, over the host window, that the LIMS could not be reached and why. The
+    /// window types stay in here, so a page's method that calls this runs without WPF until it does.
+    /// </summary>
+    protected static void ShowLimsError(IServiceProvider serviceProvider, string reason) =>
+        System.Windows.MessageBox.Show(serviceProvider.GetRequiredService<UserInterface.UserInterfaceHost>(), string.Format(Properties.Resources.LIMSAccessError, reason), Properties.Resources.ErrorNoun,
+            System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 
     [RelayCommand]
     private void CancelOperation()
