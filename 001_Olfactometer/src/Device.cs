@@ -23,7 +23,7 @@ namespace Olfactometer
         private bool _status;
         private PanelMotorMapping _currentPanel = new PanelMotorMapping();
         private OutputAggregateBase _outputs;
-        private DilutionSystem _dilutionSystemActor;
+        private DilutionSystem _dilutionSystem;
 
         public event PropertyChangedEventHandler PropertyChanged;
         public event EventHandler<MotorStatusEventArgs> MotorStatusChanged;
@@ -106,10 +106,10 @@ namespace Olfactometer
 
         public DilutionSystem DilutionSystem
         {
-            get => _dilutionSystemActor;
+            get => _dilutionSystem;
             private set
             {
-                _dilutionSystemActor = value;
+                _dilutionSystem = value;
                 NotifyPropertyChanged(nameof(DilutionSystem));
             }
         }
@@ -211,7 +211,7 @@ namespace Olfactometer
                 Outputs = new EvoOutputAggregate();
 
                 // establish power outputs
-                devRecord.Outputs.Where(o => o.Bank == 2)
+                devRecord.Outputs.Where(o => o.Bank == OutputAggregateBase.DigitalOutBank)
                     .Select(o => new Output
                     {
                         Wired = o.Wired,
@@ -232,7 +232,7 @@ namespace Olfactometer
                 if (!disablePressureGauge)
                 {
                     // establish analog input
-                    devRecord.Outputs.Where(o => o.Bank == 5)
+                    devRecord.Outputs.Where(o => o.Bank == OutputAggregateBase.AnalogInBank)
                         .Select(o => new AnalogInput
                         {
                             Wired = o.Wired,
@@ -262,11 +262,11 @@ namespace Olfactometer
                 PanelSelect = new EvoPanelSelect(PanelStepper);
                 PanelSelect.Setup(devRecord);
 
-                var d = new List<DilutionSetting>();
-                foreach (var dr in devRecord.Dilutions)
+                var dilutions = new List<DilutionSetting>();
+                foreach (var dilution in devRecord.Dilutions)
                 {
-                    d.Add(dr);
-                    Logger.Debug($"adding dilution {dr.Detail}");
+                    dilutions.Add(dilution);
+                    Logger.Debug($"adding dilution {dilution.Detail}");
                 }
 
                 // DilutionSystem needs the Evo-typed aggregate, so the type check also binds it to
@@ -276,7 +276,7 @@ namespace Olfactometer
                     throw new InvalidOperationException("EvoOut object expected.");
                 }
 
-                DilutionSystem = new DilutionSystem(d, Dilution1, Dilution2, evoOut)
+                DilutionSystem = new DilutionSystem(dilutions, Dilution1, Dilution2, evoOut)
                 {
                     StageDelay = devRecord.StageDelay,
                     PWMBlank = devRecord.PWMBlank,

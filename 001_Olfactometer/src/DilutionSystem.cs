@@ -250,29 +250,29 @@ namespace Olfactometer
             DualMaskSet.Clear();
             PerMethodSets.Clear();
 
-            foreach (var tid in calibSet.Keys)
+            foreach (var dilutionId in calibSet.Keys)
             {
-                if (KnownDilutionSettings.FirstOrDefault(x => x.ID == tid) == null)
+                if (KnownDilutionSettings.FirstOrDefault(x => x.ID == dilutionId) == null)
                 {
                     Logger.Error("setting calibration values, unknown dilution id requested");
                     continue;
                 }
 
-                if (calibSet[tid].Value1 >= 0)
+                if (calibSet[dilutionId].Value1 >= 0)
                 {
-                    SingleMaskSet[tid] = new DilutionSetting
+                    SingleMaskSet[dilutionId] = new DilutionSetting
                     {
-                        ID = calibSet[tid].ID, Value = calibSet[tid].Value1,
-                        PWMValue = calibSet[tid].PWMOneMask ?? 0
+                        ID = calibSet[dilutionId].ID, Value = calibSet[dilutionId].Value1,
+                        PWMValue = calibSet[dilutionId].PWMOneMask ?? 0
                     };
                 }
 
-                if (calibSet[tid].Value2 >= 0)
+                if (calibSet[dilutionId].Value2 >= 0)
                 {
-                    DualMaskSet[tid] = new DilutionSetting
+                    DualMaskSet[dilutionId] = new DilutionSetting
                     {
-                        ID = calibSet[tid].ID, Value = calibSet[tid].Value2,
-                        PWMValue = calibSet[tid].PWMTwoMask ?? 0
+                        ID = calibSet[dilutionId].ID, Value = calibSet[dilutionId].Value2,
+                        PWMValue = calibSet[dilutionId].PWMTwoMask ?? 0
                     };
                 }
             }
@@ -321,19 +321,19 @@ namespace Olfactometer
         }
 
         /// <summary>
-        /// A method name takes precedence over num. Without a name, 1 selects single-mask and any
+        /// A method name takes precedence over maskCount. Without a name, 1 selects single-mask and any
         /// other number selects dual-mask. An unknown method name throws ArgumentException.
         /// </summary>
-        public void SwitchSet(int num, string methodSpecificSetName = null)
+        public void SwitchSet(int maskCount, string methodSpecificSetName = null)
         {
             Logger.Info(
-                $"Switching dilution set to {num}, requested special method is {methodSpecificSetName}");
+                $"Switching dilution set to {maskCount}, requested special method is {methodSpecificSetName}");
 
             Dictionary<int, DilutionSetting> calibSet = null;
 
             if (string.IsNullOrEmpty(methodSpecificSetName))
             {
-                calibSet = num == 1 ? SingleMaskSet : DualMaskSet;
+                calibSet = maskCount == 1 ? SingleMaskSet : DualMaskSet;
             }
             else
             {

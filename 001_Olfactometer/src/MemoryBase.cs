@@ -49,7 +49,7 @@ namespace Olfactometer
 
     public abstract void WriteCell(int cell, int? value, MemoryLocation memLoc, bool updateImage = true);
 
-    public abstract void ReadCell(int cell, MemoryLocation memLocl);
+    public abstract void ReadCell(int cell, MemoryLocation memLoc);
 
     protected virtual void OnMemoryReadEvent(MemoryReadEventArgs e)
     {

@@ -10,10 +10,10 @@ namespace Olfactometer
         public PanelCountChangedEventArgs(int newPanelCount, int oldPanelCount)
         {
             NewPanelCount = newPanelCount;
-            OldPanelPount = oldPanelCount;
+            OldPanelCount = oldPanelCount;
         }
 
         public int NewPanelCount { get; private set; }
-        public int OldPanelPount { get; private set; }
+        public int OldPanelCount { get; private set; }
     }
 }

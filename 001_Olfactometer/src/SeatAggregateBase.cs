@@ -90,8 +90,8 @@ namespace Olfactometer
         /// </summary>
         public void Trigger(int seat, NoseMask mask)
         {
-            int maski = (int)mask - 1;
-            OnSeatButtonPressedEvent(seat, (maski << 2) | 0x00, true);
+            int maskCode = (int)mask - 1;
+            OnSeatButtonPressedEvent(seat, (maskCode << 2) | 0x00, true);
         }
     }
 }

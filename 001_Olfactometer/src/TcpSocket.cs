@@ -52,22 +52,22 @@ namespace Olfactometer
                 throw;
             }
 
-            NetworkStream s = _socket.GetStream();
+            NetworkStream stream = _socket.GetStream();
 
             Logger.Info($"Connected to {target}");
 
             this.Remote = target;
 
-            s.BeginRead(_buf, 0, _buf.Length, ReceiveCallback, s);
+            stream.BeginRead(_buf, 0, _buf.Length, ReceiveCallback, stream);
         }
 
         private void ReceiveCallback(IAsyncResult result)
         {
             try
             {
-                var state = (NetworkStream)result.AsyncState;
+                var stream = (NetworkStream)result.AsyncState;
 
-                var bytesRead = state.EndRead(result);
+                var bytesRead = stream.EndRead(result);
 
                 // A zero-byte read means the peer closed. Reading stops and ConnectionLost is
                 // raised.
@@ -96,7 +96,7 @@ namespace Olfactometer
 
                 // The next read is armed only after every complete message is dispatched, so slow
                 // handlers hold up receiving.
-                state.BeginRead(_buf, 0, _buf.Length, ReceiveCallback, state);
+                stream.BeginRead(_buf, 0, _buf.Length, ReceiveCallback, stream);
             }
             catch (IOException e)
             {

@@ -33,15 +33,15 @@ namespace Olfactometer.Data
 		/// </summary>
 		public Dictionary<int, SingleCalibration> Calibration_Data()
 		{
-			var jsonData = new Dictionary<int, SingleCalibration>();
+			var calibrations = new Dictionary<int, SingleCalibration>();
 			// Throws if JsonData is null or malformed. When IDs repeat, the later entry replaces
 			// the earlier one.
 			foreach(var item in JsonConvert.DeserializeObject<List<SingleCalibration>>(JsonData))
 			{
-				jsonData[item.Id] = item;
+				calibrations[item.Id] = item;
 			}
 
-			return jsonData;
+			return calibrations;
 		}
 
 

@@ -91,8 +91,8 @@ namespace Olfactometer.Evo
         /// Read back value from memory
         /// </summary>
         /// <param name="cell">the memory cell to read from</param>
-        /// <param name="memLocl">target for the read, volatile ram or non-volatile EEPROM</param>
-        public override void ReadCell(int cell, MemoryLocation memLocl)
+        /// <param name="memLoc">target for the read, volatile ram or non-volatile EEPROM</param>
+        public override void ReadCell(int cell, MemoryLocation memLoc)
         {
             if (CheckAccess(cell))
             {
@@ -113,7 +113,7 @@ namespace Olfactometer.Evo
                 };
 
                 // fetch from EEPROM
-                if (memLocl == MemoryLocation.EEPROM)
+                if (memLoc == MemoryLocation.EEPROM)
                 {
                     // The restore is queued before the read, so the read returns the value just
                     // loaded from EEPROM into RAM.

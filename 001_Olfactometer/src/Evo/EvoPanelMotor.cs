@@ -88,36 +88,36 @@ namespace Olfactometer.Evo
 
             Logger.Debug($"Panel Select relative from {panelIndex} to {nextPos} by {step}");
 
-            var curMicroPos = PositionSteps;
+            var curSteps = PositionSteps;
             var mapping = mappings[nextPos];
             var tgtPosition = mapping.MotorPosition;
             // After a negative turn the target segment is shifted by one full turn so that both
             // values are on the same side of zero.
-            if (curMicroPos < 0) // we're beyond one roundtrip...
+            if (curSteps < 0) // we're beyond one roundtrip...
             {
                 tgtPosition -= Segments;
             }
 
             var isForward = step > 0;
-            var numMoveSteps = Math.Abs(curMicroPos - tgtPosition);
+            var numMoveSteps = Math.Abs(curSteps - tgtPosition);
             // When the target equals the current step, none of the branches apply and the move is
             // 0.
             int relMoveSteps = 0;
-            if (isForward && tgtPosition > curMicroPos)
+            if (isForward && tgtPosition > curSteps)
             {
                 relMoveSteps = numMoveSteps;
             }
-            else if (isForward && tgtPosition < curMicroPos)
+            else if (isForward && tgtPosition < curSteps)
             {
                 // Forward to a lower segment goes the long way round. When Segments is 6, moving
                 // from 4 to 1 is a move of 3.
                 relMoveSteps = (Segments - numMoveSteps);
             }
-            else if (!isForward && tgtPosition < curMicroPos)
+            else if (!isForward && tgtPosition < curSteps)
             {
                 relMoveSteps = -numMoveSteps;
             }
-            else if (!isForward && tgtPosition > curMicroPos)
+            else if (!isForward && tgtPosition > curSteps)
             {
                 relMoveSteps = -(Segments - numMoveSteps);
             }

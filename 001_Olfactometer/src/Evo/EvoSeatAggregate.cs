@@ -153,12 +153,12 @@ namespace Olfactometer.Evo
 		{
 			// Seat numbers here are zero-based, the same as the seat shown as "Seat n+1" in the
 			// disconnect message.
-			var mapping = Seats.FirstOrDefault(x => x.Seat == seatNum);
+			var seat = Seats.FirstOrDefault(x => x.Seat == seatNum);
 
-			if(mapping!=null)
+			if(seat!=null)
 			{
-				Logger.Info($"ChangeProperty {objectName}.{propertyName} = {value}, {mapping}");
-				_seatComm.ChangeProperty(mapping.Host, objectName, propertyName, value);
+				Logger.Info($"ChangeProperty {objectName}.{propertyName} = {value}, {seat}");
+				_seatComm.ChangeProperty(seat.Host, objectName, propertyName, value);
 			} else
 			{
 				Logger.Info($"skip change property {objectName}.{propertyName}={value} for non existing seat {seatNum}");

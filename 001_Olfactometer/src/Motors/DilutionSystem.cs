@@ -216,10 +216,10 @@ public class DilutionSystem
 	    DualMaskSet.Clear();
 		 PerMethodSets.Clear();
 
-		 foreach(int item in calibrationSet.Keys)
+		 foreach(int dilutionId in calibrationSet.Keys)
 		 {
 			 // skip unknown IDs in calibration.json
-			 DilutionSetting? set = KnownDilutionSettings.FirstOrDefault(x => x.ID == item);
+			 DilutionSetting? set = KnownDilutionSettings.FirstOrDefault(x => x.ID == dilutionId);
 
 			 if (set == null)
 			 {
@@ -227,25 +227,25 @@ public class DilutionSystem
 				 continue;
 			 }
 
-			 if (calibrationSet[item].Value1 >= 0)
+			 if (calibrationSet[dilutionId].Value1 >= 0)
 			 {
 				 // The key is the dictionary key, but ID comes from the entry's Id, so the two can
 				 // differ.
-				 SingleMaskSet[item] = new DilutionSetting()
+				 SingleMaskSet[dilutionId] = new DilutionSetting()
 				 {
-					 ID = calibrationSet[item].Id,
-					 Value = calibrationSet[item].Value1,
-					 PWMValue = calibrationSet[item].PWMOneMask ?? 0
+					 ID = calibrationSet[dilutionId].Id,
+					 Value = calibrationSet[dilutionId].Value1,
+					 PWMValue = calibrationSet[dilutionId].PWMOneMask ?? 0
 				 };
 			 }
 			 
-			 if (calibrationSet[item].Value2 >= 0)
+			 if (calibrationSet[dilutionId].Value2 >= 0)
 			 {
-				 DualMaskSet[item] = new DilutionSetting()
+				 DualMaskSet[dilutionId] = new DilutionSetting()
 				 {
-					 ID = calibrationSet[item].Id,
-					 Value = calibrationSet[item].Value2,
-					 PWMValue = calibrationSet[item].PWMTwoMask ?? 0
+					 ID = calibrationSet[dilutionId].Id,
+					 Value = calibrationSet[dilutionId].Value2,
+					 PWMValue = calibrationSet[dilutionId].PWMTwoMask ?? 0
 				 };
 			 }
 		 }
@@ -281,11 +281,11 @@ public class DilutionSystem
 
 		 if (perMethodSets != null)
 		 {
-			 foreach (KeyValuePair<string, IEnumerable<PerMethodSingleCalibration>> setName in perMethodSets)
+			 foreach (KeyValuePair<string, IEnumerable<PerMethodSingleCalibration>> methodSet in perMethodSets)
 			 {
 				 Dictionary<int, DilutionSetting> newSet = [];
 
-				 foreach (PerMethodSingleCalibration calset in setName.Value)
+				 foreach (PerMethodSingleCalibration calset in methodSet.Value)
 				 {
 					 newSet[calset.ID] = new DilutionSetting()
 					 {
@@ -298,7 +298,7 @@ public class DilutionSystem
 				 // Add cannot meet a duplicate name, since names come from a dictionary and
 				 // PerMethodSets was cleared above. The blank added below still lands in this same
 				 // dictionary.
-				 PerMethodSets.Add(setName.Key, newSet);
+				 PerMethodSets.Add(methodSet.Key, newSet);
 
 				 // there is no blanking for per method settings, always insert blank here
 				 newSet[0] = new DilutionSetting()
@@ -308,26 +308,26 @@ public class DilutionSystem
 					 ID = 0
 				 };
 					 
-				 Logger.Information("adding special calibration for method {MethodSetKey} with {NewSetCount} steps. (including artificial blank)", setName.Key, newSet.Count);
+				 Logger.Information("adding special calibration for method {MethodSetKey} with {NewSetCount} steps. (including artificial blank)", methodSet.Key, newSet.Count);
 			 }
 		 }
 
     }
 
     /// <summary>
-    /// num 1 selects the single-mask set and any other number the dual-mask set. A method name
-    /// overrides num and throws ArgumentException if no such set was loaded.
+    /// maskCount 1 selects the single-mask set and any other number the dual-mask set. A method name
+    /// overrides maskCount and throws ArgumentException if no such set was loaded.
     /// </summary>
-    public void SwitchSet(int num, string? methodSpecificSetName = null)
+    public void SwitchSet(int maskCount, string? methodSpecificSetName = null)
     {
-	    Logger.Information("Switching dilution set to {Num}, requested special method is {MethodSpecificSetName}", num, methodSpecificSetName);
+	    Logger.Information("Switching dilution set to {MaskCount}, requested special method is {MethodSpecificSetName}", maskCount, methodSpecificSetName);
 	        
 		 Dictionary<int, DilutionSetting> calibrationSet;
 
 		 // if we have a specific set, switch to that
 		 if (string.IsNullOrEmpty(methodSpecificSetName))
 		 {
-			 calibrationSet = (num == 1 ? SingleMaskSet : DualMaskSet);
+			 calibrationSet = (maskCount == 1 ? SingleMaskSet : DualMaskSet);
 		 }
 		 else
 		 {

@@ -91,9 +91,9 @@ public abstract class PanelSelectBase
 	/// </summary>
 	public PanelMotorMapping? MoveRandom()
 	{
-		int num = _rng.Next(0, PanelMotorMappings.Count);
+		int index = _rng.Next(0, PanelMotorMappings.Count);
 
-		return MoveTo(PanelMotorMappings[num].SampleAtSeat);
+		return MoveTo(PanelMotorMappings[index].SampleAtSeat);
 	}
 
 	/// <summary>

@@ -63,10 +63,10 @@ public class TcpSocket
             if (result.AsyncState is not NetworkStream stream)
                 return;
 
-            var rd = stream.EndRead(result);
+            var readCount = stream.EndRead(result);
             // A zero-byte read means the peer closed. The socket is closed, ConnectionLost is
             // raised and no further read is issued.
-            if (rd == 0)
+            if (readCount == 0)
             {
                 Logger.Warning("zero read, connection closed by peer(?)");
 
@@ -76,7 +76,7 @@ public class TcpSocket
                 return;
             }
 
-            _accum.AddRange(_buf.Take(rd));
+            _accum.AddRange(_buf.Take(readCount));
             // With MessageSize 1, a read of 3 bytes raises 3 events. With size 4, a 6-byte read
             // raises one event and keeps 2 bytes.
             while (_accum.Count >= MessageSize)
@@ -84,7 +84,7 @@ public class TcpSocket
                 var data = _accum.Take(MessageSize).ToArray();
 
                 Logger.Debug("forwarding {MessageSize} bytes from {IpEndPoint}, Buffer has {ReadCount}",
-                    MessageSize, _remote, rd);
+                    MessageSize, _remote, readCount);
 
                 // remove first MessageSize samples from accumulator.
                 _accum.RemoveRange(0, MessageSize);
@@ -131,17 +131,17 @@ public class TcpSocket
             // Nothing is sent to a disconnected socket, only a warning is logged.
             if (_socket?.Connected == true)
             {
-                var str = _socket.GetStream();
-                await str.WriteAsync(buffer);
-                await str.FlushAsync();
+                var stream = _socket.GetStream();
+                await stream.WriteAsync(buffer);
+                await stream.FlushAsync();
                 return;
             }
 
             Logger.Warning("Request to send for disconnected or null socket");
         }
-        catch (System.IO.IOException ipEx)
+        catch (System.IO.IOException ioEx)
         {
-            Logger.Error(ipEx, "ioEx (send) {IOExMessage}, raising connection lost", ipEx.Message);
+            Logger.Error(ioEx, "ioEx (send) {IOExMessage}, raising connection lost", ioEx.Message);
             ConnectionLost?.Invoke(this, new(_remote!));
         }
         catch (Exception ex)

@@ -162,11 +162,11 @@ public sealed class PanelPortCommunication(IPAddress address) : IDisposable
                     Logger.Information("UDP client has {UdpClientAvailable} bytes available.", udpClient.Available);
                     while (udpClient.Available > 0)
                     {
-                        var referenceEndPoint = new IPEndPoint(IPAddress.Any, 0);
+                        var remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
 
                         try
                         {
-                            var data = udpClient.Receive(ref referenceEndPoint);
+                            var data = udpClient.Receive(ref remoteEndPoint);
                             // Reply layout: byte 0 is the seat number and the remaining bytes are
                             // the ASCII serial. An empty datagram throws here, and the catch below
                             // logs it.
@@ -176,7 +176,7 @@ public sealed class PanelPortCommunication(IPAddress address) : IDisposable
                                 Encoding.ASCII.GetString(data.Skip(1).ToArray());
 
                             Logger.Information("Broadcast reply from {RemoteSerial}, Seat = {Seat}", remoteSerial, seat);
-                            OnBroadcastReplyEvent(new BroadcastReplyEventArgs(referenceEndPoint.Address, remoteSerial,
+                            OnBroadcastReplyEvent(new BroadcastReplyEventArgs(remoteEndPoint.Address, remoteSerial,
                                 seat));
                         }
                         catch (Exception ex)
@@ -197,17 +197,17 @@ public sealed class PanelPortCommunication(IPAddress address) : IDisposable
     private void CloseConnections()
     {
         // Every entry is cleared whether or not its close succeeded.
-        foreach (var single in _connections.Values)
+        foreach (var connection in _connections.Values)
         {
             try
             {
-                single.Disconnect();
-                single.IncomingEvent -= PanelPortCommunication_IncomingEvent;
-                single.ConnectionLost -= PanelPortCommunication_ConnectionLost;
+                connection.Disconnect();
+                connection.IncomingEvent -= PanelPortCommunication_IncomingEvent;
+                connection.ConnectionLost -= PanelPortCommunication_ConnectionLost;
             }
             catch (Exception ex)
             {
-                Logger.Warning("failed to close connection {TcpSocket}, {EMessage}", single, ex.Message);
+                Logger.Warning("failed to close connection {TcpSocket}, {EMessage}", connection, ex.Message);
             }
         }
 
