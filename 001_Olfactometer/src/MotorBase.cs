@@ -90,7 +90,7 @@ namespace Olfactometer
         /// Truncates toward zero, so it is not an exact inverse of StepFromPosition. With 3200
         /// microsteps over 200 steps, step 5 gives 80. Segments must be nonzero.
         /// </summary>
-        protected int MicroFromStep(int step) => (int) (((double) this.Resolution / (double) this.Segments) * step);
+        protected int MicroFromStep(int step) => (int) (((double) this.Resolution / this.Segments) * step);
 
         /// <summary>
         /// Rounds half away from zero, so with 3200 microsteps over 200 steps, 24 gives 2 and -24

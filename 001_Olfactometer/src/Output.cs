@@ -40,7 +40,7 @@ namespace Olfactometer
         /// The value is 2 when the field is missing from the JSON, and 0 for an instance created in
         /// code.
         /// </summary>
-        [DefaultValue(2)]
+        [DefaultValue(OutputAggregateBase.DigitalOutBank)]
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)]
         public int Bank { get; set; }
 

@@ -94,8 +94,7 @@ namespace Olfactometer
 
     public bool HasValidChecksum()
     {
-      var sum = this.ComputeChecksum();
-      return this._rawData[8] == sum;
+      return this._rawData[8] == this.ComputeChecksum();
     }
 
     /// <summary>

@@ -243,7 +243,7 @@ public class Device : IDeviceStateSupplier
         Outputs = new EvoOutputAggregate();
         
         //power outputs
-        devRecord.Outputs.Where(o => o.Bank == 2).Select(o => new Output
+        devRecord.Outputs.Where(o => o.Bank == OutputAggregateBase.DigitalOutBank).Select(o => new Output
         {
             Wired = o.Wired,
             State = false,
@@ -261,7 +261,7 @@ public class Device : IDeviceStateSupplier
         if (!disablePressureGauge)
         {
             //analog In
-            devRecord.Outputs.Where(o => o.Bank == 5).Select(o => new AnalogInput
+            devRecord.Outputs.Where(o => o.Bank == OutputAggregateBase.AnalogInBank).Select(o => new AnalogInput
             {
                 Wired = o.Wired,
                 Value = 0,

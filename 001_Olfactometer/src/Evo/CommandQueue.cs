@@ -98,8 +98,8 @@ namespace Olfactometer.Evo
                 switch (_queue.Peek().Command.MotorOrBank)
                 {
                     // A late command on bank 5 is dropped and the queue moves on; its initiator
-                    // gets no feedback and any input index it queued stays queued.
-                    case 5: // analog input...?
+                    // gets no feedback.
+                    case PowerOutputs.OutputAggregateBase.AnalogInBank: // analog input...?
                         Logger.Warn("ignoring overdue pressure reading command");
                         _queue.Dequeue();
                         if (_queue.Any())

@@ -282,7 +282,7 @@ namespace Olfactometer.Evo
         private void StatusQuery(object sender, ElapsedEventArgs e)
         {
             // Axis parameter 1 holds the actual position; the reply goes to OnPositionQuery.
-            var move = new TMCLCommand
+            var positionQuery = new TMCLCommand
             {
                 CommandID = TMCL_COMMAND.GET_AXIS_PARAMETER,
                 Type = 1,
@@ -291,7 +291,7 @@ namespace Olfactometer.Evo
             };
 
             // Send off command
-            OnCommandEvent(new CommandEventArgs(move, this, OnPositionQuery));
+            OnCommandEvent(new CommandEventArgs(positionQuery, this, OnPositionQuery));
 
         }
 
@@ -313,7 +313,7 @@ namespace Olfactometer.Evo
 
                     // The reached item is removed before the next target is taken, so the head is
                     // always the move in progress.
-                    var item = TargetQueue.Dequeue();
+                    TargetQueue.Dequeue();
                     
                     // the order we consider updates here is actually respected from inside the UI...
 
@@ -471,7 +471,7 @@ namespace Olfactometer.Evo
         public void SyncToHardware()
         {
             // Prepare command object
-            var move = new TMCLCommand
+            var positionQuery = new TMCLCommand
             {
                 CommandID = TMCL_COMMAND.GET_AXIS_PARAMETER,
                 Type = 1,
@@ -479,7 +479,7 @@ namespace Olfactometer.Evo
             };
 
             // Send off command
-            OnCommandEvent(new CommandEventArgs(move, this, OnSyncBoardImage));
+            OnCommandEvent(new CommandEventArgs(positionQuery, this, OnSyncBoardImage));
 
         }
 

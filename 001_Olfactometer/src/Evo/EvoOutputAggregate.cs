@@ -21,7 +21,7 @@ namespace Olfactometer.Evo
         /// <param name="newState">the new state</param>
         public override void SetOutput(int which, bool newState)
         {
-            var output = HasOutput(which);
+            var output = FindOutput(which);
             if (output != null)
             {
                 // we handle this output highly speciificially...
@@ -44,7 +44,7 @@ namespace Olfactometer.Evo
         /// <param name="which"> the ordinal number of the val in the Inputs list</param>
         public override void GetAnalogOutput(int which)
         {
-            var analogInput = HasInput(which);
+            var analogInput = FindInput(which);
             if (analogInput != null)
             {
                 Logger.Debug($"Reading analog output/input {analogInput}");
@@ -54,11 +54,11 @@ namespace Olfactometer.Evo
                 {
                     CommandID = TMCL_COMMAND.GET_OUTPUT,
                     Type = (byte)which,
-                    MotorOrBank = 5,
+                    MotorOrBank = AnalogInBank,
                     Value = 0
                 };
 
-                OnCommandEvent(new CommandEventArgs(command, this, e => OnActorFeedBack(e, which)));
+                OnCommandEvent(new CommandEventArgs(command, this, e => OnActorFeedback(e, which)));
             }
             else
             {
@@ -72,7 +72,7 @@ namespace Olfactometer.Evo
         /// <param name="which">the output line to toggle</param>
         public override bool? ToggleOutput(int which)
         {
-            var output = HasOutput(which);
+            var output = FindOutput(which);
             if (output != null)
             {
                 SetOutputInternal(output, !output.State);
@@ -98,7 +98,7 @@ namespace Olfactometer.Evo
             {
                 CommandID = TMCL_COMMAND.SET_OUTPUT,
                 Type = (byte)which,
-                MotorOrBank = 3,
+                MotorOrBank = PwmBank,
                 Value = value
             };
 
@@ -108,7 +108,7 @@ namespace Olfactometer.Evo
         /// <summary>
         /// Late binding of feedback from the device...
         /// </summary>
-        protected void OnActorFeedBack(ActorFeedbackEventArgs e, int inputWire)
+        protected void OnActorFeedback(ActorFeedbackEventArgs e, int inputWire)
         {
             if (e.Reply.CommandID == TMCL_COMMAND.GET_OUTPUT )
             {
@@ -131,23 +131,21 @@ namespace Olfactometer.Evo
         /// <summary>
         /// Function to find if a hardware setting exists
         /// </summary>
-        /// <param name="num">the hardware setting for which we're searching</param>
+        /// <param name="wired">the hardware setting for which we're searching</param>
         /// <returns>a context object with the hardware output</returns>
-        private Output HasOutput(int num)
+        private Output FindOutput(int wired)
         {
-            var item = Outputs.FirstOrDefault(x => x.Wired == num);
-            return item;
+            return Outputs.FirstOrDefault(x => x.Wired == wired);
         }
 
         /// <summary>
         /// Function to find if a hardware input devce exists
         /// </summary>
-        /// <param name="num">input device ordinal index</param>
+        /// <param name="wired">input device ordinal index</param>
         /// <returns>context object for input device</returns>
-        private AnalogInput HasInput(int num)
+        private AnalogInput FindInput(int wired)
         {
-            var item = Inputs.FirstOrDefault(x => x.Wired == num);
-            return item;
+            return Inputs.FirstOrDefault(x => x.Wired == wired);
         }
 
         /// <summary>
@@ -163,7 +161,7 @@ namespace Olfactometer.Evo
             {
                 CommandID = TMCL_COMMAND.SET_OUTPUT,
                 Type = (byte)output.Wired,
-                MotorOrBank = 2,                        // use as output bank index
+                MotorOrBank = DigitalOutBank,                        // use as output bank index
                 Value = (state ? 1 : 0)
             };
 
@@ -178,7 +176,7 @@ namespace Olfactometer.Evo
                     {
                         CommandID = TMCL_COMMAND.SET_OUTPUT,
                         Type = (byte)other,
-                        MotorOrBank = 2,                        // use as output bank index
+                        MotorOrBank = DigitalOutBank,                        // use as output bank index
                         Value = (state ? 1 : 0)
                     };
 

@@ -77,7 +77,7 @@ public abstract class MotorBase : IActor, INotifyPropertyChanged
 	/// Resolution is microsteps over Segments steps. With 3200 and 200, step 5 gives 80. The
 	/// fraction is truncated toward zero.
 	/// </summary>
-	protected int MicroFromStep(int step) => (int) ((double) Resolution / Segments * (double) step);
+	protected int MicroFromStep(int step) => (int) ((double) Resolution / Segments * step);
 	
 	/// <summary>
 	/// This is the inverse, rounding half away from zero. With 3200 and 200, microstep 88 gives

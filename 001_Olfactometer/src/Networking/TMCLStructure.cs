@@ -58,24 +58,23 @@ public abstract class TMCLStructure
     public int Value
     {
         // via BitConverter, network byte order
-        get => BitConverter.ToInt32(RawData.Skip(4).Take(4).Reverse().ToArray().ToArray(), 0);
+        get => BitConverter.ToInt32(RawData.Skip(4).Take(4).Reverse().ToArray(), 0);
         set => BitConverter.GetBytes(value).Reverse().ToArray().CopyTo(RawData, 4);
     }
 
     public bool HasValidChecksum()
     {
-        var csum = ComputeChecksum();
-        return RawData[8] == csum;
+        return RawData[8] == ComputeChecksum();
     }
 
     private byte ComputeChecksum()
     {
-        byte cum = 0;
+        byte sum = 0;
         // Byte addition wraps, so bytes summing to 300 give 44.
         for (var i = 0; i < RawData.Length - 1; i++)
-            cum += RawData[i];
+            sum += RawData[i];
 
-        return cum;
+        return sum;
     }
 
     public override string ToString()

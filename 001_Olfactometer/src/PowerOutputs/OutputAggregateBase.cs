@@ -69,7 +69,7 @@ public class Output : INotifyPropertyChanged
     /// <summary>
     /// The default matches DigitalOutBank. ToString prints the constant, not this property.
     /// </summary>
-    public int Bank { get; init; } = 2;
+    public int Bank { get; init; } = OutputAggregateBase.DigitalOutBank;
 
     public override string ToString()
     {
