@@ -12,25 +12,23 @@ public class BlankErrorOverview
     {
         try
         {
-            var blanks = series.Split(TupleSplitCharacter,
+            var steps = series.Split(TupleSplitCharacter,
                     System.StringSplitOptions.RemoveEmptyEntries)
                 .ToList();
             // A series of blanks only has all of them leading.
-            var firstNonZeroIndex = blanks.FindIndex(step => step.Trim() != "0") is var index and >= 0 ? index : blanks.Count;
+            var firstNonZeroIndex = steps.FindIndex(step => step.Trim() != "0") is var index and >= 0 ? index : steps.Count;
 
             var tuples = replies.Trim()
                 .Split(TupleSplitCharacter, System.StringSplitOptions.RemoveEmptyEntries);
             
             // Counts blank ("0") steps that received a reply, minus the leading blanks among them.
             // Example: series "0 0 1 0 2" with four replies gives three zeros minus two leading, so 1.
-            PresentedBlanks = blanks.Take(tuples.Length).Count(p => p=="0") - System.Math.Min(firstNonZeroIndex, tuples.Length);
+            PresentedBlanks = steps.Take(tuples.Length).Count(p => p=="0") - System.Math.Min(firstNonZeroIndex, tuples.Length);
 
-            var initValue = (0, 0);
             // Replies line up with series steps by position, so skipping leading blanks counts
             // hits from the first real sample on.
-            var result = tuples.Skip(firstNonZeroIndex).Select(ConvertReplyTuples)
-                .Aggregate(initValue, (tuple, valueTuple) => (tuple.Item1 + valueTuple.Item1, tuple.Item2 + valueTuple.Item2));
-            var (blankHits, referenceHits) = result;
+            var (blankHits, referenceHits) = tuples.Skip(firstNonZeroIndex).Select(ConvertReplyTuples)
+                .Aggregate((0, 0), (tuple, valueTuple) => (tuple.Item1 + valueTuple.Item1, tuple.Item2 + valueTuple.Item2));
             BlankHitCount = blankHits;
             ReferenceHitCount = referenceHits;
         }

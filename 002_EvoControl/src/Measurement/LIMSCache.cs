@@ -56,14 +56,14 @@ namespace EvoControl.Measurement
                 {
                     // Falls with ID and reaches 1 at the last step. With count 4 this gives 3^3.3
                     // ≈ 37.5, 2^3.3 ≈ 9.85 and 1.
-                    s.Value1 = Math.Pow((double) (count - i), 3.3);
+                    s.Value1 = Math.Pow(count - i, 3.3);
                 }
 
                 steps.Add(s);
             }
 
             var extraSets = new Dictionary<string, List<PerMethodSingleCalibration>>();
-            var ex3DSPO = new List<PerMethodSingleCalibration>
+            var threeBagCalibration = new List<PerMethodSingleCalibration>
             {
                 new PerMethodSingleCalibration {ID = 1, Value = 10, PWM = 40},
                 new PerMethodSingleCalibration {ID = 2, Value = 30, PWM = 20},
@@ -75,13 +75,12 @@ namespace EvoControl.Measurement
                 new PerMethodSingleCalibration {ID = 8, Value = 30000, PWM = 25},
             };
 
-            extraSets.Add("3bag", ex3DSPO);
+            extraSets.Add("3bag", threeBagCalibration);
             // Both calibration tables are stored as JSON strings rather than as objects.
             deviceSet.ExtraSets = JsonConvert.SerializeObject(extraSets);
             deviceSet.JsonData = JsonConvert.SerializeObject(steps);
 
-            var deviceModel = new DeviceModel {Serial_No = devRecord.Serial, IsActive = true, Calibration = deviceSet};
-            return deviceModel;
+            return new DeviceModel {Serial_No = devRecord.Serial, IsActive = true, Calibration = deviceSet};
         }
 
         public enum UpdateTask

@@ -26,8 +26,7 @@ public class PanelistToIdConverter : JsonConverter
             if (reader.Value != null)
             {
                 // Only the id is filled; other panelist data must be loaded separately.
-                var panelist = new PanelistModel { Id = (long)reader.Value };
-                return panelist;
+                return new PanelistModel { Id = (long)reader.Value };
             }
         }
         catch (Exception exp)

@@ -10,7 +10,7 @@ namespace EvoControl.Measurement;
 /// Single trigeminal/smell "presentation" that is to take place after the user confirms it.
 /// Also encodes rich information about the state of the presentation _and_ the panelists reaction.
 /// </summary>
-public partial class SingleResponse(MeasurementKey measurement = MeasurementKey.Unknown) : ObservableObject
+public partial class SingleResponse(MeasurementKey methodKey = MeasurementKey.Unknown) : ObservableObject
 {
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Self))]
@@ -100,7 +100,7 @@ public partial class SingleResponse(MeasurementKey measurement = MeasurementKey.
     public bool BlankSample => Dilution.IsBlank;
 
     public DilutionSetting Dilution { get; set; }
-    public MeasurementKey MethodKey { get; private set; } = measurement;
+    public MeasurementKey MethodKey { get; private set; } = methodKey;
 
     /// <summary>
     /// Exposes the instance itself so a binding on Self re-evaluates whenever a notifying property

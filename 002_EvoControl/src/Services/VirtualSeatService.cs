@@ -51,10 +51,10 @@ namespace EvoControl.Services
                         if (receiveResult.Buffer.Length != 2)
                             continue;
 
-                        var output = receiveResult.Buffer[0];
-                        var state = receiveResult.Buffer[1];
+                        var seat = receiveResult.Buffer[0];
+                        var code = receiveResult.Buffer[1];
 
-                        seatAggregate?.TriggerSeatEvent(output, state);
+                        seatAggregate?.TriggerSeatEvent(seat, code);
                     }
                     udpClient.Close();
                 }

@@ -24,24 +24,21 @@ namespace EvoControl.Stores
         public async Task<List<PanelistModel>> LoadPanelists()
         {
             using HttpClient httpClient = httpClientFactory.CreateClient("winose");
-            List<PanelistModel> args = JsonConvert.DeserializeObject<List<PanelistModel>>(await httpClient.GetStringAsync("/rst/panelists/"));
-            Panelists = args;
+            Panelists = JsonConvert.DeserializeObject<List<PanelistModel>>(await httpClient.GetStringAsync("/rst/panelists/"));
             return Panelists;
         }
 
         public async Task<List<SampleModel>> LoadSamples()
         {
             using HttpClient httpClient = httpClientFactory.CreateClient("winose");
-            List<SampleModel> args = JsonConvert.DeserializeObject<List<SampleModel>>(await httpClient.GetStringAsync("/rst/allsamples/"));
-            Samples = args;
+            Samples = JsonConvert.DeserializeObject<List<SampleModel>>(await httpClient.GetStringAsync("/rst/allsamples/"));
             return Samples;
         }
 
         public async Task<List<DeviceModel>> LoadDevices()
         {
             using HttpClient httpClient = httpClientFactory.CreateClient("winose");
-            List<DeviceModel> args = JsonConvert.DeserializeObject<List<DeviceModel>>(await httpClient.GetStringAsync("/rst/deviceswithcalib/"));
-            Devices = args;
+            Devices = JsonConvert.DeserializeObject<List<DeviceModel>>(await httpClient.GetStringAsync("/rst/deviceswithcalib/"));
             return Devices;
         }
 
@@ -52,10 +49,10 @@ namespace EvoControl.Stores
                 ValidTo = DateTime.Now + new TimeSpan(364, 0, 0, 0)
             };
             List<SingleCalibration> curve = [];
-            int steps = devRecord.Dilutions.Count;
-            for (int idx = 1; idx < steps; idx++)
+            int dilutionCount = devRecord.Dilutions.Count;
+            for (int idx = 1; idx < dilutionCount; idx++)
             {
-                SingleCalibration item = new()
+                SingleCalibration step = new()
                 {
                     Id = idx,
                     Value1 = 1.0,
@@ -65,12 +62,12 @@ namespace EvoControl.Stores
                 };
                 if (emulateRealSteps)
                 {
-                    item.Value1 = Math.Pow(steps - idx, 3.3);
+                    step.Value1 = Math.Pow(dilutionCount - idx, 3.3);
                 }
-                curve.Add(item);
+                curve.Add(step);
             }
             Dictionary<string, List<PerMethodSingleCalibration>> emuPerMethod = new();
-            List<PerMethodSingleCalibration> param = [
+            List<PerMethodSingleCalibration> threeBagCalibration = [
                 new()
                 {
                     ID = 1,
@@ -120,7 +117,7 @@ namespace EvoControl.Stores
                     PWM = 25
                 }
             ];
-            emuPerMethod.Add("3bag", param);
+            emuPerMethod.Add("3bag", threeBagCalibration);
             calibdata.ExtraSets =JsonConvert.SerializeObject(emuPerMethod);
             calibdata.JsonData = JsonConvert.SerializeObject(curve);
             return new DeviceModel
@@ -137,12 +134,12 @@ namespace EvoControl.Stores
             HttpRequestMessage request;
             if (results.Id != null)
             {
-                List<RoundResult> rounds = results.Rounds.Where(x => x.Id != null).ToList();
+                List<RoundResult> storedRounds = results.Rounds.Where(x => x.Id != null).ToList();
                 List<RoundResult> newRounds = results.Rounds.Where(x => x.Id == null).ToList();
                 // The PUT carries only the rounds that have an id; the caller's result keeps all of
                 // them, so a failed save loses none.
                 List<RoundResult> allRounds = results.Rounds;
-                results.Rounds = rounds;
+                results.Rounds = storedRounds;
                 request = new HttpRequestMessage(HttpMethod.Put, new Uri($"{BaseURL}/rst/putmeasurement/{results.Id.Value}/"))
                 {
                     Content = new StringContent(JsonConvert.SerializeObject(results), Encoding.UTF8, "application/json")
@@ -153,11 +150,11 @@ namespace EvoControl.Stores
                 if (newRounds.Count == 0)
                     return;
 
-                var requestN = new HttpRequestMessage(HttpMethod.Post, new Uri($"{BaseURL}/rst/postnewrounds/?m={results.Id.Value}"))
+                var newRoundsRequest = new HttpRequestMessage(HttpMethod.Post, new Uri($"{BaseURL}/rst/postnewrounds/?m={results.Id.Value}"))
                 {
                     Content = new StringContent(JsonConvert.SerializeObject(newRounds), Encoding.UTF8, "application/json")
                 };
-                (await httpClient.SendAsync(requestN)).EnsureSuccessStatusCode();
+                (await httpClient.SendAsync(newRoundsRequest)).EnsureSuccessStatusCode();
             }
             else
             {
@@ -176,15 +173,15 @@ namespace EvoControl.Stores
             using HttpClient httpClient = httpClientFactory.CreateClient("winose");
 
             var url = $"{BaseURL}/rst/im/?sid={sampleModel.Id}";
-            var request = await httpClient.GetStringAsync(url);
-            var ret = JsonConvert.DeserializeObject<List<MeasurementResult>>(request);
+            var json = await httpClient.GetStringAsync(url);
+            var measurements = JsonConvert.DeserializeObject<List<MeasurementResult>>(json);
             var knownPanelIds = Panelists.Select(x => x.Id).ToList();
-            ret.ForEach(m => m.SampleModel = sampleModel);
-            ret.SelectMany(m => m.Rounds).SelectMany(r => r.Results).ToList().ForEach(singleResult =>
+            measurements.ForEach(m => m.SampleModel = sampleModel);
+            measurements.SelectMany(m => m.Rounds).SelectMany(r => r.Results).ToList().ForEach(singleResult =>
             {
                 singleResult.Panelist = Panelists.FirstOrDefault(x => x.Id == singleResult.Panelist?.Id);
             });
-            return ret.Where(m => m.Rounds.All(r => r.Results.All(sr => sr.Panelist != null && knownPanelIds.Contains(sr.Panelist.Id)))).ToList();
+            return measurements.Where(m => m.Rounds.All(r => r.Results.All(sr => sr.Panelist != null && knownPanelIds.Contains(sr.Panelist.Id)))).ToList();
         }
     }
 }

@@ -23,11 +23,11 @@ namespace EvoControl.Utils
         public static string SerializeToString(this IEnumerable<DilutionSetting> input)
         {
             var output = "";
-            foreach (var i in input)
+            foreach (var dilution in input)
             {
                 // Each value is followed by a space, so the result has a trailing space; an empty
                 // sequence gives "".
-                output += string.Format("{0} ", i.Value);
+                output += string.Format("{0} ", dilution.Value);
             }
             return output;
         }
@@ -46,10 +46,10 @@ namespace EvoControl.Utils
         /// </summary>
         public static bool IsRandomized(this IList<DilutionSetting> collection)
         {
-            var unique = collection.Where(x => !x.IsBlank).ToList();
+            var nonBlank = collection.Where(x => !x.IsBlank).ToList();
 
-            for (var i = 0; i < unique.Count - 1; i++)
-                if (unique[i].Value < unique[i + 1].Value)
+            for (var i = 0; i < nonBlank.Count - 1; i++)
+                if (nonBlank[i].Value < nonBlank[i + 1].Value)
                     return true;
             return false;
         }

@@ -62,29 +62,29 @@ public class ASTME679 : MeasurementScriptBase
         // Only the one current step is presented, unlike the ASTM script, which walks the whole
         // series.
         var step = Session.Series[_currentStep];
-        for (var twice = 0; twice < loops; twice++)
+        for (var pairIndex = 0; pairIndex < loops; pairIndex++)
         {
             PresentationShuffle.Shuffle(_presentationList);
             var positionOfSamplePresentation = _presentationList.FindIndex(x => x == PresentationType.Sample);
             var positionOfReferencePresentation = _presentationList.FindIndex(x => x == PresentationType.Reference);
             // All seats of the pair take part: the mask, header and presentation counter go to each of them
-            var allPausedCenters = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
+            var allSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
             // First all sample air, then all reference air
-            var allSamplePresentations = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
-            var allReferencePresentations = mapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
-            BeginAirPhaseFor(allSamplePresentations, _currentStep, resp =>
+            var sampleSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
+            var referenceSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
+            BeginAirPhaseFor(sampleSeats, _currentStep, resp =>
             {
                 resp.PresentationWithSample = positionOfSamplePresentation;
                 resp.RepliesToSample = true;
             });
-            BeginAirPhaseFor(allReferencePresentations, _currentStep, resp =>
+            BeginAirPhaseFor(referenceSeats, _currentStep, resp =>
             {
                 resp.PresentationWithSample = positionOfReferencePresentation;
                 resp.RepliesToSample = true;
             });
-            Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "header", "text", Name);
+            Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "header", "text", Name);
             // The mask state is set once per pair, before the repeats, rather than at each repeat.
-            Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "root", "state", MaskName);
+            Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "root", "state", MaskName);
             for (var repeats = 0; repeats < Repeats; repeats++)
             {
                 var presCounter = 0;
@@ -92,7 +92,7 @@ public class ASTME679 : MeasurementScriptBase
                 {
                     var status =
                         $"{Properties.Resources.Presentation} {presCounter + 1}, {Properties.Resources.Repetition} {repeats + 1}/{Repeats} - ";
-                    Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, MaskName,
+                    Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, MaskName,
                         "activePresentation", presCounter.ToString());
                     switch (presentation)
                     {
@@ -141,9 +141,9 @@ public class ASTME679 : MeasurementScriptBase
             }
 
             // Rounds are over for this pair. We want to show a waiting header and clear the status mask
-            Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "root", "locked", "false");
-            Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, MaskName, "activePresentation", "-1");
-            Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "header", "text",
+            Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "root", "locked", "false");
+            Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, MaskName, "activePresentation", "-1");
+            Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "header", "text",
                 Properties.Resources.PleaseMakeAChoice);
             mapping = Olfactometer.PanelSelect.PeekNext(MovementDirection.Clockwise);
         }

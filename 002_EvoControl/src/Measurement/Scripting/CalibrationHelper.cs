@@ -50,7 +50,7 @@ public class CalibrationHelperScript : DeviceScript
         );
         Olfactometer.PanelStepper.MoveTo(0);
         // TimePerStep is in seconds; Pause takes milliseconds, e.g. 5 becomes 5000.
-        var spt = TimePerStep * 1000;
+        var stepMilliseconds = TimePerStep * 1000;
         for (var c = 0; c < Loops; c++)
         {
             for (var i = 0; i < StepList.Count; i++)
@@ -74,7 +74,7 @@ public class CalibrationHelperScript : DeviceScript
                     Message = $"{c + 1}/{entry.DilutionSetting.Detail}",
                     UserData = i
                 });
-                Pause(spt);
+                Pause(stepMilliseconds);
             }
         }
 

@@ -34,7 +34,7 @@ public class CustomQuality : MeasurementScriptBase
 
     protected override bool TaskMethod()
     {
-        var seatWithPos0 = Properties.Settings.Default.randomize_start
+        var mapping = Properties.Settings.Default.randomize_start
             ? Olfactometer.PanelSelect.MoveRandom()
             : Olfactometer.PanelSelect.MoveTo(0);
         ScaleStart = Properties.Settings.Default.custom_quality_scale_start;
@@ -44,7 +44,7 @@ public class CustomQuality : MeasurementScriptBase
         var indicateExplainer = Properties.Settings.Default.custom_quality_show_description;
         var explainerText = Properties.Settings.Default.custom_quality_description_text;
         Logger.Information("Starting (randomized: {DefaultRandomizeStart}) at Seat {PanelMotorMapping}",
-            Properties.Settings.Default.randomize_start, seatWithPos0);
+            Properties.Settings.Default.randomize_start, mapping);
         Pause(500);
         SetAirState(true);
         Olfactometer.SeatAggregate.ChangePanelProperty("root", "qualityScaleStart", ScaleStart.ToString());
@@ -76,9 +76,9 @@ public class CustomQuality : MeasurementScriptBase
             Olfactometer.DilutionSystem.SetToBlank(false);
             for (var blankIterative = 0; blankIterative < loops; blankIterative++)
             {
-                UpdateBreathingTimeIndicator(seatWithPos0);
+                UpdateBreathingTimeIndicator(mapping);
                 Pause(Session.PresentationTime);
-                seatWithPos0 = MoveToNextSeat();
+                mapping = MoveToNextSeat();
             }
         }
 
@@ -101,23 +101,23 @@ public class CustomQuality : MeasurementScriptBase
             OnEvoMessageEvent(string.Format(Properties.Resources.CycleHint, cycle + 1, cycles));
             for (var currentIteration = 0; currentIteration < loops; currentIteration++)
             {
-                UpdateBreathingTimeIndicator(seatWithPos0);
+                UpdateBreathingTimeIndicator(mapping);
                 // If we want to indicate which panelist gets name the sample vs reference and wait for all
                 // pairs to receive air the current pair
                 if (indicateSample)
                 {
                     // Sample presentation won't be blank here since we disallow blank containing actions
-                    var blockedIndicesSample = seatWithPos0.AllSeatsWithPresentationOfType(PresentationType.Sample);
-                    var blockedIndicesReference = seatWithPos0.AllSeatsWithPresentationOfType(PresentationType.Reference);
+                    var sampleSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
+                    var referenceSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
                     // Display "Sample" respectively "Reference" for the current pair of panelists
-                    blockedIndicesSample.ForEach(s => 
+                    sampleSeats.ForEach(s => 
                         Olfactometer.SeatAggregate.ChangePanelPropertySingle("header", "text", Properties.Resources.SampleAir, s));
-                    blockedIndicesReference.ForEach(s => 
+                    referenceSeats.ForEach(s => 
                         Olfactometer.SeatAggregate.ChangePanelPropertySingle("header", "text", Properties.Resources.Reference, s));
                 }
 
                 Pause(Session.PresentationTime);
-                seatWithPos0 = MoveToNextSeat();
+                mapping = MoveToNextSeat();
             }
         }
         

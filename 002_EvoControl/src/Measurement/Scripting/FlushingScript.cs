@@ -126,10 +126,9 @@ namespace EvoControl.Measurement.Scripting.Flushing
                 // Report progress
                 //
                 if (TotalFlushingTime != null) {
-                    int reportval = 100;
                     // Progress counts down from 100 to 0. For example, 30 s elapsed of a 120 s total
                     // reports 75.
-                    OnProgress(Math.Max(0, reportval - (int)((elapsed.ElapsedMilliseconds / (double)TotalFlushingTime) * 100)));      // hidden floating point math
+                    OnProgress(Math.Max(0, 100 - (int)((elapsed.ElapsedMilliseconds / (double)TotalFlushingTime) * 100)));      // hidden floating point math
                 }
             }
 

@@ -101,9 +101,9 @@ public class HedonicIntensity : MeasurementScriptBase
                Analysis.CurrentRound![i][step - 1].RepliesToSample = true; 
             }
             
-            for (var sampleCount = 0; sampleCount < cycleCount; ++sampleCount)
+            for (var cycle = 0; cycle < cycleCount; ++cycle)
             {
-                OnEvoMessageEvent(string.Format(Resources.CycleHint, sampleCount + 1, cycleCount));
+                OnEvoMessageEvent(string.Format(Resources.CycleHint, cycle + 1, cycleCount));
                 for (var dirCount = 0; dirCount < panelCount; ++dirCount)
                 {
                     UpdateBreathingTimeIndicator(mapping);
@@ -160,8 +160,7 @@ public class HedonicIntensity : MeasurementScriptBase
         if (panelist == -1 || !SeatToStep.ContainsKey(e.Seat)) return;
         if (!e.Triggered)
         {
-            var reply = e.ButtonCode;
-            Analysis.CurrentRound![panelist][SeatToStep[e.Seat]].IntHedonicReply = reply;
+            Analysis.CurrentRound![panelist][SeatToStep[e.Seat]].IntHedonicReply = e.ButtonCode;
         }
         else
         {

@@ -335,25 +335,25 @@ public abstract class MeasurementScriptBase : DeviceScript
     protected static string GetPresentationStatusAsString(PanelMotorMapping mapping, bool blankSample)
     {
         // Seats are shown one-based; for example, mapping seats 0 and 3 appear as "1" and "4".
-        var sampleStrings = new List<int>() { mapping.SampleAtSeat + 1 };
+        var sampleSeats = new List<int>() { mapping.SampleAtSeat + 1 };
         if (mapping.FurtherSampleSeats?.Count > 0)
         {
-            sampleStrings.AddRange(mapping.FurtherSampleSeats.Select(ss => ss + 1));
+            sampleSeats.AddRange(mapping.FurtherSampleSeats.Select(ss => ss + 1));
         }
-        var bsStrings = new List<int> { mapping.ReferenceAtSeat + 1 };
+        var referenceSeats = new List<int> { mapping.ReferenceAtSeat + 1 };
         if (mapping.FurtherReferenceSeats?.Count > 0)
         {
-            bsStrings.AddRange(mapping.FurtherReferenceSeats.Select(bs => bs + 1));
+            referenceSeats.AddRange(mapping.FurtherReferenceSeats.Select(bs => bs + 1));
         }
 
         // When the sample is blank, every seat is listed as blank air.
         if (blankSample)
         {
-            sampleStrings.AddRange(bsStrings);
-            return $"{Resources.BlankAir}: {string.Join(",", sampleStrings)}";
+            sampleSeats.AddRange(referenceSeats);
+            return $"{Resources.BlankAir}: {string.Join(",", sampleSeats)}";
         }
 
-        return $"{Resources.SampleAir}: {string.Join(",", sampleStrings)} {Resources.BlankAir}: {string.Join(",", bsStrings)}";
+        return $"{Resources.SampleAir}: {string.Join(",", sampleSeats)} {Resources.BlankAir}: {string.Join(",", referenceSeats)}";
     }
 
     public virtual bool ShouldContinueStepWise(out string message)

@@ -31,23 +31,22 @@ namespace EvoControl.Measurement.Scripting
                 .Where(x => !x.IsBlank)
                 .ToList();
  
-            Random pisser = new Random();
+            Random random = new Random();
 
             // The "as" cast yields null if the outputs are not EvoOutputAggregate, and SetPWM
             // would then throw.
-            EvoOutputAggregate evoParser = Olfactometer.Outputs as EvoOutputAggregate;
+            EvoOutputAggregate evoOutputs = Olfactometer.Outputs as EvoOutputAggregate;
 
             while(true){
                 
                 // set the PWM
                 //
-                var pwm = pisser.Next(this.LowerLimit, this.UpperLimit);
-                evoParser.SetPWM(PWMPort, pwm);
+                var pwm = random.Next(this.LowerLimit, this.UpperLimit);
+                evoOutputs.SetPWM(PWMPort, pwm);
 
                 // Select new dilution
                 //
-                int dilPos = pisser.Next(0, validDilutions.Count);
-                DilutionSetting d = validDilutions[dilPos];
+                int dilPos = random.Next(0, validDilutions.Count);
 
                 // Set new dilution
                 //

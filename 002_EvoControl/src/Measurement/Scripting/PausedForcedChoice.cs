@@ -30,7 +30,7 @@ public class PausedForcedChoice : MeasurementScriptBase
         // starts at seat 0.
         bool leftOrRightSampleStart = Random.Shared.NextDouble() < 0.5;
 
-        var startSeat = Settings.Default.randomize_start
+        var mapping = Settings.Default.randomize_start
             ? Olfactometer.PanelSelect.MoveRandom()
             : (leftOrRightSampleStart ? Olfactometer.PanelSelect.MoveTo(0, false) : Olfactometer.PanelSelect.MoveReferenceTo(0));
 
@@ -48,13 +48,13 @@ public class PausedForcedChoice : MeasurementScriptBase
         // once.
         for (int i = 0; i < Olfactometer.PanelCount / 2; i++)
         {
-            Olfactometer.SeatAggregate.ChangePanelPropertySingle("root", "state", MaskName, startSeat.SampleAtSeat);
-            Olfactometer.SeatAggregate.ChangePanelPropertySingle("root", "state", MaskName, startSeat.ReferenceAtSeat);
+            Olfactometer.SeatAggregate.ChangePanelPropertySingle("root", "state", MaskName, mapping.SampleAtSeat);
+            Olfactometer.SeatAggregate.ChangePanelPropertySingle("root", "state", MaskName, mapping.ReferenceAtSeat);
 
-            int pidSample = PanelistAtSeat(startSeat.SampleAtSeat);
-            int pidReference = PanelistAtSeat(startSeat.ReferenceAtSeat);
+            int pidSample = PanelistAtSeat(mapping.SampleAtSeat);
+            int pidReference = PanelistAtSeat(mapping.ReferenceAtSeat);
 
-            UpdateBreathingTimeIndicator(startSeat);
+            UpdateBreathingTimeIndicator(mapping);
 
             if (pidSample != -1)
             {
@@ -68,10 +68,10 @@ public class PausedForcedChoice : MeasurementScriptBase
 
             // Both seats of the pair reply against the same step; presses from seats not yet
             // entered are rejected.
-            SeatToStep[startSeat.ReferenceAtSeat] = SeatToStep[startSeat.SampleAtSeat] = _currentStep;
+            SeatToStep[mapping.ReferenceAtSeat] = SeatToStep[mapping.SampleAtSeat] = _currentStep;
 
             Pause(Session.PresentationTime);
-            startSeat = MoveToNextSeat();
+            mapping = MoveToNextSeat();
         }
 
         Olfactometer.SeatAggregate.ChangePanelProperty("header", "text", Resources.PleaseMakeAChoice);

@@ -59,7 +59,7 @@ namespace EvoControl.Measurement.Scripting {
                         // Uses the 1-based step so the last dilution reports 100; with 4 dilutions
                         // the steps give 25, 50, 75, 100. An empty dilution list skips this loop,
                         // so no division by zero occurs.
-                        var percent = (int)(((double)(ii + 1)/(double)numDilutions)*100);
+                        var percent = (int)(((double)(ii + 1)/numDilutions)*100);
                         OnProgress(percent);
                     }
 

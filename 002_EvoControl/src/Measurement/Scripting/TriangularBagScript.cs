@@ -78,11 +78,11 @@ namespace EvoControl.Measurement.Scripting
                 /* There is a third way of how the reply is done and we need to have replies from everyone but we also need to make
                  * sure that every subject has 2 replies given.
                  * NOTE: It is imperative that the FC code is given first THEN the boundary replies. Otherwise this won't run correctly..*/
-                bool test = Analysis.CurrentRound!.All(panelistReplies => panelistReplies[_currentStep].ForcedChoiceCode > 0);
+                bool allHaveForcedChoice = Analysis.CurrentRound!.All(panelistReplies => panelistReplies[_currentStep].ForcedChoiceCode > 0);
                 // Boundary variant needs both a forced-choice code from every panelist and all
                 // three presentation bits set for every seat.
-                bool test2 = _didReplyForPresentationFlags!.Values.All(v => v == 7);
-                return test && test2;
+                bool allPresentationsAnswered = _didReplyForPresentationFlags!.Values.All(v => v == 7);
+                return allHaveForcedChoice && allPresentationsAnswered;
             }
             else
             {
@@ -216,42 +216,42 @@ namespace EvoControl.Measurement.Scripting
             Pause(500);
 
             //The number of rounds we have
-            int round = Olfactometer.MetaData.Variant == DeviceVariant.Mini
+            int roundCount = Olfactometer.MetaData.Variant == DeviceVariant.Mini
                 ? 2
                 : Olfactometer.PanelCount / 2;
 
-            for (int i = 0; i < round; i++)
+            for (int i = 0; i < roundCount; i++)
             {
                 PresentationShuffle.Shuffle(_presentationList);
 
                 var positionOfSamplePresentation = _presentationList.FindIndex(x => x == PresentationType.Sample);
                 var positionOfReferencePresentation = _presentationList.FindIndex(x => x == PresentationType.Reference);
 
-                var unset_panelists = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
-                var sample_panelists = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
-                var reference_panelists = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
+                var allSeats = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
+                var sampleSeats = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
+                var referenceSeats = lastMapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
 
                 // Sample and reference seats are told where their own stimulus sits in the
                 // shuffled order; their forced choice is judged against that index.
-                BeginAirPhaseFor(sample_panelists, _currentStep, (resp) =>
+                BeginAirPhaseFor(sampleSeats, _currentStep, (resp) =>
                 {
                     resp.PresentationWithSample = positionOfSamplePresentation;
                     resp.RepliesToBlank = resp.RepliesToSample = true;
                 });
 
-                BeginAirPhaseFor(reference_panelists, _currentStep, (resp) =>
+                BeginAirPhaseFor(referenceSeats, _currentStep, (resp) =>
                 {
                     resp.PresentationWithSample = positionOfReferencePresentation;
                     resp.RepliesToBlank = resp.RepliesToSample = true;
                 });
 
-                int action = 0;
+                int presentationIndex = 0;
 
                 //bring the panels into the correct state
                 if (Properties.Settings.Default.triangle_bag_boundary_variant)
                 {
                     Olfactometer.SeatAggregate
-                                    .ChangePanelProperty(unset_panelists, "root", "locked", "false");
+                                    .ChangePanelProperty(allSeats, "root", "locked", "false");
                 }
 
                 foreach (var presentation in _presentationList)
@@ -259,7 +259,7 @@ namespace EvoControl.Measurement.Scripting
                     // The value sent to the keypad is the running presentation index 0..2, which
                     // the seats send back in the reply mask.
                     Olfactometer.SeatAggregate
-                                    .ChangePanelProperty(unset_panelists, "astmMask", "activePresentation", action.ToString());
+                                    .ChangePanelProperty(allSeats, "astmMask", "activePresentation", presentationIndex.ToString());
 
                     //Move to the proper target and indicate this
                     switch (presentation)
@@ -297,21 +297,21 @@ namespace EvoControl.Measurement.Scripting
 
                     Olfactometer.SeatAggregate.ChangePanelProperty("topview", "airOnPair", "-1");
 
-                    action++;
+                    presentationIndex++;
 
                 }
 
                 if (!Properties.Settings.Default.triangle_bag_boundary_variant)
                 {
                     Olfactometer.SeatAggregate
-                                        .ChangePanelProperty(unset_panelists, "root", "locked", "false");
+                                        .ChangePanelProperty(allSeats, "root", "locked", "false");
                     Olfactometer.SeatAggregate
-                                        .ChangePanelProperty(unset_panelists, "header", "text", Properties.Resources.PleaseMakeAChoice);
+                                        .ChangePanelProperty(allSeats, "header", "text", Properties.Resources.PleaseMakeAChoice);
                 }
                 else
                 {
                     //we need to check if a seat has already replied. Sometimes the respondent can reply very fast.
-                    foreach (var seatNr in unset_panelists)
+                    foreach (var seatNr in allSeats)
                     {
                         if (_didReplyForPresentationFlags.ContainsKey(seatNr))
                         {
@@ -325,7 +325,7 @@ namespace EvoControl.Measurement.Scripting
                     }
                 }
                  Olfactometer.SeatAggregate
-                     .ChangePanelProperty(unset_panelists, "astmMask", "activePresentation", "-1");
+                     .ChangePanelProperty(allSeats, "astmMask", "activePresentation", "-1");
                 lastMapping = Olfactometer.PanelSelect.PeekNext(MovementDirection.Clockwise);
             }
 

@@ -18,11 +18,11 @@ namespace EvoControl.Measurement.Scripting
 
         protected override bool TaskMethod()
         {
-            for (int tl = Total; tl > 0; tl -= Interval)
+            for (int timeLeft = Total; timeLeft > 0; timeLeft -= Interval)
             {
                 // For example, Total 1000 and Interval 50 report 100, 95 … 5, then 0 after the
                 // loop.
-                int percent = (int)(((double)tl / Total) * 100);
+                int percent = (int)(((double)timeLeft / Total) * 100);
 
                 OnProgress(percent);
 

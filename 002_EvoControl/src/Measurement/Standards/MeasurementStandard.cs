@@ -84,10 +84,10 @@ public static class MeasurementStandard
         return null;
     }
 
-    internal static void TogglePanelScreening(bool status, MeasurementResult? resultsCurrentSample)
+    internal static void TogglePanelScreening(bool isPanelScreening, MeasurementResult? resultsCurrentSample)
     {
         if (resultsCurrentSample is null) return;
-        UpdateMeasurementWideResults(resultsCurrentSample, status);
+        UpdateMeasurementWideResults(resultsCurrentSample, isPanelScreening);
     }
 
     // calculates ITE for a successive array of responses, given a two-argument and a hit-predicate.
@@ -386,9 +386,9 @@ public static class MeasurementStandard
             affectedResults.Count);
         // Flips the exclusion: if any of this panelist's results is excluded, all are re-included;
         // otherwise all are excluded.
-        var status = affectedResults.Any(x => x.ManuallyExcluded);
+        var anyExcluded = affectedResults.Any(x => x.ManuallyExcluded);
         foreach (var affectedResult in affectedResults)
-            affectedResult.ManuallyExcluded = !status;
+            affectedResult.ManuallyExcluded = !anyExcluded;
 
         UpdateMeasurementWideResults(resultsSoFar, false);
     }
@@ -523,12 +523,12 @@ public static class MeasurementStandard
         if (method is not { IsThresholdEstimator: true })
             return;
 
-        // Despite the name, these are the results of rounds that are NOT included. They are reset
+        // These are the results of rounds that are NOT included. They are reset
         // so that leftover screening flags do not persist.
-        var allIncluded = resultsSoFar.Rounds.Where(round => !round.IsIncluded).SelectMany(round => round.Results)
+        var excludedRoundResults = resultsSoFar.Rounds.Where(round => !round.IsIncluded).SelectMany(round => round.Results)
             .ToList();
 
-        foreach (var singleResult in allIncluded)
+        foreach (var singleResult in excludedRoundResults)
         {
             singleResult.DeltaZ = null;
             singleResult.Valid = singleResult.ITE is not null;
@@ -554,8 +554,8 @@ public static class MeasurementStandard
         // results.
         var excludedEU = resultsSoFar.Rounds.Where(round => round.IsIncluded)
             .SelectMany(round => round.Results
-                , (rounds, site) => new { rounds, site })
-            .Where(b => b.site.Replies.Contains("42")).Select(b => b.site.Panelist)
+                , (rounds, singleRes) => new { rounds, singleRes })
+            .Where(b => b.singleRes.Replies.Contains("42")).Select(b => b.singleRes.Panelist)
             .ToList();
 
         foreach (var singleResult in sampleDidPresentResults)
@@ -586,9 +586,9 @@ public static class MeasurementStandard
         }
 
         resultsSoFar.BlankAndReferenceStats.Clear();
-        var pandWithExceededBlanks = new Dictionary<long, BlankErrorOverview>();
+        var blankStatsByPanelist = new Dictionary<long, BlankErrorOverview>();
 
-        var zANRefCount = new List<PanelistModel>();
+        var panelistsWithTooManyReferenceHits = new List<PanelistModel>();
 
         if (resultsSoFar.UsedMethod == MeasurementKey.YesNo)
         {
@@ -608,31 +608,31 @@ public static class MeasurementStandard
                     {
                         // With vdi_reference_air set, more than one reference hit disqualifies the
                         // panelist.
-                        if (blankErrorOverview.ReferenceHitCount > 1 && !zANRefCount.Contains(singleResult.Panelist))
-                            zANRefCount.Add(singleResult.Panelist);
+                        if (blankErrorOverview.ReferenceHitCount > 1 && !panelistsWithTooManyReferenceHits.Contains(singleResult.Panelist))
+                            panelistsWithTooManyReferenceHits.Add(singleResult.Panelist);
                     }
 
                     // we want to have an overview of all testing rounds of all panelists, so we must accumulate, even over samples
-                    if (!pandWithExceededBlanks.TryAdd(singleResult.Panelist.Id, blankErrorOverview))
-                        pandWithExceededBlanks[singleResult.Panelist.Id] += blankErrorOverview;
+                    if (!blankStatsByPanelist.TryAdd(singleResult.Panelist.Id, blankErrorOverview))
+                        blankStatsByPanelist[singleResult.Panelist.Id] += blankErrorOverview;
                 }
             }
 
             // compute the threshold for blank response errors
-            var pandWithToManyBlankHits = pandWithExceededBlanks
+            var tooManyBlankHitsByPanelist = blankStatsByPanelist
                 .ToDictionary(stats => stats.Key, stats => stats.Value.BlankHitCount / (double)stats.Value.PresentedBlanks > 0.2);
 
             foreach (var iteResult in sampleDidPresentResults)
             {
                 // Uses the indexer, not TryGetValue: every remaining result must have a valid
                 // entry in an included round, or this lookup throws.
-                if (pandWithToManyBlankHits[iteResult.Panelist.Id])
+                if (tooManyBlankHitsByPanelist[iteResult.Panelist.Id])
                 {
                     iteResult.Valid = false;
                     // 1.2 is stored as the marker value for a blank error.
                     iteResult.BlankErrorPercentage = 1.2;
                 }
-                else if (zANRefCount.Contains(iteResult.Panelist))
+                else if (panelistsWithTooManyReferenceHits.Contains(iteResult.Panelist))
                 {
                     iteResult.Valid = false;
                 }
@@ -644,7 +644,7 @@ public static class MeasurementStandard
                 iteResult.DeltaZ = null;
             }
 
-            resultsSoFar.BlankAndReferenceStats = pandWithExceededBlanks.Values.ToList();
+            resultsSoFar.BlankAndReferenceStats = blankStatsByPanelist.Values.ToList();
         }
 
         // Panel screening skips the deltaZ outlier pass and can never produce a compliant result.

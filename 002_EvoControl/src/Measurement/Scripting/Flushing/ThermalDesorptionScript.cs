@@ -20,12 +20,12 @@ namespace EvoControl.Measurement.Scripting.Flushing
         {
 
             _ = Olfactometer.Outputs.GetOutputByName("MainValve", out int mainValve);
-            _ = Olfactometer.Outputs.GetOutputByName("Heating", out int power);
+            _ = Olfactometer.Outputs.GetOutputByName("Heating", out int heating);
             _ = Olfactometer.Outputs.GetOutputByName("FlushValve", out int flushValve);
 
             // GetOutputByName returns a negative index when an output is missing; every output and
             // a non-negative time are required.
-            if (power < 0 || flushValve < 0 || CombinedRunTime < 0 || mainValve < 0)
+            if (heating < 0 || flushValve < 0 || CombinedRunTime < 0 || mainValve < 0)
             {
                 throw new ArgumentException("required Power outputs not present or invalid time parameter.");
             }
@@ -38,8 +38,8 @@ namespace EvoControl.Measurement.Scripting.Flushing
             var total = TimeSpan.FromMilliseconds(CombinedRunTime);
             // The phase switch is at half the time: 60000 ms heats until 30 s remain, then flushes
             // to 0.
-            var ventingUntil = TimeSpan.FromMilliseconds(CombinedRunTime / 2d);
-            Olfactometer.Outputs.SetOutput(power, true);
+            var heatingUntil = TimeSpan.FromMilliseconds(CombinedRunTime / 2d);
+            Olfactometer.Outputs.SetOutput(heating, true);
             var second = TimeSpan.FromSeconds(1);
 
             var state = 0;
@@ -58,13 +58,13 @@ namespace EvoControl.Measurement.Scripting.Flushing
                 {
                     Olfactometer.Outputs.SetOutput(mainValve, false);
                 }
-            } while (ts > ventingUntil);
+            } while (ts > heatingUntil);
 
-            Olfactometer.Outputs.SetOutput(power, false);
+            Olfactometer.Outputs.SetOutput(heating, false);
             Olfactometer.Outputs.SetOutput(flushValve, true);
             Olfactometer.DilutionSystem.SetToBlank(true);
 
-            var rotatingFactor = 0;
+            var dilutionIndex = 0;
             PhaseText = Properties.Resources.FlushingPhase;
 
             do
@@ -75,9 +75,9 @@ namespace EvoControl.Measurement.Scripting.Flushing
 
                 // Rotates through all dilutions to flush each path, skipping the dilution with ID
                 // 29.
-                rotatingFactor = (rotatingFactor + 1) % Olfactometer.DilutionSystem.Dilutions.Count;
+                dilutionIndex = (dilutionIndex + 1) % Olfactometer.DilutionSystem.Dilutions.Count;
 
-                var dil = Olfactometer.DilutionSystem.Dilutions[rotatingFactor];
+                var dil = Olfactometer.DilutionSystem.Dilutions[dilutionIndex];
                 if (dil.ID != 29)
                 {
                     Olfactometer.DilutionSystem.SetDilution(dil, true);
@@ -101,11 +101,11 @@ namespace EvoControl.Measurement.Scripting.Flushing
         {
 
             _ = Olfactometer.Outputs.GetOutputByName("MainValve", out int mainValve);
-            _ = Olfactometer.Outputs.GetOutputByName("Heating", out int power);
+            _ = Olfactometer.Outputs.GetOutputByName("Heating", out int heating);
             _ = Olfactometer.Outputs.GetOutputByName("FlushValve", out int flushValve);
 
             Olfactometer.Outputs.SetOutput(mainValve, false);
-            Olfactometer.Outputs.SetOutput(power, false);
+            Olfactometer.Outputs.SetOutput(heating, false);
             Olfactometer.Outputs.SetOutput(flushValve, false);
 
             return true;

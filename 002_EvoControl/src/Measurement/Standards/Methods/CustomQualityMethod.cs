@@ -89,7 +89,7 @@ namespace EvoControl.Measurement.Standards.Methods
         {
             // The keys must match the ones ParseExtraOptions reads, because any missing key throws
             // there.
-            var extra = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 { "scaleStart", EvoControl.Properties.Settings.Default.custom_quality_scale_start.ToString() },
                 { "scaleEnd", EvoControl.Properties.Settings.Default.custom_quality_scale_end.ToString() },
@@ -97,7 +97,6 @@ namespace EvoControl.Measurement.Standards.Methods
                 { "identifyAsInt", EvoControl.Properties.Settings.Default.ident_custom_quality_intensity.ToString() },
                 { "identifyAsHed", EvoControl.Properties.Settings.Default.ident_custom_quality_hedonic.ToString() },
             };
-            return extra;
         }
 
         protected override void UpdatePresentationTime()

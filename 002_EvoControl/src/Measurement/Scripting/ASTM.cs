@@ -87,7 +87,7 @@ public class ASTM : MeasurementScriptBase
         for (var s = 0; s < Session.Series.Count; s++)
         {
             var step = Session.Series[s];
-            for (var twice = 0; twice < loops; twice++)
+            for (var pairIndex = 0; pairIndex < loops; pairIndex++)
             {
                 // Shuffled again per pair, so each pair gets its own order and the stored index is
                 // the one that pair must pick.
@@ -97,36 +97,36 @@ public class ASTM : MeasurementScriptBase
                 var positionOfReferencePresentation =
                     _presentationList.FindIndex(x => x == PresentationType.Reference);
                 // All seats of the pair take part: the mask, header and presentation counter go to each of them
-                var allPausedCenters = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
+                var allSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
                 // First all sample air, then all reference air
-                var allSamplePresentations = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
-                var allReferencePresentations = mapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
+                var sampleSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Sample);
+                var referenceSeats = mapping.AllSeatsWithPresentationOfType(PresentationType.Reference);
                 // Sample seats store where the sample sits in the list, reference seats where the
                 // reference sits, so both groups are scored against their own target presentation.
-                BeginAirPhaseFor(allSamplePresentations, s,
+                BeginAirPhaseFor(sampleSeats, s,
                     resp =>
                     {
                         resp.PresentationWithSample = positionOfSamplePresentation;
                         resp.RepliesToBlank = resp.RepliesToSample = true;
                     });
-                BeginAirPhaseFor(allReferencePresentations, s,
+                BeginAirPhaseFor(referenceSeats, s,
                     resp =>
                     {
                         resp.PresentationWithSample = positionOfReferencePresentation;
                         resp.RepliesToBlank = resp.RepliesToSample = true;
                     });
-                Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "header", "text", Name);
+                Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "header", "text", Name);
                 // Each repeat replays the same shuffled order; the mask only changes after all
                 // repeats for this pair are done.
                 for (var repeats = 0; repeats < Repeats; repeats++)
                 {
-                    Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "root", "state", "astm");
+                    Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "root", "state", "astm");
                     var presCounter = 0;
                     foreach (var presentation in _presentationList)
                     {
                         var status =
                             $"{Properties.Resources.Presentation} {presCounter + 1}, {Properties.Resources.Repetition} {repeats + 1}/{Repeats} - ";
-                        Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "astmMask",
+                        Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "astmMask",
                             "activePresentation", presCounter.ToString());
                         switch (presentation)
                         {
@@ -184,9 +184,9 @@ public class ASTM : MeasurementScriptBase
                     return true;
 
                 // Rounds are over for this pair. We want to show a waiting header and clear the status mask
-                Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "root", "locked", "false");
-                Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "astmMask", "activePresentation", "-1");
-                Olfactometer.SeatAggregate.ChangePanelProperty(allPausedCenters, "header", "text", Properties.Resources.PleaseMakeAChoice);
+                Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "root", "locked", "false");
+                Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "astmMask", "activePresentation", "-1");
+                Olfactometer.SeatAggregate.ChangePanelProperty(allSeats, "header", "text", Properties.Resources.PleaseMakeAChoice);
                 // Only peeks the next mapping; the panel is moved later by the presentation calls
                 // themselves.
                 mapping = Olfactometer.PanelSelect.PeekNext(MovementDirection.Clockwise);
