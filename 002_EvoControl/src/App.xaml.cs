@@ -27,19 +27,19 @@ public partial class App : Application
 {
     public const string AppFolderName = "TO Evolution";
     public const string LogFile = "applog.txt";
-    private const string ResultBackFileName = "backup.json";
+    private const string ResultBackupFileName = "backup.json";
 
     private readonly IServiceProvider _serviceProvider;
 
-    public static string LogFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolderName);
+    public static string LogFolderPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolderName);
 
-    public static string ResultBackupFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolderName, ResultBackFileName);
+    public static string ResultBackupFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolderName, ResultBackupFileName);
 
     public App()
     {
         var services = new ServiceCollection();
 
-        var logpath = Path.Combine(LogFilePath, LogFile);
+        var logpath = Path.Combine(LogFolderPath, LogFile);
         
         // The file log rolls over at 5 MB and keeps five files, so disk use stays bounded.
         // HttpClient traffic is logged only at Warning and above, to keep request chatter out of

@@ -85,7 +85,7 @@ namespace EvoControl.Dialogs
             set { _validTo = value; NotifyPropertyChanged(); }
         }
 
-        private CancellationTokenSource _cancelToken = new CancellationTokenSource();
+        private CancellationTokenSource _cancelTokenSource = new CancellationTokenSource();
 
         /// <summary>
         /// Starts at -1 and is exported as-is unless edited; importing a file that omits the
@@ -186,13 +186,13 @@ namespace EvoControl.Dialogs
             DataContext = this;
             InitializeComponent();
 
-            this.Closing += (object e, System.ComponentModel.CancelEventArgs s) =>
+            this.Closing += (object sender, System.ComponentModel.CancelEventArgs e) =>
             {
                 // Closing is refused while a run is active unless cancellation was requested. Stop
                 // and the close button both request it, so the window may close before the script
                 // has returned.
-                s.Cancel = this.Running && !_cancelToken.IsCancellationRequested;
-                if (!s.Cancel)
+                e.Cancel = this.Running && !_cancelTokenSource.IsCancellationRequested;
+                if (!e.Cancel)
                 {
                     // Every permitted close switches both valves off.
                     MainValveState = false;
@@ -236,25 +236,25 @@ namespace EvoControl.Dialogs
 
         private void MoveStepDownButton_Click(object sender, RoutedEventArgs e)
         {
-            var idx = DilutionStepListBox.SelectedIndex;
+            var idx = DilutionStepGrid.SelectedIndex;
             if (idx >=0)
                 StepList.Move(idx, Math.Min(idx + 1, StepList.Count - 1));
         }
 
         private void MoveStepUpButton_Click(object sender, RoutedEventArgs e)
         {
-            var idx = DilutionStepListBox.SelectedIndex;
+            var idx = DilutionStepGrid.SelectedIndex;
             if (idx >= 0)
                 StepList.Move(idx, Math.Max(0, idx - 1));
         }
 
         private void CloseCalibDialogButton_Click(object sender, RoutedEventArgs e)
         {
-            if (_cancelToken != null)
+            if (_cancelTokenSource != null)
             {
                 // Cancel comes before Close so the Closing handler sees the request and lets the
                 // window close during a run.
-                _cancelToken.Cancel();
+                _cancelTokenSource.Cancel();
                 DialogResult = false;
                 this.Close();
             }
@@ -271,7 +271,7 @@ namespace EvoControl.Dialogs
             {
                 // A fresh source for each run, because one that has been cancelled stays
                 // cancelled.
-                _cancelToken = new CancellationTokenSource();
+                _cancelTokenSource = new CancellationTokenSource();
                 var script = new CalibrationHelperScript()
                 {
                     Olfactometer = MainUI.Olfactometer,
@@ -285,7 +285,7 @@ namespace EvoControl.Dialogs
                 script.HighlightCurrentStep += Script_HighlightCurrentStep;
                 Running = true;
 
-                await script.Run(_cancelToken.Token);
+                await script.Run(_cancelTokenSource.Token);
                 // Reached once Run returns, whether the run finished or was stopped.
                 Running = false;
                 ScriptStatus = "";
@@ -294,17 +294,17 @@ namespace EvoControl.Dialogs
             {
                 // Only requests the stop; Running is cleared by the click that started the run
                 // when its await finishes.
-                _cancelToken.Cancel();
+                _cancelTokenSource.Cancel();
             }
         }
 
-        private void Script_HighlightCurrentStep(object sender, int e)
+        private void Script_HighlightCurrentStep(object sender, int stepIndex)
         {
             // Marshalled to the UI thread. The index refers to the copy handed to the script, so
             // it matches the grid only while rows are unchanged.
             Dispatcher.Invoke(() =>
             {
-                this.DilutionStepListBox.SelectedIndex = e;
+                this.DilutionStepGrid.SelectedIndex = stepIndex;
             });
         }
 
@@ -336,7 +336,7 @@ namespace EvoControl.Dialogs
                 };
                 // Inserts above the selected row; with no selection it appends.
                 if (CurrentItem != null)
-                    StepList.Insert(this.DilutionStepListBox.SelectedIndex, dil);
+                    StepList.Insert(this.DilutionStepGrid.SelectedIndex, dil);
                 else
                     StepList.Add(dil);
             }
@@ -344,14 +344,14 @@ namespace EvoControl.Dialogs
 
         public void Dispose()
         {
-            this._cancelToken.Dispose();
+            this._cancelTokenSource.Dispose();
         }
 
-        private void DilutionStepListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void DilutionStepGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Keeps the selected row visible, including rows selected by the running script.
             if (CurrentItem != null)
-                DilutionStepListBox.ScrollIntoView(CurrentItem);
+                DilutionStepGrid.ScrollIntoView(CurrentItem);
 
         }
 
@@ -367,7 +367,7 @@ namespace EvoControl.Dialogs
             };
             // The blank dilution (ID 0) is never exported. A dilution used in several steps is
             // written once per step.
-            foreach(var row in StepList.Where(x=>x.DilutionSetting.ID!=0))
+            foreach(var row in StepList.Where(x=>!x.DilutionSetting.IsBlank))
             {
 
                 helper.CalibrationSet.Add(new SingleCalibration()

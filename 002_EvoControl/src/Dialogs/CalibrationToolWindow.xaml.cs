@@ -22,13 +22,13 @@ namespace EvoControl.Dialogs
             DataContext = viewModel;
             InitializeComponent();
 
-            this.Closing += (object e, System.ComponentModel.CancelEventArgs s) =>
+            this.Closing += (object sender, System.ComponentModel.CancelEventArgs e) =>
             {
                 // Closing is refused while a run is active unless cancellation was requested. Stop
                 // and the close button both request it, so the window may close before the script
                 // has returned.
-                s.Cancel = viewModel.Running && !viewModel.StartCalibrationCommand.IsCancellationRequested;
-                if (!s.Cancel)
+                e.Cancel = viewModel.Running && !viewModel.StartCalibrationCommand.IsCancellationRequested;
+                if (!e.Cancel)
                 {
                     // Every permitted close switches both valves off.
                     viewModel.MainValveState = false;
@@ -63,11 +63,11 @@ namespace EvoControl.Dialogs
             _viewModel.InsertStepCommand.Execute(null);
         }
 
-        private void DilutionStepListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void DilutionStepGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Keeps the selected row visible, including rows selected by the running script.
             if (_viewModel.CurrentItem != null)
-                DilutionStepListBox.ScrollIntoView(_viewModel.CurrentItem);
+                DilutionStepGrid.ScrollIntoView(_viewModel.CurrentItem);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace EvoControl.Dialogs
         {
             try
             {
-                Process.Start("notepad", Path.Combine(App.LogFilePath, App.LogFile));
+                Process.Start("notepad", Path.Combine(App.LogFolderPath, App.LogFile));
             }
             catch (Win32Exception ex)
             {

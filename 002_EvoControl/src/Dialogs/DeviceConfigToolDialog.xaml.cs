@@ -162,10 +162,9 @@ namespace EvoControl.Dialogs
             ofd.Filter = "Json (.json)|*.json|Alle|*.*";
             if (ofd.ShowDialog().Value)
             {
-                var filename = ofd.FileName;
                 try
                 {
-                    string json=File.ReadAllText(filename);
+                    string json=File.ReadAllText(ofd.FileName);
                     // The whole record is replaced, and the shown motor and output are taken from
                     // it. A file that fails to read or parse leaves the previous data and shows
                     // the error.
@@ -187,7 +186,7 @@ namespace EvoControl.Dialogs
                 // is shown and nothing is written.
                 if (string.IsNullOrEmpty(DeviceData.Serial))
                     throw new Exception("Seriennummer?");
-                if (DeviceData.Dilutions.FirstOrDefault(x => x.ID == 0) == null)
+                if (DeviceData.Dilutions.FirstOrDefault(x => x.IsBlank) == null)
                     throw new Exception("Blank ID 0 fehlt.");
                 // Distinct compares by ID only: IDs 0,1,1 give 2 distinct against 3 rows and are
                 // rejected.

@@ -14,13 +14,13 @@ namespace EvoControl.UserInterface
         {
             int? n = (int?)value;
             // Null passes through, leaving an unassigned seat empty.
-            return n == null ? (int?)null : n + 1;
+            return n == null ? null : n + 1;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             int? n = (int?)value;
-            return n == null ? (int?)null : n - 1;
+            return n == null ? null : n - 1;
         }
     }
 }

@@ -46,7 +46,7 @@ namespace EvoControl.ViewModels
         [RelayCommand]
         private void ShowLogFile()
         {
-            Process.Start("notepad", Path.Combine(App.LogFilePath, "applog.txt"));
+            Process.Start("notepad", Path.Combine(App.LogFolderPath, App.LogFile));
         }
 
         [RelayCommand]
@@ -91,23 +91,22 @@ namespace EvoControl.ViewModels
 
                     Logger.Information("Available Version is {Available}, current is {Current}", remoteVersion, currentVersion);
 
-                    var res = remoteVersion.CompareTo(currentVersion);
+                    var versionComparison = remoteVersion.CompareTo(currentVersion);
                     var location = $"{Properties.Settings.Default.update_base_location}ToEvoSetup_{remoteVersion.Major}.{remoteVersion.Minor}.{remoteVersion.Build}.exe";
 
                     Logger.Information("update file is expected at {Location}", location);
 
-                    if (res > 0)
+                    if (versionComparison > 0)
                     {
                         var query = MessageBox.Show(_mainWindow, Properties.Resources.DownloadNewerVersionQuestion, Properties.Resources.AttentionNoun, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.Yes);
 
                         if (query == MessageBoxResult.Yes)
                         {
-                            var psi = new ProcessStartInfo
+                            Process.Start(new ProcessStartInfo
                             {
                                 UseShellExecute = true,
                                 FileName = location,
-                            };
-                            Process.Start(psi);
+                            });
                         }
                     }
                     else

@@ -160,17 +160,17 @@ public sealed partial class AnalysisViewModel : ViewModelBase, IPageViewModel
             KeepResults = true;
             // A seat aggregate state event is treated as a lost panel link: the flag is set and
             // the running script is cancelled, so the round ends and is not saved.
-            EventHandler<DeviceStateEventArgs> outlet = (_, e) =>
+            EventHandler<DeviceStateEventArgs> connectionLostHandler = (_, e) =>
             {
                 connectionLostFlag = true;
                 panelPortErrorMessage = e.Message;
                 TokenSource.Cancel();
             };
-            _device.SeatAggregate.DeviceState += outlet;
+            _device.SeatAggregate.DeviceState += connectionLostHandler;
             await script.Run(TokenSource.Token);
             // The handler is detached right after the run so a later event cannot cancel the next
             // round's token source.
-            _device.SeatAggregate.DeviceState -= outlet;
+            _device.SeatAggregate.DeviceState -= connectionLostHandler;
             script.EvoMessageEvent -= OnEvoMessageEvent;
             if (connectionLostFlag)
             {
@@ -281,14 +281,14 @@ public sealed partial class AnalysisViewModel : ViewModelBase, IPageViewModel
 
             // This 30 s wait keeps the same minimum gap between automatic rounds that is enforced
             // before a manual start.
-            var waitingHandler = new WaitingProgressScript
+            var waitingScript = new WaitingProgressScript
             {
                 Total = 30 * 1000,
                 ReportsProgress = true
             };
             // A true result from the waiting operation stops the loop; PrepareRound is reached
             // only when the wait returns false.
-            if (await StartScriptOperation(waitingHandler, Resources.WaitingForNextRound, null, true)) break;
+            if (await StartScriptOperation(waitingScript, Resources.WaitingForNextRound, null, true)) break;
             PrepareRound();
         }
 

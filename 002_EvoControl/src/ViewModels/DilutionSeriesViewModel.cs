@@ -62,23 +62,23 @@ public partial class DilutionSeriesViewModel : ObservableObject
     public bool IsRandomizedSeries()
     {
         var steps = Steps.Where(x => !x.IsBlank).ToList();
-        var hasAscending = false;
-        for (var i = 0; i < steps.Count - 1; i++)
-            if (steps[i].Value > steps[i + 1].Value)
-            {
-                hasAscending = true;
-                break;
-            }
-
         var hasDescending = false;
         for (var i = 0; i < steps.Count - 1; i++)
-            if (steps[i].Value < steps[i + 1].Value)
+            if (steps[i].Value > steps[i + 1].Value)
             {
                 hasDescending = true;
                 break;
             }
 
-        return hasAscending && hasDescending;
+        var hasAscending = false;
+        for (var i = 0; i < steps.Count - 1; i++)
+            if (steps[i].Value < steps[i + 1].Value)
+            {
+                hasAscending = true;
+                break;
+            }
+
+        return hasDescending && hasAscending;
     }
 
     public bool IsAscendingSeries()

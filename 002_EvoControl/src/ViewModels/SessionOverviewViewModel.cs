@@ -69,9 +69,9 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
         if (Session.CurrentSample is { Id: > 0 } sample)
         {
             var mainWindow = _serviceProvider.GetRequiredService<UserInterfaceHost>();
-            var storeAdapter = _serviceProvider.GetRequiredService<WinoseStore>();
+            var winoseStore = _serviceProvider.GetRequiredService<WinoseStore>();
 
-            var existingMeasurementsVm = new LoadExistingMeasurementsViewModel(Session.CurrentSample) { WinoseStore = storeAdapter };
+            var existingMeasurementsVm = new LoadExistingMeasurementsViewModel(Session.CurrentSample) { WinoseStore = winoseStore };
             // The list is loaded before the dialog opens, so it shows filled.
             await existingMeasurementsVm.ReloadMeasurementsCommand.ExecuteAsync(null);
 
@@ -200,16 +200,15 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
         // Read before the steps are rebuilt, so the random blank placement follows how the series
         // was ordered on entry.
         var isRandomized = Session.Series.IsRandomizedSeries();
-        // Despite its name, this holds the index of the first non-blank step, which equals the
-        // number of leading blanks. If every step is blank it is -1 and the series stays
-        // unchanged.
-        var firstBlankIndex = allSteps.FindIndex(x => !x.IsBlank);
-        if (firstBlankIndex < 0) return;
+        // The index of the first non-blank step equals the number of leading blanks. If every
+        // step is blank it is -1 and the series stays unchanged.
+        var firstNonBlankIndex = allSteps.FindIndex(x => !x.IsBlank);
+        if (firstNonBlankIndex < 0) return;
         // Keeps only the non-blank steps after the leading blanks, so blanks inside the series are
         // dropped and placed again by InsertRandomBlanksLimit. For B B 1 2 B 3 the leading count
         // is 2 and the kept steps are 1 2 3.
         allSteps = allSteps
-            .Skip(firstBlankIndex)
+            .Skip(firstNonBlankIndex)
             .Where(d => !d.IsBlank)
             .ToList();
         var blank = _serviceProvider
@@ -221,7 +220,7 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
         var series = SeriesEditorViewModel.InsertRandomBlanksLimit(allSteps, blank, Settings.Default.random_blank_count, out _, isRandomized);
         // Puts back the original number of leading blanks, so in the example the new series again
         // starts with B B.
-        for (var i = 0; i < firstBlankIndex; i++) series.Insert(0, blank);
+        for (var i = 0; i < firstNonBlankIndex; i++) series.Insert(0, blank);
 
         Session.Series.Steps.Clear();
         series.ForEach(Session.Series.Steps.Add);
@@ -363,7 +362,7 @@ public sealed partial class SessionOverviewViewModel : ViewModelBase, IPageViewM
                     DataContext = new MatrixViewModel
                     {
                         Series = series,
-                        PanelMemberNames = panelMembers.Select(np => np.LastName).ToList(),
+                        PanelMemberNames = panelMembers.Select(panelist => panelist.LastName).ToList(),
                         Replies = replies
                     }
                 }.ShowDialog();

@@ -116,8 +116,8 @@ namespace EvoControl.UserInterface.Controls
                 Bubbles[index].State = MotorStatus.Pending;
 
                 // emit this bubble to our main window, also set wether to use absolute or relative positioning
-                var absolute = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
-                OnBubbleClickEvent(new BubbleClickEventArgs(pos, Type, !absolute));
+                var relative = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+                OnBubbleClickEvent(new BubbleClickEventArgs(pos, Type, !relative));
             }
         }
 
@@ -134,7 +134,7 @@ namespace EvoControl.UserInterface.Controls
             double outerCircle = 31;                        // Position of the outer-most bubble
             // Half the 13px button, so Position is the top-left corner that centres the bubble on
             // the circle.
-            double baloonRadius = 6.5;                      //30% of preferred 20px width,height (6.6666)
+            double bubbleRadius = 6.5;                      //30% of preferred 20px width,height (6.6666)
             var steps = motor.StepMap;                      // all possible step-positions
             int resolution = motor.Resolution;              // Maximum amount of steps the motor can possibly make
 
@@ -146,14 +146,14 @@ namespace EvoControl.UserInterface.Controls
             {
                 // Example: with resolution 200, step 50 gives 90°, which lands at (99.5, 39.5) on
                 // the right. A resolution of 0 gives infinite or NaN positions.
-                double deg = ((double)steps[i] / (double)resolution) * 360d;      // Calculate degree
+                double deg = ((double)steps[i] / resolution) * 360d;      // Calculate degree
                 double p = (deg - 90) * (Math.PI / 180);                          // Transform to radian and shift
 
                 Bubbles.Add(new Bubble()
                 {
                     DegreePos = deg,
-                    Position = new Point(Math.Cos(p) * outerCircle + offset.X - baloonRadius,
-                                         Math.Sin(p) * outerCircle + offset.Y - baloonRadius),
+                    Position = new Point(Math.Cos(p) * outerCircle + offset.X - bubbleRadius,
+                                         Math.Sin(p) * outerCircle + offset.Y - bubbleRadius),
                     //  inverse flow means: we invert index from 1 to members count
                     Index = motor.InvertFlow ? (i == 0) ? 0 : steps.Count - i : i
                 });

@@ -27,10 +27,10 @@ namespace EvoControl.UserInterface.Controls
             {
                 Olfactometer.Motors.PanelMotorMapping motorMap = values[0] as Olfactometer.Motors.PanelMotorMapping;
                 int seat = System.Convert.ToInt32(values[1]);
-                String param = System.Convert.ToString(values[2]);
+                String mode = System.Convert.ToString(values[2]);
 
                 //In the case of SRS, the wet wire is in use
-                if (motorMap.Valid && (param == "S" || param == "L"))
+                if (motorMap.Valid && (mode == "S" || mode == "L"))
                 {
                     // The sample test runs first, so a seat listed as both sample and reference
                     // paints as sample.
@@ -45,7 +45,7 @@ namespace EvoControl.UserInterface.Controls
                     else return BreathOutBrush;
                 }
                 //In the case of STS, the dry wire is in use
-                else if (motorMap.Valid && param == "R")
+                else if (motorMap.Valid && mode == "R")
                 {
                     // In this mode the roles swap: the sample seat paints as reference and the
                     // reference seat as sample. Further seats are not consulted, so they fall to

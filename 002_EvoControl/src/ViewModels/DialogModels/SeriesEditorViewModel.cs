@@ -92,7 +92,7 @@ public partial class SeriesEditorViewModel : ObservableObject
             return dilutions;
 
         List<int> candidatePositions = [];
-        int percentageMark = 0;
+        int percentageMarkIndex = 0;
         List<double> percentageMarks = isRandomRow
             ? [1.0]
             : [0.3333333333333333, 0.5, 0.6666666666666666, 1.0];
@@ -103,7 +103,7 @@ public partial class SeriesEditorViewModel : ObservableObject
             // window has no free spot. The mark is kept after a successful insert, and the limit
             // is recomputed as the row grows. Example: 6 steps at mark 1/3 gives ceil(2) = 2, so
             // only position 1 is a candidate.
-            int limit = (int)Math.Ceiling(percentageMarks[percentageMark] * dilutions.Count);
+            int limit = (int)Math.Ceiling(percentageMarks[percentageMarkIndex] * dilutions.Count);
             // Cap at Count - 1 so that dilutions[i + 1] below stays in range and the last step is
             // never displaced.
             if (limit == dilutions.Count)
@@ -123,12 +123,12 @@ public partial class SeriesEditorViewModel : ObservableObject
 
             // Even the full row has no free spot, so stop early. placedBlanks then tells the
             // caller how many are missing.
-            if (candidatePositions.Count == 0 && percentageMark == percentageMarks.Count - 1)
+            if (candidatePositions.Count == 0 && percentageMarkIndex == percentageMarks.Count - 1)
                 return dilutions;
 
             if (candidatePositions.Count == 0)
             {
-                percentageMark++;
+                percentageMarkIndex++;
                 candidatePositions.Clear();
                 continue;
             }

@@ -296,9 +296,8 @@ public partial class CalibrationToolViewModel : ObservableObject
         }
     }
 
-    private void ScriptOnHighlightCurrentStep(object? sender, int e)
+    private void ScriptOnHighlightCurrentStep(object? sender, int currentStep)
     {
-        var currentStep = e;
         // The index comes from the script's copy and may no longer fit the edited list.
         if (currentStep >= 0 && currentStep < StepList.Count)
         {

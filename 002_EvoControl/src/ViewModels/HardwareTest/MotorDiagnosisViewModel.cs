@@ -91,7 +91,7 @@ public sealed partial class MotorDiagnosisViewModel : ObservableObject, IDisposa
         try
         {
             // Presentation time 2500 matches the 2500 ms wait per iteration.
-            Device.SeatAggregate.ChangePanelProperty("root", "presentationTime", $"{2500}");
+            Device.SeatAggregate.ChangePanelProperty("root", "presentationTime", "2500");
 
             var panelDirection = MovementDirection.Clockwise;
             while (!token.IsCancellationRequested)
@@ -112,8 +112,8 @@ public sealed partial class MotorDiagnosisViewModel : ObservableObject, IDisposa
                     : Device.PanelSelect.MoveRandom();
 
                 // show yesno for all presentation seats
-                var presenatationSeats = movedPanel.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
-                Device.SeatAggregate.ChangePanelProperty(presenatationSeats, "root", "state", "yesno");
+                var presentationSeats = movedPanel.AllSeatsWithPresentationOfType(PresentationType.Sample | PresentationType.Reference);
+                Device.SeatAggregate.ChangePanelProperty(presentationSeats, "root", "state", "yesno");
                 
                 // wait for motor movement
                 await Task.Delay(2500, token);

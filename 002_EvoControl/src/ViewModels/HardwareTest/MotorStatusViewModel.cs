@@ -37,7 +37,7 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
             _ => 2
         };
 
-        this.Bubbles = UpdateBubbles(_stepperMotor);
+        this.Bubbles = CreateBubbles(_stepperMotor);
         _stepperMotor.MotorStatusChanged += OnMotorStatusChanged;
     }
 
@@ -68,7 +68,7 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
     /// Example: Step 50 of Resolution 200 is 90°, which becomes 0 rad after the shift, giving
     /// top-left (99.5, 39.5).
     /// </summary>
-    private static List<MotorPositionBubble> UpdateBubbles(IStepperMotor motor)
+    private static List<MotorPositionBubble> CreateBubbles(IStepperMotor motor)
     {
         var circleCenter = new Point(75, 46);
         var radiusL = 31;
@@ -78,11 +78,11 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
         var stepMap = motor.StepMap;
         var steps = motor.Resolution;
         return stepMap.Select(
-            (Step, Index) =>
+            (step, index) =>
             {
                 // The cast avoids integer division, which would give 0 for every step below
                 // Resolution.
-                var degreePos = (double)Step / steps * 360d;
+                var degreePos = (double)step / steps * 360d;
                 // Subtracting 90° puts step 0 at the top of the circle.
                 var posDegreeRad = (degreePos - 90) * (Math.PI / 180);
                 return new MotorPositionBubble
@@ -93,7 +93,7 @@ public sealed partial class MotorStatusViewModel : ObservableObject, IDisposable
                     ),
                     DegreePos = degreePos,
                     State = MotorStatus.None,
-                    Index = motor.InvertFlow ? Index == 0 ? 0 : stepMap.Count - Index : Index
+                    Index = motor.InvertFlow ? index == 0 ? 0 : stepMap.Count - index : index
                 };
             }).ToList();
     }

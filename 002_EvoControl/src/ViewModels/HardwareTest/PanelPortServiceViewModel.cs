@@ -20,13 +20,12 @@ public partial class PanelPortServiceViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The cast binds the call to the SeatAggregateBase member; the mask is forwarded unchanged as
-    /// the root state.
+    /// The mask is forwarded unchanged as the root state.
     /// </summary>
     [RelayCommand]
     private void SendInputMask(string mask)
     {
-        ((SeatAggregateBase)Seats).ChangePanelProperty("root", "state", mask);
+        Seats.ChangePanelProperty("root", "state", mask);
     }
 
     /// <summary>
@@ -35,6 +34,6 @@ public partial class PanelPortServiceViewModel : ObservableObject
     [RelayCommand]
     private void SendSerialAll()
     {
-        ((SeatAggregateBase)Seats).ChangePanelProperty("root", "deviceSerial", Serial);
+        Seats.ChangePanelProperty("root", "deviceSerial", Serial);
     }
 }
