@@ -74,9 +74,9 @@ public static class MeasurementStandard
 
             // Searches from the 8 onward for any code below 8: a 6 or 7, or a miss. If none
             // follows, the step before the 8 and the 8 itself bound the recognition threshold.
-            var idxOfSixOrSeven = responses.FindIndex(index, x => x.ForcedChoiceCode < 8);
-            if (idxOfSixOrSeven < 0)
-                // there is no 6 or 7 after the 8, it is a recognition threhsold
+            var idxOfLowerCode = responses.FindIndex(index, x => x.ForcedChoiceCode < 8);
+            if (idxOfLowerCode < 0)
+                // no lower code follows the 8, it is a recognition threhsold
                 return Math.Sqrt(responses[index].Dilution!.Value * responses[index - 1].Dilution!.Value);
             // Otherwise the search goes on with the next 8 after this one.
         } while (++index < responses.Count);
